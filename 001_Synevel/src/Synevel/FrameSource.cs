@@ -40,7 +40,7 @@ namespace Synevel
         private bool frameValid;
         private bool manualPattern;
         private VideoServerManager.MANUAL_PATTERN_TYPE manualPatternType;
-        private Synevel.Multimedia.Timer mControlTimer;
+        private Multimedia.Timer mControlTimer;
         private FaceTable faceTable;
         /// <summary>
         /// Palette table. None of the builders shown here reads it.
@@ -277,9 +277,9 @@ namespace Synevel
             currentFrame = new byte[0][];
             bVideoRunning = false;
 
-            mControlTimer = new Synevel.Multimedia.Timer( );
+            mControlTimer = new Multimedia.Timer( );
 
-            mControlTimer.Mode = Synevel.Multimedia.TimerMode.Periodic;
+            mControlTimer.Mode = Multimedia.TimerMode.Periodic;
             // One frame per second, with a 10 ms timer resolution.
             mControlTimer.Period = 1000;
             mControlTimer.Resolution = 10;
