@@ -243,9 +243,9 @@ namespace Synevel
             {
                 get
                 {
-                    // Each byte is written as hex with no fixed width. For example, ProductID
-                    // 0x12AB gives "12" and "AB", so the result is "12AB".
-                    return String.Format("{0:X}{1:X}", (productID >> 8), (productID & 0xFF));
+                    // Each byte is written as two hex digits. For example, ProductID 0x0A05 gives
+                    // "0A" and "05", so the result is "0A05".
+                    return String.Format("{0:X2}{1:X2}", (productID >> 8), (productID & 0xFF));
                 }
                 set
                 {
@@ -1114,7 +1114,7 @@ namespace Synevel
                         getDeviceType.DeviceName = dataReader.GetString(2);
 
                         if (!dataReader.IsDBNull(3))
-                            circuitHardwareDescriptionsID = dataReader.GetInt32(3);
+                            circuitHardwareDescriptionsID = getDeviceType.CircuitHardwareDescriptionID = dataReader.GetInt32(3);
                         if (!dataReader.IsDBNull(4))
                             getDeviceType.PhysicalPitch = dataReader.GetInt32(4);
                         if (!dataReader.IsDBNull(5))
@@ -1122,7 +1122,7 @@ namespace Synevel
                         if (!dataReader.IsDBNull(6))
                             getDeviceType.PhysicalPixelsVertical = dataReader.GetInt32(6);
                         if (!dataReader.IsDBNull(7))
-                            ledDriverMapID = dataReader.GetInt32(7);
+                            ledDriverMapID = getDeviceType.LedDriverMapID = dataReader.GetInt32(7);
                     }
                 }
 
@@ -1212,7 +1212,7 @@ namespace Synevel
                         getDeviceType.DeviceName = dataReader.GetString(2);
 
                         if (!dataReader.IsDBNull(3))
-                            circuitHardwareDescriptionsID = dataReader.GetInt32(3);
+                            circuitHardwareDescriptionsID = getDeviceType.CircuitHardwareDescriptionID = dataReader.GetInt32(3);
                         if (!dataReader.IsDBNull(4))
                             getDeviceType.PhysicalPitch = dataReader.GetInt32(4);
                         if (!dataReader.IsDBNull(5))
@@ -1220,7 +1220,7 @@ namespace Synevel
                         if (!dataReader.IsDBNull(6))
                             getDeviceType.PhysicalPixelsVertical = dataReader.GetInt32(6);
                         if (!dataReader.IsDBNull(7))
-                            ledDriverMapID = dataReader.GetInt32(7);
+                            ledDriverMapID = getDeviceType.LedDriverMapID = dataReader.GetInt32(7);
                     }
                 }
 
