@@ -330,7 +330,9 @@ namespace Tests
             app.JobSpecific = true;
             app.Job = new DA.JobInfo(1, "JOB", 1, true, 1);
             db.WriteFirmware(app, true);
-            db.WriteFirmware(Firmware(0, "boot", new byte[] { 9 }), false);
+            DA.FirmwareInfo boot = Firmware(0, "boot", new byte[] { 9 });
+            boot.AttachedDevice = new DA.DeviceTypeInfo();
+            db.WriteFirmware(boot, false);
 
             DA.FirmwareInfo read = db.ReadFirmware().Single(f => f.FirmwareID == 100);
             Assert.Equal(new byte[] { 1, 2, 0, 255 }, read.FirmwareFile);

@@ -1913,7 +1913,8 @@ namespace Synevel
                 // A Boolean formats as 'True' or 'False', and SQL Server converts that text to
                 // BIT.
                 statement += String.Format("'{0}',", firmware.AttachedDeviceRequired);
-                statement += String.Format("{0},", firmware.AttachedDevice.DeviceTypeID);
+                // AttachedDeviceID 0 means no attached device and is stored as NULL, as UpdateFirmware does.
+                statement += (firmware.AttachedDevice.DeviceTypeID == 0) ? "NULL," : String.Format("{0},", firmware.AttachedDevice.DeviceTypeID);
                 statement += String.Format("{0},", firmware.SeverityLevel.SeverityLevelID);
                 statement += String.Format("{0},", firmware.Status.StatusID);
                 statement += "@Information,";
