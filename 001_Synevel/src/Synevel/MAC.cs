@@ -17,11 +17,12 @@ namespace Synevel
         }
 
         /// <summary>
-        /// Takes the first six bytes of the array.
+        /// Takes the first six bytes of the array. A shorter array is filled up with zeros, since
+        /// Mono gives the loopback adapter an empty address.
         /// </summary>
         public MAC(byte[] address)
         {
-            bytes = address.Take(6).ToArray();
+            bytes = address.Concat(new byte[6]).Take(6).ToArray();
         }
 
         /// <summary>
