@@ -606,6 +606,7 @@ namespace ObiWan
             this.Name = "ObiWanForm";
             this.Text = "BaseRefDI";
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.OnFormClosing);
+            this.Load += new System.EventHandler(this.OnFormLoad);
             this.statusGroupBox.ResumeLayout(false);
             this.statusGroupBox.PerformLayout();
             this.controlGroupBox.ResumeLayout(false);

@@ -17,6 +17,14 @@ namespace ObiWan
         public ObiWanForm()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// The device starts once the window has its handle, since its events are marshalled to the
+        /// window with BeginInvoke.
+        /// </summary>
+        private void OnFormLoad(object sender, EventArgs e)
+        {
             xilinxDevice = new XilinxDevice(ConfigurationManager.AppSettings["AdapterMac"]);
             // BuildControlPacket reads the effect values, so they are set before any picture is sent.
             xilinxDevice.Effect = EffectValues();
