@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Windows.Forms;
 using SharpPcap;
 using SharpPcap.Packets;
@@ -33,11 +34,10 @@ namespace Synevel
             deviceGridView.Dock = DockStyle.Fill;
             Controls.Add(deviceGridView);
 
-            foreach (PcapDevice device in Pcap.GetAllDevices())
-            {
-                if (string.Compare(Utils.GetMACAddressFromID(device.Name), sourceMac.String, true) == 0)
-                    pcapDevice = device;
-            }
+            // On Linux a pcap device is named by its interface's Id.
+            PhysicalAddress address = new PhysicalAddress(sourceMac.Bytes);
+            string id = NetworkInterface.GetAllNetworkInterfaces().First(n => n.GetPhysicalAddress().Equals(address)).Id;
+            pcapDevice = Pcap.GetAllDevices().First(d => d.Name == id);
             pcapDevice.OnPacketArrival += new Pcap.PacketArrivalEvent(OnPacketArrival);
             pcapDevice.OpenStandard(true, 10);
             pcapDevice.StartCapture();

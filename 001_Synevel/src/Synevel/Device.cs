@@ -3567,12 +3567,12 @@ namespace Synevel
                     temp = Utils.ReadByte(ref tagData);
                     vf.OverlapY = (temp & 0x0F) + ((temp >> 4) & 0x0F);
                     byte pixmod = Utils.ReadByte(ref tagData);
-                    if ((pixmod & 0x0C) == 0x0C)
+                    if ((pixmod & 0x1C) == 0x1C)
+                        vf.PixelMode = MTDefines.PIXEL_MODE.RAW;
+                    else if ((pixmod & 0x0C) == 0x0C)
                         vf.PixelMode = MTDefines.PIXEL_MODE.BGR;
                     else if ((pixmod & 0x04) == 0x04)
                         vf.PixelMode = MTDefines.PIXEL_MODE.MONOCHROME;
-                    else if ((pixmod & 0x1C) == 0x1C)
-                        vf.PixelMode = MTDefines.PIXEL_MODE.RAW;
                     else if ((pixmod & 0x18) == 0x18)
                         vf.PixelMode = MTDefines.PIXEL_MODE.RAW_BYPASS;
                     else if ((pixmod & 0x08) == 0x08)
