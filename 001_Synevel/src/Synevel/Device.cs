@@ -1373,8 +1373,7 @@ namespace Synevel
                         break;
                     case D3_PROGRAM_STATE.RETRY:
                         d3FileUpdateControl.CurrentState = D3_PROGRAM_STATE.SEND_NEXT_PACKET;
-                        d3FileUpdateControl.AddressCounter = 0;
-                        d3FileUpdateControl.AddressStartCounter = 0;
+                        d3FileUpdateControl.AddressCounter = d3FileUpdateControl.AddressStartCounter;
                         d3FileUpdateControl.RetryCount++;
 
                         Console.WriteLine("Retry #{0} for module {1}", d3FileUpdateControl.RetryCount, Utils.MakeMACStr(deviceIDAndStatus.Mac.Bytes));
