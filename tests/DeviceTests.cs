@@ -209,8 +209,11 @@ namespace Tests
         {
             Device device = new Device(modules.Control, new MAC("00:18:B7:00:00:99"));
             device.ParsePacket(Status(0, 0, (byte)MTDefines.TAGS.VIDEO_FMT, 8, 0, 16, 0, 8, 0, 0, pixelMode, 2,
+                (byte)MTDefines.TAGS.CKT_PROC_DESC, 4, 2, 1, 0x12, 0x35,
                 (byte)MTDefines.TAGS.END_TAG, (byte)MTDefines.TAGS.VERSION, 1, 0x45));
             Assert.Equal(expected, device.VideoFormat.PixelModeString);
+            Device.CircuitProcessingInfo circuit = device.DeviceIDAndStatus.CircuiteProcessingInfo[2];
+            Assert.Equal(new[] { 1, 2, 3, 0x15 }, new[] { circuit.XOffset, circuit.YOffset, circuit.MWeight, circuit.NWeight }.Select(b => (int)b));
             Assert.Equal("12 Bit", device.VideoFormat.BitsPerColorString);
             Assert.Equal(16, device.VideoFormat.SizeX);
             Assert.Equal("0.0", device.VersionString);

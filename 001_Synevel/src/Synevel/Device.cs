@@ -3618,7 +3618,7 @@ namespace Synevel
                     circuitProcessingInfo.XOffset = (byte)((data & 0xf0) >> 4);
                     circuitProcessingInfo.YOffset = (byte)(data & 0x0f);
                     data = Utils.ReadByte(ref tagData);
-                    circuitProcessingInfo.MWeight = (byte)((data & 0x70) >> 5);
+                    circuitProcessingInfo.MWeight = (byte)((data & 0x70) >> 4);
                     circuitProcessingInfo.NWeight = (byte)(data & 0x1F);
 
                     if (deviceIDAndStatus.CircuiteProcessingInfo.ContainsKey(circuitProcessingInfo.CircuitNumber))
