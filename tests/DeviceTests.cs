@@ -30,6 +30,7 @@ namespace Tests
         internal ModulesFixture(string host, string modules)
         {
             Host = host;
+            Ip("link del " + host);
             Ip("link add " + host + " type veth peer name " + modules);
             Ip("link set " + host + " up");
             Ip("link set " + modules + " up");
@@ -259,6 +260,25 @@ namespace Tests
             device.ParsePacket(new byte[] { (byte)MTDefines.OPCODE.FILE_WRITE_RESPONSE, 0, 0, 0, 8, 0, 8, 0 });
             device.ParsePacket(Status());
             Assert.Equal("False File Write Response:  FILE_SEL index did not match.", ended);
+        }
+
+        [Fact]
+        public void A_lost_read_is_asked_again_for_the_same_bytes()
+        {
+            List<byte[]> requests = new List<byte[]>();
+            SharpPcap.PcapDevice wire = SharpPcap.Pcap.GetAllDevices().First(d => d.Name == "synt1");
+            wire.OnPacketArrival += (sender, packet) => { if (packet.Bytes[5] == 0x96) lock (requests) requests.Add(packet.Data); };
+            wire.OpenStandard(true, 10);
+            wire.StartCapture();
+            Device device = new Device(modules.Control, new MAC("00:18:B7:00:00:96"));
+            device.ReadD3File(MTDefines.FILE.MODULE_ID, 0, false);
+            Thread.Sleep(600);
+            device.ParsePacket(Status());
+            device.ParsePacket(Status());
+            Assert.True(ModulesFixture.WaitFor(() => requests.Count == 2));
+            wire.StopCapture();
+            wire.Close();
+            Assert.Equal(requests[0].Take(7), requests[1].Take(7));
         }
 
         [Fact]

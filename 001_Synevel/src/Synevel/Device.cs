@@ -976,7 +976,8 @@ namespace Synevel
                 case D3_FILE_READ_STATE.DO_RESEND:
                     d3FileReadControl.ResendCount++;
                     d3FileReadControl.CurrentState = D3_FILE_READ_STATE.WAIT_FOR_RESPONSE;
-                    SendFileReadPacket(d3FileReadControl.FileIndex, d3FileReadControl.AddressCounter, (ushort)1024);
+                    SendFileReadPacket(d3FileReadControl.FileIndex, d3FileReadControl.AddressCounter, (ushort)(d3FileReadControl.FileLength == 0 ? 8 :
+                        Math.Min(512, d3FileReadControl.FileLength - (d3FileReadControl.AddressCounter - d3FileReadControl.AddressStartCount))));
 
                     //Pet the watchdog timer again
                     d3FileReadControl.ResendTimeout.Reset();
