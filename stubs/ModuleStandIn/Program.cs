@@ -46,11 +46,14 @@ namespace ModuleStandIn
         {
             MAC destination = new MAC(packet.Bytes);
             MAC source = new MAC(packet.Bytes.Skip(6).ToArray());
-            Module module = modules.FirstOrDefault(m => m.Mac.Value == destination.Value);
-            if (module != null && packet.Data.Length > 0)
+            if (packet.Data.Length == 0 || modules.Any(m => m.Mac.Value == source.Value))
+                return;
+            // Bytes 12-13 hold the payload length (or an EtherType, as vsync's 0x0001).
+            int length = (packet.Bytes[12] << 8) | packet.Bytes[13];
+            byte[] data = packet.Data.Take(Math.Max(1, Math.Min(length, packet.Data.Length))).ToArray();
+            foreach (Module module in modules.Where(m => m.Mac.Value == destination.Value || destination.Value == 0xFFFFFFFFFFFF))
             {
-                int length = (packet.Bytes[12] << 8) | packet.Bytes[13];
-                byte[] reply = module.Handle(packet.Data.Take(Math.Min(length, packet.Data.Length)).ToArray());
+                byte[] reply = module.Handle((byte[])data.Clone());
                 if (reply != null)
                     Send(source, module.Mac, reply);
             }
