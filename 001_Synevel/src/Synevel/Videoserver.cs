@@ -18,7 +18,7 @@ namespace Synevel
     /// </summary>
     public delegate void NewStatisticsHandler(Videoserver.StatisticsRecord statisticsRecord);
     
-    static class Utils
+    static class VideoserverUtils
     {
         /// <summary>
         /// These helpers append to a byte queue that is later flattened with ToArray, so call order
@@ -486,13 +486,10 @@ namespace Synevel
 
                 foreach(PcapDevice item in devices)
                 {
-                    // pcap device names carry the adapter GUID from '{' onward, and WMI's
-                    // SettingID uses the same form.
-                    if (item.Name.Contains("{"))
-                    {
-                        sId = item.Name.Substring(item.Name.IndexOf('{'));
-                        sMac = Utils.GetMACAddressFromID(sId);
-                    }
+                    // pcap device names carry the adapter GUID from '{' onward, which is the
+                    // NetworkInterface.Id. A name without '{' (Linux) is the Id as a whole.
+                    sId = item.Name.Substring(Math.Max(item.Name.IndexOf('{'), 0));
+                    sMac = Utils.GetMACAddressFromID(sId);
 
                     if (!string.IsNullOrEmpty(sMac))
                     {
@@ -511,7 +508,7 @@ namespace Synevel
 
                 if (foundDevice)
                 {
-                    sId = wPcapDevice.Name.Substring(wPcapDevice.Name.IndexOf('{'));
+                    sId = wPcapDevice.Name.Substring(Math.Max(wPcapDevice.Name.IndexOf('{'), 0));
                     sMac = Utils.GetMACAddressFromID(sId);
 
                     // Opened in promiscuous mode with a 1 ms read timeout, so acks are delivered
