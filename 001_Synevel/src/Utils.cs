@@ -799,7 +799,8 @@ public static class Utils
                     {
                         PhysicalAddress pAdr = adapter.GetPhysicalAddress();
                         // The string form comes from MAC.String.
-                        return new MAC(pAdr.GetAddressBytes()).String;
+                        // An adapter without an address (Mono's lo) gives an empty string.
+                return BitConverter.ToString(pAdr.GetAddressBytes()).Replace('-', ':');
                     }
                 }
             }
@@ -843,7 +844,8 @@ public static class Utils
             if (String.Compare(deviceID, adapter.Id, true) == 0)
             {
                 PhysicalAddress pAdr = adapter.GetPhysicalAddress();
-                return new MAC(pAdr.GetAddressBytes()).String;
+                // An adapter without an address (Mono's lo) gives an empty string.
+                return BitConverter.ToString(pAdr.GetAddressBytes()).Replace('-', ':');
             }
         }
         return String.Empty;

@@ -29,7 +29,8 @@ namespace ModuleStandIn
             }
 
             device.OnPacketArrival += OnPacketArrival;
-            device.OpenStandard(true, 10);
+            // Acks must reach the host within its 8 ms retry time.
+            device.OpenStandard(true, 1);
             device.StartCapture();
             Console.WriteLine("Modules {0} on {1}", string.Join(", ", modules.Select(m => m.Mac.String)), args[0]);
 
@@ -46,6 +47,8 @@ namespace ModuleStandIn
         {
             MAC destination = new MAC(packet.Bytes);
             MAC source = new MAC(packet.Bytes.Skip(6).ToArray());
+            if (destination.Value == 0xFFFFFFFFFFFF && packet.Data.Length > 0 && packet.Data[0] == 0x48)
+                Console.WriteLine("vsync to all modules");
             Module module = modules.FirstOrDefault(m => m.Mac.Value == destination.Value);
             if (module != null && packet.Data.Length > 0)
             {

@@ -88,14 +88,25 @@ namespace SharpPcap
         }
     }
 
+    /// <summary>
+    /// memSize counts 16 header bytes per packet, as WinPcap does. libpcap's header on 64-bit Linux
+    /// takes 24, so the real queue gets twice the room and this one keeps the count.
+    /// </summary>
     public class PcapSendQueue
     {
         internal readonly Live.SendQueue Queue;
+        private readonly int memSize;
+        private int used;
 
-        public PcapSendQueue(int memSize) { Queue = new Live.SendQueue(memSize); }
+        public PcapSendQueue(int memSize) { this.memSize = memSize; Queue = new Live.SendQueue(2 * memSize); }
 
         public bool Add(byte[] packet)
         {
+            if (used + 16 + packet.Length > memSize)
+            {
+                return false;
+            }
+            used += 16 + packet.Length;
             return Queue.Add(new Live.PcapHeader(0, 0, (uint)packet.Length, (uint)packet.Length), packet);
         }
     }

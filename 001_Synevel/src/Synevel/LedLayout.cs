@@ -175,9 +175,9 @@ namespace Synevel
             {
                 DataGridViewColumn currColumn = new DataGridViewColumn();
 
-                //every third column is black
+                //every third column is black; .NET clips a width below the minimum to it, Mono throws
                 if ((column + 1) % (circuitX.Count + 1) == 0)
-                    currColumn.Width = 1;
+                    currColumn.Width = currColumn.MinimumWidth;
                 else
                     currColumn.Width = 15;                
 
@@ -231,11 +231,11 @@ namespace Synevel
 
                 ledGridView.Rows.Add(curRow);
 
-                //every third row is black
+                //every third row is black (at the minimum height, as for the columns)
                 if ((j + 1) % (circuitY.Count) == 0 && ledGridView.Rows.Count < chn)
                 {
                     curRow = new DataGridViewRow();
-                    curRow.Height = 2;
+                    curRow.Height = curRow.MinimumHeight;
 
                     for (int i = 0; i < numChns; i++)
                     {

@@ -407,6 +407,8 @@ namespace Synevel
 
         public void Close()
         {
+            // No more retry ticks, so the daemon sends nothing on the closed device.
+            retryTimer.Stop();
             if (wPcapDevice != null)
             {
                 wPcapDevice.StopCapture();
@@ -666,7 +668,8 @@ namespace Synevel
             // discarded.
             AllocateHeaderPackets(nDevice);		// make room for frame info
 
-            sendQueue = new PcapSendQueue(nDevice * 60);
+            // Each 60-byte header frame takes 16 more bytes of capture header in the queue.
+            sendQueue = new PcapSendQueue(nDevice * (60 + 16));
 
             byte[] data = new byte[VIDEO_HEADER_PACKET_DATA_SIZE];
 
