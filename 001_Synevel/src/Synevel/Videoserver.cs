@@ -554,6 +554,8 @@ namespace Synevel
                 lock (frameInfo)
                     for (int i = 0; i < frameInfo.Length; i++)
                 {
+                    // A slot left unfilled (its device had no face) has no MAC and nothing to send.
+                    if (frameInfo[i].macAdr == null) continue;
                     // deviceRecord is a struct copy, so any count changes only take effect through
                     // the write-back below.
                     if (videoDeviceList.ContainsKey(frameInfo[i].macAdr.Value) && frameInfo[i].macAdr != null)
