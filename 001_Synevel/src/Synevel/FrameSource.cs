@@ -105,6 +105,7 @@ namespace Synevel
                 mControlTimer.Tick -= BuildMacPattern;
                 mControlTimer.Tick -= BuildSpanningTreeTopology;
                 mControlTimer.Tick -= BuildSingleModulePattern;
+                mControlTimer.Tick -= BuildCorrectionPreview;
 
                 // Any value not listed leaves the timer with no builder attached.
                 switch (testPatternType)
