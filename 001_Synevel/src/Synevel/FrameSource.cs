@@ -805,8 +805,8 @@ namespace Synevel
         {
             lock (currentFrame)
             {
-                //Make sure the current frame is initialized
-                if (currentFrame == null || currentFrame.Length != faceTable.Faces.Count)
+                //Make sure the current frame is initialized, with a stored copy apart from it
+                if (previousFrame == null || previousFrame == currentFrame || currentFrame.Length != faceTable.Faces.Count)
                 {
                     currentFrame = new byte[faceTable.Faces.Count][];
                     // Both frames are resized together so the indexes of the two stay aligned.
@@ -868,8 +868,8 @@ namespace Synevel
             lock(faceTable)
             lock (currentFrame)
             {
-                //Make sure the current frame is initialized
-                if (currentFrame == null || currentFrame.Length != faceTable.Faces.Count)
+                //Make sure the current frame is initialized, with a stored copy apart from it
+                if (previousFrame == null || previousFrame == currentFrame || currentFrame.Length != faceTable.Faces.Count)
                 {
                     currentFrame = new byte[faceTable.Faces.Count][];
                     previousFrame = new byte[faceTable.Faces.Count][];
