@@ -976,7 +976,8 @@ namespace Synevel
                 case D3_FILE_READ_STATE.DO_RESEND:
                     d3FileReadControl.ResendCount++;
                     d3FileReadControl.CurrentState = D3_FILE_READ_STATE.WAIT_FOR_RESPONSE;
-                    SendFileReadPacket(d3FileReadControl.FileIndex, d3FileReadControl.AddressCounter, (ushort)1024);
+                    SendFileReadPacket(d3FileReadControl.FileIndex, d3FileReadControl.AddressCounter, (ushort)(d3FileReadControl.FileLength == 0 ? 8 :
+                        Math.Min(512, d3FileReadControl.FileLength - (d3FileReadControl.AddressCounter - d3FileReadControl.AddressStartCount))));
 
                     //Pet the watchdog timer again
                     d3FileReadControl.ResendTimeout.Reset();
@@ -1373,8 +1374,7 @@ namespace Synevel
                         break;
                     case D3_PROGRAM_STATE.RETRY:
                         d3FileUpdateControl.CurrentState = D3_PROGRAM_STATE.SEND_NEXT_PACKET;
-                        d3FileUpdateControl.AddressCounter = 0;
-                        d3FileUpdateControl.AddressStartCounter = 0;
+                        d3FileUpdateControl.AddressCounter = d3FileUpdateControl.AddressStartCounter;
                         d3FileUpdateControl.RetryCount++;
 
                         Console.WriteLine("Retry #{0} for module {1}", d3FileUpdateControl.RetryCount, Utils.MakeMACStr(deviceIDAndStatus.Mac.Bytes));
@@ -3619,7 +3619,7 @@ namespace Synevel
                     circuitProcessingInfo.XOffset = (byte)((data & 0xf0) >> 4);
                     circuitProcessingInfo.YOffset = (byte)(data & 0x0f);
                     data = Utils.ReadByte(ref tagData);
-                    circuitProcessingInfo.MWeight = (byte)((data & 0x70) >> 5);
+                    circuitProcessingInfo.MWeight = (byte)((data & 0x70) >> 4);
                     circuitProcessingInfo.NWeight = (byte)(data & 0x1F);
 
                     if (deviceIDAndStatus.CircuiteProcessingInfo.ContainsKey(circuitProcessingInfo.CircuitNumber))
