@@ -232,6 +232,7 @@ namespace Synevel
         private Dictionary<ulong, VideoDeviceRecord> videoDeviceList;
         private Multimedia.Timer retryTimer;
         private PcapSendQueue sendQueue;
+        private Thread daemon;
 
         public bool SendBroadCastVsyncPerModule
         {
@@ -407,16 +408,16 @@ namespace Synevel
 
         public void Close()
         {
-            // No more retry ticks, so the daemon sends nothing on the closed device.
+            // No more retry ticks, and the ServerDaemon loop ends before the device closes, so
+            // no ack or retry is sent on a closed device.
             retryTimer.Stop();
+            TerminateDaemon.Set();
+            daemon.Join();
             if (wPcapDevice != null)
             {
                 wPcapDevice.StopCapture();
                 if (wPcapDevice.Opened) wPcapDevice.Close();
             }
-
-            // Ends the ServerDaemon loop. The capture is already stopped, so no more acks arrive.
-            TerminateDaemon.Set();
         }
 
         private void ControlTimerTick(object sender, EventArgs e)
@@ -943,7 +944,7 @@ namespace Synevel
         {
             // All ack, frame and retry handling runs on this one thread, and the timer and capture
             // callbacks only queue work and signal it.
-            Thread daemon = new Thread(ServerDaemon);
+            daemon = new Thread(ServerDaemon);
             daemon.Start();
         }
     }
