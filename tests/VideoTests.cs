@@ -157,11 +157,7 @@ namespace Tests
                 }
                 // The stored data at the brightness of 9 percent.
                 Assert.Equal(1600 * (200 * 9 / 100), Sum(Frame(Mark(), 2)));
-                video.TestPatternType = VideoServerManager.TEST_PATTERN_TYPE.Patterns;
-                Assert.NotNull(Frame(Mark(), 1, "1600 bytes"));
-                Between(video, () => video.SetDataMode(1, MTDefines.PIXEL_MODE.RAW, MTDefines.BITS_PER_COLOR.BIT16));
-                video.TestPatternType = VideoServerManager.TEST_PATTERN_TYPE.CorrectionPreview;
-                Assert.NotNull(Frame(Mark(), 1, "3200 bytes"));
+                // Patterns and CorrectionPreview: the data mode and correction tests.
             }
             finally
             {
