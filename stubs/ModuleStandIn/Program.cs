@@ -29,7 +29,8 @@ namespace ModuleStandIn
             }
 
             device.OnPacketArrival += OnPacketArrival;
-            device.OpenStandard(true, 10);
+            // Acks must reach the host within its 8 ms retry time.
+            device.OpenStandard(true, 1);
             device.StartCapture();
             Console.WriteLine("Modules {0} on {1}", string.Join(", ", modules.Select(m => m.Mac.String)), args[0]);
 
@@ -51,6 +52,8 @@ namespace ModuleStandIn
             // Bytes 12-13 hold the payload length (or an EtherType, as vsync's 0x0001).
             int length = (packet.Bytes[12] << 8) | packet.Bytes[13];
             byte[] data = packet.Data.Take(Math.Max(1, Math.Min(length, packet.Data.Length))).ToArray();
+            if (destination.Value == 0xFFFFFFFFFFFF && data[0] == 0x48)
+                Console.WriteLine("vsync to all modules");
             foreach (Module module in modules.Where(m => m.Mac.Value == destination.Value || destination.Value == 0xFFFFFFFFFFFF))
             {
                 byte[] reply = module.Handle((byte[])data.Clone());

@@ -105,6 +105,7 @@ namespace Synevel
                 mControlTimer.Tick -= BuildMacPattern;
                 mControlTimer.Tick -= BuildSpanningTreeTopology;
                 mControlTimer.Tick -= BuildSingleModulePattern;
+                mControlTimer.Tick -= BuildCorrectionPreview;
 
                 // Any value not listed leaves the timer with no builder attached.
                 switch (testPatternType)
@@ -804,8 +805,8 @@ namespace Synevel
         {
             lock (currentFrame)
             {
-                //Make sure the current frame is initialized
-                if (currentFrame == null || currentFrame.Length != faceTable.Faces.Count)
+                //Make sure the current frame is initialized, with a stored copy apart from it
+                if (previousFrame == null || previousFrame == currentFrame || currentFrame.Length != faceTable.Faces.Count)
                 {
                     currentFrame = new byte[faceTable.Faces.Count][];
                     // Both frames are resized together so the indexes of the two stay aligned.
@@ -867,8 +868,8 @@ namespace Synevel
             lock(faceTable)
             lock (currentFrame)
             {
-                //Make sure the current frame is initialized
-                if (currentFrame == null || currentFrame.Length != faceTable.Faces.Count)
+                //Make sure the current frame is initialized, with a stored copy apart from it
+                if (previousFrame == null || previousFrame == currentFrame || currentFrame.Length != faceTable.Faces.Count)
                 {
                     currentFrame = new byte[faceTable.Faces.Count][];
                     previousFrame = new byte[faceTable.Faces.Count][];

@@ -18,7 +18,7 @@ namespace Synevel
     /// </summary>
     public delegate void NewStatisticsHandler(Videoserver.StatisticsRecord statisticsRecord);
     
-    static class Utils
+    static class VideoserverUtils
     {
         /// <summary>
         /// These helpers append to a byte queue that is later flattened with ToArray, so call order
@@ -232,6 +232,7 @@ namespace Synevel
         private Dictionary<ulong, VideoDeviceRecord> videoDeviceList;
         private Multimedia.Timer retryTimer;
         private PcapSendQueue sendQueue;
+        private Thread daemon;
 
         public bool SendBroadCastVsyncPerModule
         {
@@ -407,14 +408,16 @@ namespace Synevel
 
         public void Close()
         {
+            // No more retry ticks, and the ServerDaemon loop ends before the device closes, so
+            // no ack or retry is sent on a closed device.
+            retryTimer.Stop();
+            TerminateDaemon.Set();
+            daemon.Join();
             if (wPcapDevice != null)
             {
                 wPcapDevice.StopCapture();
                 if (wPcapDevice.Opened) wPcapDevice.Close();
             }
-
-            // Ends the ServerDaemon loop. The capture is already stopped, so no more acks arrive.
-            TerminateDaemon.Set();
         }
 
         private void ControlTimerTick(object sender, EventArgs e)
@@ -486,13 +489,10 @@ namespace Synevel
 
                 foreach(PcapDevice item in devices)
                 {
-                    // pcap device names carry the adapter GUID from '{' onward, and WMI's
-                    // SettingID uses the same form.
-                    if (item.Name.Contains("{"))
-                    {
-                        sId = item.Name.Substring(item.Name.IndexOf('{'));
-                        sMac = Utils.GetMACAddressFromID(sId);
-                    }
+                    // pcap device names carry the adapter GUID from '{' onward, which is the
+                    // NetworkInterface.Id. A name without '{' (Linux) is the Id as a whole.
+                    sId = item.Name.Substring(Math.Max(item.Name.IndexOf('{'), 0));
+                    sMac = Utils.GetMACAddressFromID(sId);
 
                     if (!string.IsNullOrEmpty(sMac))
                     {
@@ -511,7 +511,7 @@ namespace Synevel
 
                 if (foundDevice)
                 {
-                    sId = wPcapDevice.Name.Substring(wPcapDevice.Name.IndexOf('{'));
+                    sId = wPcapDevice.Name.Substring(Math.Max(wPcapDevice.Name.IndexOf('{'), 0));
                     sMac = Utils.GetMACAddressFromID(sId);
 
                     // Opened in promiscuous mode with a 1 ms read timeout, so acks are delivered
@@ -555,6 +555,8 @@ namespace Synevel
                 lock (frameInfo)
                     for (int i = 0; i < frameInfo.Length; i++)
                 {
+                    // A slot left unfilled (its device had no face) has no MAC and nothing to send.
+                    if (frameInfo[i].macAdr == null) continue;
                     // deviceRecord is a struct copy, so any count changes only take effect through
                     // the write-back below.
                     if (videoDeviceList.ContainsKey(frameInfo[i].macAdr.Value) && frameInfo[i].macAdr != null)
@@ -669,7 +671,8 @@ namespace Synevel
             // discarded.
             AllocateHeaderPackets(nDevice);		// make room for frame info
 
-            sendQueue = new PcapSendQueue(nDevice * 60);
+            // Each 60-byte header frame takes 16 more bytes of capture header in the queue.
+            sendQueue = new PcapSendQueue(nDevice * (60 + 16));
 
             byte[] data = new byte[VIDEO_HEADER_PACKET_DATA_SIZE];
 
@@ -941,7 +944,7 @@ namespace Synevel
         {
             // All ack, frame and retry handling runs on this one thread, and the timer and capture
             // callbacks only queue work and signal it.
-            Thread daemon = new Thread(ServerDaemon);
+            daemon = new Thread(ServerDaemon);
             daemon.Start();
         }
     }
