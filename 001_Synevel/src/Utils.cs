@@ -799,8 +799,7 @@ public static class Utils
                     {
                         PhysicalAddress pAdr = adapter.GetPhysicalAddress();
                         // The string form comes from MAC.String.
-                        // An adapter without an address (Mono's lo) gives an empty string.
-                return BitConverter.ToString(pAdr.GetAddressBytes()).Replace('-', ':');
+                        return new MAC(pAdr.GetAddressBytes()).String;
                     }
                 }
             }
@@ -844,8 +843,7 @@ public static class Utils
             if (String.Compare(deviceID, adapter.Id, true) == 0)
             {
                 PhysicalAddress pAdr = adapter.GetPhysicalAddress();
-                // An adapter without an address (Mono's lo) gives an empty string.
-                return BitConverter.ToString(pAdr.GetAddressBytes()).Replace('-', ':');
+                return new MAC(pAdr.GetAddressBytes()).String;
             }
         }
         return String.Empty;
