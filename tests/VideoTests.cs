@@ -386,6 +386,20 @@ namespace Tests
         }
 
         [Fact]
+        public void SingleLedIsAddressedByRowAndColumnOnANonSquareModule()
+        {
+            FaceTable table = new FaceTable();
+            MAC mac = new MAC("00:18:B7:00:00:0D");
+            // 4 pixels wide, 10 high: x 3, y 8 is byte 8 * 4 + 3 of the one circuit.
+            table.AddFace(4, 10, 0, 0, 4, 10, 4, 10, 0x3C, new[] { new LedBoard.LED_POSITION(LedBoard.LED_COLOR.RED, 1, 0, 0) }, mac);
+            FrameSource source = new FrameSource(ref table, 4, 10);
+            byte[] lit = null;
+            source.NewFrame += (ref byte[][] frames, int width, int height) => lit = frames[0];
+            source.SelectSingleLED(mac, 1, 3, 8, false);
+            Assert.Equal(new[] { 35 }, Enumerable.Range(0, lit.Length).Where(i => lit[i] != 0));
+        }
+
+        [Fact]
         public void TestPatternsStepThroughEachCircuitThenWhiteAndWrap()
         {
             TestPatterns patterns = new TestPatterns(devices[0].LedBoard.LedPositionQueue.Take(2).ToArray());

@@ -1541,9 +1541,9 @@ namespace Synevel
 
                                 foreach (LedBoard.LED_POSITION position in x.LedPositions)
                                 {
-                                    for (int y = 0; y < x.ModuleSizeX; y++)
+                                    for (int y = 0; y < x.ModuleSizeY; y++)
                                     {
-                                        for (int z = 0; z < x.ModuleSizeY; z++)
+                                        for (int z = 0; z < x.ModuleSizeX; z++)
                                         {
                                             if (faceTable.GetFaceIndex(device) != frameCounter)
                                             {
