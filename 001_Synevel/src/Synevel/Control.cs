@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Net.NetworkInformation;
 using System.Windows.Forms;
 using SharpPcap;
 using SharpPcap.Packets;
@@ -35,9 +34,7 @@ namespace Synevel
             Controls.Add(deviceGridView);
 
             // On Linux a pcap device is named by its interface's Id.
-            PhysicalAddress address = new PhysicalAddress(sourceMac.Bytes);
-            string id = NetworkInterface.GetAllNetworkInterfaces().First(n => n.GetPhysicalAddress().Equals(address)).Id;
-            pcapDevice = Pcap.GetAllDevices().First(d => d.Name == id);
+            pcapDevice = Pcap.GetAllDevices().First(d => Utils.GetMACAddressFromID(d.Name) == sourceMac.String);
             pcapDevice.OnPacketArrival += new Pcap.PacketArrivalEvent(OnPacketArrival);
             pcapDevice.OpenStandard(true, 10);
             pcapDevice.StartCapture();
