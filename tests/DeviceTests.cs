@@ -12,6 +12,10 @@ using Synevel;
 using Xunit;
 using Control = Synevel.Control;
 
+// The collections run one after another: each capture holds a thread-pool thread, and on two
+// cores side-by-side collections starve the stand-ins' output and each other's waits.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>
@@ -270,14 +274,20 @@ namespace Tests
             wire.OnPacketArrival += (sender, packet) => { if (packet.Bytes[5] == 0x96) lock (requests) requests.Add(packet.Data); };
             wire.OpenStandard(true, 10);
             wire.StartCapture();
-            Device device = new Device(modules.Control, new MAC("00:18:B7:00:00:96"));
-            device.ReadD3File(MTDefines.FILE.MODULE_ID, 0, false);
-            Thread.Sleep(600);
-            device.ParsePacket(Status());
-            device.ParsePacket(Status());
-            Assert.True(ModulesFixture.WaitFor(() => requests.Count == 2));
-            wire.StopCapture();
-            wire.Close();
+            try
+            {
+                Device device = new Device(modules.Control, new MAC("00:18:B7:00:00:96"));
+                device.ReadD3File(MTDefines.FILE.MODULE_ID, 0, false);
+                Thread.Sleep(600);
+                device.ParsePacket(Status());
+                device.ParsePacket(Status());
+                Assert.True(ModulesFixture.WaitFor(() => requests.Count == 2));
+            }
+            finally
+            {
+                wire.StopCapture();
+                wire.Close();
+            }
             Assert.Equal(requests[0].Take(7), requests[1].Take(7));
         }
 

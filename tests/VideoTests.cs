@@ -41,12 +41,20 @@ namespace Tests
         private VideoServerManager Start(VideoServerManager.TEST_PATTERN_TYPE type, MTDefines.BITS_PER_COLOR bits = MTDefines.BITS_PER_COLOR.BIT8)
         {
             VideoServerManager video = new VideoServerManager(Utils.GetMACAddressFromID("vidt0"), modules.Control);
-            video.SetDataMode(1, MTDefines.PIXEL_MODE.RAW, bits);
-            video.Configure(FaceTable.CONFIGURATION_OPTIONS.SingleModulePerFace, devices);
-            video.FramePeriod = 100;
-            video.TestPatternType = type;
-            video.StartTestPattern();
-            return video;
+            try
+            {
+                video.SetDataMode(1, MTDefines.PIXEL_MODE.RAW, bits);
+                video.Configure(FaceTable.CONFIGURATION_OPTIONS.SingleModulePerFace, devices);
+                video.FramePeriod = 100;
+                video.TestPatternType = type;
+                video.StartTestPattern();
+                return video;
+            }
+            catch
+            {
+                Close(video);
+                throw;
+            }
         }
 
         /// <summary>
@@ -322,9 +330,15 @@ namespace Tests
         {
             int reports = 0;
             VideoServerManager video = Start(VideoServerManager.TEST_PATTERN_TYPE.Patterns);
-            video.StatisticsHandler = r => reports++;
-            Assert.NotNull(Frame(Mark(), 1));
-            Close(video);
+            try
+            {
+                video.StatisticsHandler = r => reports++;
+                Assert.NotNull(Frame(Mark(), 1));
+            }
+            finally
+            {
+                Close(video);
+            }
             int mark = Mark(), before = reports;
             Thread.Sleep(1100);
             Assert.DoesNotContain(modules.StandInLines.Skip(mark), l => l.Contains("frame"));
