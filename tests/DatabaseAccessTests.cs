@@ -204,6 +204,19 @@ namespace Tests
         }
 
         [Fact]
+        public void ReadIDs_EachRowStartsEmpty()
+        {
+            int computer = AddComputer();
+            db.WriteJob(new DA.JobInfo(0, "JOB", 1, true, 5));
+            db.ManualCheckOut(DA.D3Tables.D3MAC, 1, computer, "batch-7", 1, DateTime.UtcNow, 0);
+            db.CheckOutD3MACs(1, computer);
+            Assert.Equal(2L, db.ReadNextD3MAC("JOB", computer));
+
+            List<DA.IdInfo> read = db.ReadIDs(DA.D3Tables.D3MAC, 1, null);
+            Assert.Equal(new[] { "batch-7", null }, read.Select(i => i.AssignedNotes));
+        }
+
+        [Fact]
         public void Jobs_AreWrittenReadAndFoundByName()
         {
             int tile = AddTileType();

@@ -151,6 +151,14 @@ namespace Tests
         }
 
         [Fact]
+        public void Correction_enable_is_sent_after_the_next_status()
+        {
+            Device first = modules.Module(1);
+            first.CorrectionEnabled = true;
+            Assert.True(ModulesFixture.WaitFor(() => (first.DeviceIDAndStatus.SignEnabled & 0x20) != 0));
+        }
+
+        [Fact]
         public void Programming_a_D3_file_and_the_builders_end_in_FileWriteDone()
         {
             Device first = modules.Module(1);

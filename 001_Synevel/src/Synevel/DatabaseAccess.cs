@@ -782,9 +782,9 @@ namespace Synevel
 
             using (IDataReader dataReader = dbCommand.ExecuteReader())
             {
-                idInfo = new IdInfo();
                 while (dataReader.Read())
                 {
+                    idInfo = new IdInfo();
                     idInfo.ID = dataReader.GetInt64(0);
                     idInfo.CheckOutTime = dataReader.GetDateTime(1);
                     idInfo.CheckOutByComputer = dataReader.GetString(2);
@@ -794,7 +794,7 @@ namespace Synevel
                         idInfo.AssignedByComputer = dataReader.GetString(5);
                     if (!dataReader.IsDBNull(6))
                         idInfo.AssignedNotes = dataReader.GetString(6);
-                    // IdInfo is a struct, so Add stores a copy of the current field values.
+                    // IdInfo is a struct, so Add stores a copy of this row's field values.
                     IDInfoList.Add(idInfo);
                 }
             }

@@ -3415,8 +3415,9 @@ namespace Synevel
                     deviceIDAndStatus.SignEnabled = tagByte;
                     bool signenabled = (tagByte & 0x40) > 0;
                     bool power = (tagByte & 0x80) > 0;
+                    bool correction = (tagByte & 0x20) > 0;
 
-                    if (signenabled != SignEnabled || power != PowerOn)
+                    if (signenabled != SignEnabled || power != PowerOn || correction != CorrectionEnabled)
                     {
                         tagQueue = new Queue<byte[]>();
                         newTagValue = BuildSignEnablesTag();

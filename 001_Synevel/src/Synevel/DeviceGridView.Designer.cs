@@ -355,7 +355,7 @@ namespace Synevel
               // Show the context menu for the header
             if (e.Button == MouseButtons.Right)
             {
-              headerMenuStrip.Show(this.dgvInfo, e.Location);
+              headerMenuStrip.Show(this.dgvInfo, this.dgvInfo.GetCellDisplayRectangle(e.ColumnIndex, -1, false).Location + (System.Drawing.Size)e.Location);
             }
           }
 
