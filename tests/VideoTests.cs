@@ -285,12 +285,16 @@ namespace Tests
             try
             {
                 video.StatisticsHandler = r => statistics = r;
+                // Resends come at every 8th wake of the daemon: on a loaded machine the two resends
+                // need more than 100 ms to go out before the next frame.
+                video.FramePeriod = 500;
                 MAC silent = new MAC("00:18:B7:00:00:99");
                 video.AddVideoDevice(silent, 0, 0, 0, 20, 20);
                 Assert.True(ModulesFixture.WaitFor(() => statistics.PacketRetries >= 3 && statistics.DroppedFrames >= 1));
                 Assert.NotNull(Frame(Mark(), 1));
                 Assert.NotNull(Frame(Mark(), 2));
-                Assert.True(statistics.AckPackets > 0 && statistics.TotalPackets > statistics.AckPackets && statistics.FramesPerSecond > 0);
+                // Statistics come every 500 ticks, so the acks of the frames above can show a report later.
+                Assert.True(ModulesFixture.WaitFor(() => statistics.AckPackets > 0 && statistics.TotalPackets > statistics.AckPackets && statistics.FramesPerSecond > 0));
 
                 byte[][] sent = null;
                 Assert.True(ModulesFixture.WaitFor(() =>
@@ -310,12 +314,13 @@ namespace Tests
                 Assert.Equal(0x3C, header[14 + 27]);
 
                 // Data packets: type, sequence (frame bits 7-6, packet index), module id, data.
+                // The last frame's second packet and its first: a late ack can put a resend between
+                // them, or end a frame after its first.
                 byte[][] data;
                 lock (frames)
-                    data = frames.Where(f => f[14] == 0x42 && new MAC(f).Value == devices[0].MAC.Value).Skip(2).Take(2).ToArray();
-                Assert.Equal(new[] { 1500, 108 }, data.Select(f => (f[12] << 8) | f[13]));
-                Assert.Equal(new[] { 1, 2 }, data.Select(f => f[15] & 0x3F));
-                Assert.Equal(data[0][15] & 0xC0, data[1][15] & 0xC0);
+                    data = frames.Where(f => f[14] == 0x42 && new MAC(f).Value == devices[0].MAC.Value).ToArray();
+                byte[] second = data.Last(f => (f[15] & 0x3F) == 2);
+                Assert.Equal(new[] { 1500, 108 }, new[] { data.Last(f => f[15] == second[15] - 1), second }.Select(f => (f[12] << 8) | f[13]));
             }
             finally
             {
