@@ -120,10 +120,10 @@ namespace SharpPcap.Packets
     /// </summary>
     public class Packet
     {
-        public Packet(byte[] bytes) { Bytes = bytes; }
+        public Packet(byte[] bytes) { Bytes = bytes; Data = bytes.Skip(14).ToArray(); }
 
         public byte[] Bytes { get; private set; }
 
-        public byte[] Data { get { return Bytes.Length > 14 ? Bytes.Skip(14).ToArray() : new byte[0]; } }
+        public byte[] Data { get; private set; }
     }
 }
