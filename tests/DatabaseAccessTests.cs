@@ -52,8 +52,6 @@ namespace Tests
         {
             db.ExecuteNonQuery("INSERT INTO CircuitHardwareDescriptions (DescriptionID,CircuitNumber,CircuitColor,XPosition,YPosition) VALUES (7,1,0,0,0),(7,2,1,1,0)");
             List<DA.LedDriverMapInfo> map = new List<DA.LedDriverMapInfo> { new DA.LedDriverMapInfo(0, 0, 0, 0, 1, "Red", "U1", "3", "R0") };
-            // The first map gets MapID 0, which WriteDeviceType stores as NULL, so the tile takes the second.
-            db.WriteLedDriverMap(map);
             int mapID = db.WriteLedDriverMap(map);
             DA.DeviceTypeInfo tile = new DA.DeviceTypeInfo(0, "D3-TILE");
             tile.DeviceName = "Tile";
@@ -112,8 +110,8 @@ namespace Tests
         [Fact]
         public void Checksum_FollowsContentAndIsKeptOncePerTable()
         {
-            // CHECKSUM_AGG is NULL for an empty table, so GetInt32 throws.
-            Assert.ThrowsAny<Exception>(() => db.CalculateChecksum("FirmwareStatuses"));
+            // CHECKSUM_AGG is NULL for an empty table, which gives checksum 0.
+            Assert.Equal(0, db.CalculateChecksum("FirmwareStatuses"));
             db.ExecuteNonQuery("INSERT INTO FirmwareStatuses (StatusName) VALUES ('Released'),('Beta')");
             int first = db.CalculateChecksum("FirmwareStatuses");
             Assert.Equal(first, db.CalculateChecksum("FirmwareStatuses"));
@@ -285,7 +283,7 @@ namespace Tests
         [Fact]
         public void DeviceTypes_AreWrittenWithTheirCircuitsAndDriverMap()
         {
-            Assert.Equal(0, db.WriteLedDriverMap(new List<DA.LedDriverMapInfo>()));
+            Assert.Equal(1, db.WriteLedDriverMap(new List<DA.LedDriverMapInfo>()));
             int tile = AddTileType();
             Assert.Equal(2, db.WriteLedDriverMap(new List<DA.LedDriverMapInfo> { new DA.LedDriverMapInfo(1, 0, 0, 0, 1, "Blue", "U2", "5", "B0") }));
 
@@ -407,6 +405,22 @@ namespace Tests
             Assert.Equal(0x0A05, read.ProductID);
             Assert.Equal("0A05", db.ReadFlashType(0x0A05).ProductIDByteString);
             Assert.Equal(0, db.ReadFlashType(0x0A06).FlashTypeID);
+        }
+
+        [Fact]
+        public void FlashTypes_ProductIDsAbove0x7FFFAreWrittenAndFound()
+        {
+            DA.FlashTypeInfo flash = new DA.FlashTypeInfo();
+            flash.FlashFormatCode = 2;
+            flash.ProductID = 0x8001;
+            flash.FlashName = "W25Q64";
+            db.WriteFlashType(flash);
+            Assert.Equal(1, db.ReadFlashType(0x8001).FlashTypeID);
+            flash.FlashTypeID = 1;
+            flash.ProductID = 0xFFFE;
+            db.WriteFlashType(flash);
+            Assert.Equal(0xFFFE, db.ReadFlashTypes().Single().ProductID);
+            Assert.Equal("FFFE", db.ReadFlashType(0xFFFE).ProductIDByteString);
         }
 
         [Fact]

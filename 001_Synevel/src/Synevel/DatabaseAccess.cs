@@ -496,6 +496,7 @@ namespace Synevel
             catch (Exception e)
             {
                 currentStatus = String.Format("Unable to add computer ID: {0}", e.Message);
+                throw new Exception(currentStatus);
             }
         }
         /// <summary>
@@ -547,9 +548,9 @@ namespace Synevel
 
             using (IDataReader dataReader = cmd.ExecuteReader())
             {
-                // The result comes back as a nullable int, so an empty table can make GetInt32
-                // throw. Any other failure propagates without being caught.
-                if (dataReader.Read())
+                // The result comes back as a nullable int, and an empty table gives NULL, which
+                // leaves the checksum 0. Any other failure propagates without being caught.
+                if (dataReader.Read() && !dataReader.IsDBNull(0))
                     checksum = dataReader.GetInt32(0);
             }
             return checksum;
@@ -1336,7 +1337,7 @@ namespace Synevel
         {
             FlashTypeInfo flashTypeInfo = new FlashTypeInfo();
 
-            String statement = String.Format("SELECT FlashTypeID, FlashFormatCode, ProductID, FlashName FROM FlashTypes where productID={0}", productID);
+            String statement = String.Format("SELECT FlashTypeID, FlashFormatCode, ProductID, FlashName FROM FlashTypes where productID={0}", (short)productID);
 
             IDbCommand dbCommand = BuildDbCommand(statement);
 
@@ -2013,7 +2014,7 @@ namespace Synevel
                     // An insert ignores the FlashTypeID passed in and lets the identity column
                     // assign one.
                     statement = String.Format("INSERT INTO FlashTypes (FlashFormatCode, ProductID, FlashName) VALUES ({0},{1},@FlashName);",
-                        flashType.FlashFormatCode, flashType.ProductID);
+                        flashType.FlashFormatCode, (short)flashType.ProductID);
                     DataBaseCommand = BuildDbCommand(statement);
                     AddTextParameter(DataBaseCommand, "@FlashName", flashType.FlashName);
                     DataBaseCommand.ExecuteNonQuery();
@@ -2021,7 +2022,7 @@ namespace Synevel
                 else
                 {
                     statement = String.Format("UPDATE FlashTypes SET FlashFormatCode={0}, ProductID={1}, FlashName=@FlashName WHERE FlashTypeID={2}",
-                        flashType.FlashFormatCode, flashType.ProductID, flashType.FlashTypeID);
+                        flashType.FlashFormatCode, (short)flashType.ProductID, flashType.FlashTypeID);
                     DataBaseCommand = BuildDbCommand(statement);
                     AddTextParameter(DataBaseCommand, "@FlashName", flashType.FlashName);
                     DataBaseCommand.ExecuteNonQuery();
@@ -2213,16 +2214,16 @@ namespace Synevel
             String statement;
             IDbCommand DataBaseCommand;
 
-            int ledDriverMapID = 0;
+            int ledDriverMapID = 1;
             try
             {
                 statement = "SELECT MAX(MapID) FROM LedDriverMap";
                 DataBaseCommand = BuildDbCommand(statement);
                 using (IDataReader dataReader = DataBaseCommand.ExecuteReader())
                 {
-                    // The new MapID is one more than the highest existing MapID, or 0 when the
-                    // table is empty or all MapIDs are NULL. For example, a highest value of 4
-                    // gives 5.
+                    // The new MapID is one more than the highest existing MapID, or 1 when the
+                    // table is empty, since WriteDeviceType stores a MapID of 0 as NULL. For
+                    // example, a highest value of 4 gives 5.
                     if (dataReader.Read() && !(dataReader.IsDBNull(0)))
                         ledDriverMapID = dataReader.GetInt32(0) + 1;
                 }
