@@ -233,6 +233,27 @@ namespace Tests
         }
 
         [Fact]
+        public void A_modules_Ethernet_status_before_its_topology_entry_does_not_stop_the_status()
+        {
+            Device device = new Device(modules.Control, new MAC("00:18:B7:00:00:95"));
+            // Port 0, forwarding (4), not the root.
+            byte[] ether = new byte[25];
+            ether[2] = 0x04;
+            device.ParsePacket(Status(new byte[] { (byte)MTDefines.TAGS.ETHER_STAT, 25 }.Concat(ether).Concat(new byte[] { (byte)MTDefines.TAGS.VERSION, 1, 0x45 }).ToArray()));
+            Assert.Equal("4.5", device.VersionString);
+        }
+
+        [Fact]
+        public void An_FPGA_bitstream_header_is_found_at_the_first_byte_or_further_in()
+        {
+            byte[] header = { 0xff, 0xff, 0xff, 0xff, 0xaa, 0x99, 0x55, 0x66, 0x30 };
+            byte[] first = (byte[])header.Clone(), later = new byte[] { 0x00, 0x09 }.Concat(header).ToArray();
+            Assert.True(Utils.ValidateFPGABitstreamHeader(ref first));
+            Assert.True(Utils.ValidateFPGABitstreamHeader(ref later));
+            Assert.Equal(header, later);
+        }
+
+        [Fact]
         public void D3_files_carry_their_length_and_a_checksum_and_a_wrong_header_is_refused()
         {
             Device device = new Device(modules.Control, new MAC("00:18:B7:00:00:98"));

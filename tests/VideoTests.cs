@@ -109,6 +109,8 @@ namespace Tests
             {
                 Assert.NotNull(Frame(Mark(), 1));
                 Assert.NotNull(Frame(Mark(), 2));
+                // A reset of the bound list (index -1) changes no device.
+                modules.Control.DeviceList.ResetBindings();
                 Between(video, () => video.RemoveVideoDevice(devices[1].MAC));
                 Assert.NotNull(Frame(Mark(), 1));
                 int mark = Mark();
@@ -116,6 +118,11 @@ namespace Tests
                 Assert.NotNull(Frame(Mark(), 1));
                 Assert.DoesNotContain(modules.StandInLines.Skip(mark), l => l.StartsWith("00:18:B7:00:00:02 frame"));
                 video.AddVideoDevice(devices[1].MAC, 0, 0, 0, 20, 20);
+                Assert.NotNull(Frame(Mark(), 2));
+                // A record whose face does not exist gets no slot in the frame; the others go on.
+                video.AddVideoDevice(new MAC("00:18:B7:00:00:98"), 9, 0, 0, 20, 20);
+                Frame(Mark(), 1);
+                Assert.NotNull(Frame(Mark(), 1));
                 Assert.NotNull(Frame(Mark(), 2));
             }
             finally
@@ -134,10 +141,9 @@ namespace Tests
                 Between(video, () => video.SetDataMode(1, MTDefines.PIXEL_MODE.RAW, MTDefines.BITS_PER_COLOR.BIT16));
                 video.TestPatternType = VideoServerManager.TEST_PATTERN_TYPE.CorrectionPreview;
                 Assert.NotNull(Frame(Mark(), 1, "mode 0x3F, 3200 bytes in 3 packets"));
-                // Back to 8 bits and Patterns: the preview no longer runs (it fills 2 bytes a LED).
+                // Back to 8 bits: the preview sends one byte a LED, the high one.
                 Between(video, () => video.SetDataMode(1, MTDefines.PIXEL_MODE.RAW, MTDefines.BITS_PER_COLOR.BIT8));
-                video.TestPatternType = VideoServerManager.TEST_PATTERN_TYPE.Patterns;
-                Assert.NotNull(Frame(Mark(), 2, "mode 0x3C, 1600 bytes"));
+                Assert.NotNull(Frame(Mark(), 2, "mode 0x3C, 1600 bytes", "starts 17-17"));
             }
             finally
             {
@@ -261,8 +267,13 @@ namespace Tests
                 video.AddCorrectionData(devices[0].MAC.String, 100, 0, 0);
                 Assert.NotNull(Frame(Mark(), 1, "starts 1B-8A"));
                 Assert.NotNull(Frame(Mark(), 2, "starts 17-0A"));
+                // An adjustment that would leave 0..127 is dropped; one with no stored value starts from 0.
                 video.AdjustCorrectionData(devices[0].MAC.String, -120, 0, 0);
-                Assert.NotNull(Frame(Mark(), 1, "starts 16-23"));
+                video.AdjustCorrectionData(devices[1].MAC.String, -5, 0, 0);
+                Assert.NotNull(Frame(Mark(), 2, "starts 17-0A"));
+                Assert.NotNull(Frame(Mark(), 1, "starts 1B-8A"));
+                video.AdjustCorrectionData(devices[0].MAC.String, -30, 0, 0);
+                Assert.NotNull(Frame(Mark(), 1, "starts 1A-30"));
                 video.ClearCorrectionData();
                 Assert.NotNull(Frame(Mark(), 1, "starts 17-0A"));
             }
@@ -386,6 +397,9 @@ namespace Tests
             FaceTable.FaceTableRecord raster = new FaceTable.FaceTableRecord(20, 20, 0, 0, 20, 20, 30, 60, 0x2C, four, null);
             // 90-byte lines: 16 to a packet, 60 lines in 4 packets, 12 in the last.
             Assert.Equal(new[] { 3, 16, 12 }, new[] { raster.NumFullVideoPacketsRequired, raster.NumLinesPerFullPacket, raster.NumLinesForLastPacket });
+            // 750-byte lines, one to a packet: 3 lines take 3 packets, though their bytes fit in 2.
+            FaceTable.FaceTableRecord wide = new FaceTable.FaceTableRecord(250, 3, 0, 0, 250, 3, 250, 3, 0x2C, four, null);
+            Assert.Equal(new[] { 2, 1, 1 }, new[] { wide.NumFullVideoPacketsRequired, wide.NumLinesPerFullPacket, wide.NumLinesForLastPacket });
             FaceTable.FaceTableRecord led16 = new FaceTable.FaceTableRecord(20, 20, 0, 0, 20, 20, 20, 20, 0x3F, four, null);
             Assert.Equal(new[] { 3200, 3, 208 }, new[] { led16.LedBufferSize, led16.LedBufferNumPackets, led16.LedBufferLastPacketSize });
             FaceTable.FaceTableRecord exact = new FaceTable.FaceTableRecord(22, 17, 0, 0, 22, 17, 22, 17, 0x3C, four, null);
@@ -416,6 +430,91 @@ namespace Tests
             source.NewFrame += (ref byte[][] frames, int width, int height) => lit = frames[0];
             source.SelectSingleLED(mac, 1, 3, 8, false);
             Assert.Equal(new[] { 35 }, Enumerable.Range(0, lit.Length).Where(i => lit[i] != 0));
+        }
+
+        /// <summary>
+        /// The first frames a FrameSource builds with the test pattern running every 50 ms. A tick
+        /// of an earlier run can still deliver the first.
+        /// </summary>
+        private static List<byte[][]> Frames(FrameSource source, int count)
+        {
+            List<byte[][]> built = new List<byte[][]>();
+            ManualResetEvent got = new ManualResetEvent(false);
+            NewFrameHandler handler = (ref byte[][] frames, int width, int height) => 
+            {
+                lock (built)
+                {
+                    built.Add(frames);
+                    if (built.Count == count)
+                        got.Set();
+                }
+            };
+            source.NewFrame += handler;
+            source.FramePeriod = 50;
+            source.StartTestPattern();
+            try
+            {
+                Assert.True(got.WaitOne(5000));
+            }
+            finally
+            {
+                source.StopTestPattern();
+                source.NewFrame -= handler;
+            }
+            lock (built)
+                return built.Take(count).ToList();
+        }
+
+        private static Dictionary<string, Synevel.Control.SpanningTreeInfo> Alone(params MAC[] macs)
+        {
+            string none = new MAC().String;
+            return macs.ToDictionary(m => m.String, m => new Synevel.Control.SpanningTreeInfo("00:18:B7:DD:DD:DD", none, none, none, none, none));
+        }
+
+        [Fact]
+        public void PatternTypeChangesStopThePreviewANewTopologyIsRedrawnAndAddressesKeepToTheModule()
+        {
+            LedBoard.LED_POSITION[] red = { new LedBoard.LED_POSITION(LedBoard.LED_COLOR.RED, 0, 0, 0) };
+            MAC a = new MAC("00:18:B7:00:00:1A"), b = new MAC("00:18:B7:00:00:1B"), c = new MAC("00:18:B7:00:00:1C");
+            FaceTable table = new FaceTable { Configuration = FaceTable.CONFIGURATION_OPTIONS.SingleModulePerFace };
+            table.AddFace(16, 16, 0, 0, 16, 16, 16, 16, 0x3C, red, a);
+            FrameSource source = new FrameSource(ref table, 16, 16);
+            try
+            {
+                // The preview lights red at 9 percent (23) every 4 ticks; the patterns use 25.
+                source.TestPatternType = VideoServerManager.TEST_PATTERN_TYPE.CorrectionPreview;
+                source.TestPatternType = VideoServerManager.TEST_PATTERN_TYPE.Patterns;
+                Assert.DoesNotContain(Frames(source, 8), f => f[0].Contains((byte)23));
+
+                source.SpanningTreeTopology = Alone(a);
+                source.TestPatternType = VideoServerManager.TEST_PATTERN_TYPE.SpanningTree;
+                // Alone, the module's outline is closed on the right; with a module there it is open.
+                Assert.NotEqual(0, Frames(source, 2)[1][0][15 + 5 * 16]);
+                Dictionary<string, Synevel.Control.SpanningTreeInfo> joined = Alone(a, b);
+                Synevel.Control.SpanningTreeInfo info = joined[a.String];
+                info.Right = b.String;
+                joined[a.String] = info;
+                source.SpanningTreeTopology = joined;
+                Assert.Equal(0, Frames(source, 2)[1][0][15 + 5 * 16]);
+
+                // Address text: none on a module too short for its 7 rows; a face with no device
+                // gets its border alone.
+                lock (table)
+                {
+                    table.AddFace(32, 6, 0, 0, 32, 6, 32, 6, 0x3C, red, b);
+                    table.AddFace(16, 15, 0, 0, 16, 15, 16, 15, 0x3C, red, c);
+                    table.AddFace(16, 16, 0, 0, 16, 16, 16, 16, 0x3C, red, new MAC("00:18:B7:00:00:1D"));
+                    table.Faces[3].Devices.Clear();
+                }
+                source.SpanningTreeTopology = Alone(a, b, c);
+                source.TestPatternType = VideoServerManager.TEST_PATTERN_TYPE.MacAddress;
+                // Alone, a module's outline is closed on all four sides.
+                Assert.Equal(new[] { 2 * 32 + 2 * 4, 2 * 16 + 2 * 13, 16 + 15 }, Frames(source, 2)[1].Skip(1).Select(f => f.Count(p => p != 0)));
+            }
+            finally
+            {
+                source.Close();
+            }
         }
 
         [Fact]

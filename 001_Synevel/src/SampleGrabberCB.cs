@@ -67,11 +67,12 @@ public class SampleGrabberCB : ISampleGrabberCB
             Marshal.Copy(pBuffer, buffer, 0, BufferLen);            
 
         // Handlers run on the capture thread; returning 0 reports success even if no one is
-        // listening.
-        if (captureDone != null)
+        // listening. The handler is copied first, so an unsubscribe after the test cannot null it.
+        CaptureDone handler = captureDone;
+        if (handler != null)
         {                
             // Raise event with image data.
-            captureDone(buffer);
+            handler(buffer);
         }
 
         return 0;

@@ -632,16 +632,15 @@ public static class Utils
 
     /// <summary>
     /// Writes under base_key\Software\company_name\program_name, creating any missing keys. The
-    /// opened keys are not disposed.
+    /// opened keys are closed again.
     /// </summary>
     static public void RegistrySetValue(RegistryKey base_key, string company_name, string program_name, 
                                         string value_name, string value)
     {
-        RegistryKey key_software = base_key.CreateSubKey("Software");
-        RegistryKey key_company = key_software.CreateSubKey(company_name);
-        RegistryKey key_program = key_company.CreateSubKey(program_name);
-
-        key_program.SetValue(value_name, value);
+        using (RegistryKey key_software = base_key.CreateSubKey("Software"))
+        using (RegistryKey key_company = key_software.CreateSubKey(company_name))
+        using (RegistryKey key_program = key_company.CreateSubKey(program_name))
+            key_program.SetValue(value_name, value);
     }
 
     /// <summary>
@@ -651,11 +650,10 @@ public static class Utils
     /// </summary>
     static public string RegistryGetValue(RegistryKey base_key, string company_name, string program_name, string value_name)
     {
-        RegistryKey key_software = base_key.CreateSubKey("Software");
-        RegistryKey key_company = key_software.CreateSubKey(company_name);
-        RegistryKey key_program = key_company.CreateSubKey(program_name);
-        
-        return (string)key_program.GetValue(value_name);
+        using (RegistryKey key_software = base_key.CreateSubKey("Software"))
+        using (RegistryKey key_company = key_software.CreateSubKey(company_name))
+        using (RegistryKey key_program = key_company.CreateSubKey(program_name))
+            return (string)key_program.GetValue(value_name);
     }
 
     /*  The FPGA Bitstream has each byte's bit order reversed.  This method reverses those
@@ -695,9 +693,8 @@ public static class Utils
 
         int start_of_header = list_bitstream.IndexOf(0xff);
 
-        // A header at index 0 is rejected by this check, and so is input with no 0xFF (IndexOf
-        // gives -1).
-        if(start_of_header > 0)
+        // Input with no 0xFF (IndexOf gives -1) is rejected by this check.
+        if(start_of_header >= 0)
         {
             list_bitstream.RemoveRange(0, start_of_header);
 
@@ -769,6 +766,8 @@ public static class Utils
             }
             mo.Dispose();
         }
+        moc.Dispose();
+        mc.Dispose();
         return result;
     }
 

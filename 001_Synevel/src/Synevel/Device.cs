@@ -3398,7 +3398,7 @@ namespace Synevel
                             NotifyPropertyChanged("SpanningTreeTopology");
                         }
 
-                        if (SpanningTreeTopology[this.MAC.String].Status != (MTDefines.SPANNING_TREE_STATUS)(byte)(busStatus & 0x7F))
+                        if (SpanningTreeTopology.ContainsKey(this.MAC.String) && SpanningTreeTopology[this.MAC.String].Status != (MTDefines.SPANNING_TREE_STATUS)(byte)(busStatus & 0x7F))
                         {
                             spanningtreeinfo = SpanningTreeTopology[this.MAC.String];
                             spanningtreeinfo.Status = (MTDefines.SPANNING_TREE_STATUS)(byte)(busStatus & 0x7F);

@@ -96,6 +96,10 @@ namespace Synevel
                 // Packets carry whole lines only. With a 96-byte line, 1496 / 96 gives 15 lines
                 // per full packet, so the last packet carries 16 - 15 = 1 line.
                 int numLinesPerFullPacket = VIDEO_FRAME_PACKET_DATA_SIZE / lineSize;
+                // Static lines go out whole, so a static frame takes as many packets as its lines
+                // need: 3 lines of 750 bytes fill 3 packets, not the 2 their 2250 bytes would.
+                if ((bMode & 0x1C) != 0x1C)
+                    numFullPackets = (videoSizeToSend_Y + numLinesPerFullPacket - 1) / numLinesPerFullPacket;
                 int numLinesForLastPacket = videoSizeToSend_Y - ((numFullPackets - 1) * numLinesPerFullPacket);
 
                 // Counts only the full packets. The last, possibly partial, packet is described by
@@ -286,6 +290,7 @@ namespace Synevel
 
         public void UpdateDataMode(byte dataMode)
         {
+            lock (faces)
             for(int i = 0; i < faces.Count; i++)
             {
                 // The record is rebuilt so the packet sizes are recomputed for the new mode. The

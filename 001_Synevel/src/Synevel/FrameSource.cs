@@ -305,8 +305,9 @@ namespace Synevel
             // A full redraw happens once every 10000/FramePeriod ticks, which is about every 10 s.
             // With a 1000 ms period that is every 10th tick; between redraws the cached frame is
             // sent again. A period above 10000 gives 0, so every tick redraws. The redraw also
-            // happens when the face count no longer matches the cached frame.
-            if (spanningTreeCounter < 10000 / FramePeriod && currentFrame.Length == faceTable.Faces.Count)
+            // happens when a new topology marked the cached frame stale, or when the face count no
+            // longer matches it.
+            if (spanningTreeCounter < 10000 / FramePeriod && frameValid && currentFrame.Length == faceTable.Faces.Count)
             {
                 OnNewFrame(ref currentFrame);
             }
@@ -597,10 +598,7 @@ namespace Synevel
                                 arrowTypes[ARROW_LOCATION.Left] = ARROW_TYPE.Child;
                                 assigned = true;
                             }
-                            // The grouping here differs from the other three sides: a side that is
-                            // Unassigned or already Child is enough on its own, whatever debug
-                            // holds.
-                            if (assigned == false && ((spanningTreeTopology[mac].Right == "00:00:00:00:00:00" && debug == false) ||
+                            if (assigned == false && ((spanningTreeTopology[mac].Right == "00:00:00:00:00:00" || debug == false) &&
                                 (arrowTypes[ARROW_LOCATION.Right] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Right] == ARROW_TYPE.Child)))
                             {
                                 if (VerifyColor(mac, ledPositions[i].CircuitColor, false, true))
@@ -622,8 +620,8 @@ namespace Synevel
                             {
                                 assigned = false;
                                 //draw a root line to where it needs to go
-                                if (assigned == false && (spanningTreeTopology[mac].Above == "00:00:00:00:00:00" || debug == false ||
-                                    (arrowTypes[ARROW_LOCATION.Top] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Top] == ARROW_TYPE.Root)))
+                                if (assigned == false && (spanningTreeTopology[mac].Above == "00:00:00:00:00:00" || debug == false) &&
+                                    (arrowTypes[ARROW_LOCATION.Top] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Top] == ARROW_TYPE.Root))
                                 {
                                     if (VerifyColor(mac, ledPositions[i].CircuitColor, false, true))
                                     {
@@ -678,8 +676,8 @@ namespace Synevel
                         if (spanningTreeTopology[mac].Root == "00:18:B7:DD:DD:DD" || !spanningTreeTopology[mac].Root.Contains("00:18:B7"))
                         {
                             assigned = false;
-                            if (assigned == false && (spanningTreeTopology[mac].Above == "00:00:00:00:00:00" || debug == false ||
-                                (arrowTypes[ARROW_LOCATION.Top] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Top] == ARROW_TYPE.Source)))
+                            if (assigned == false && (spanningTreeTopology[mac].Above == "00:00:00:00:00:00" || debug == false) &&
+                                (arrowTypes[ARROW_LOCATION.Top] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Top] == ARROW_TYPE.Source))
                             {
                                 if (a == halfWidth && z < halfHeight && z > 0) frame[a + z * width + y] = brightness;
                                 if (z == 3 && (a == halfWidth - 1 || a == halfWidth + 1)) frame[a + z * width + y] = brightness;
@@ -803,6 +801,7 @@ namespace Synevel
         /// </summary>
         public void SetSingleModulePattern(MAC device, byte[] frameData)
         {
+            lock (faceTable)
             lock (currentFrame)
             {
                 //Make sure the current frame is initialized, with a stored copy apart from it
@@ -901,8 +900,8 @@ namespace Synevel
 
         /// <summary>
         /// Lights modules in one colour at a time, with the per-module correction applied. Each LED
-        /// takes two bytes, high byte first. Without ManualPattern the colour steps on each tick:
-        /// red, green, blue, then all.
+        /// takes two bytes, high byte first, in 16-bit data modes, and the high byte alone in 8-bit
+        /// ones. Without ManualPattern the colour steps on each tick: red, green, blue, then all.
         /// </summary>
         private void BuildCorrectionPreview(object sender, EventArgs e)
         {
@@ -977,12 +976,14 @@ namespace Synevel
                                                 // 23 and low byte 10. A stored 200 reads as -56,
                                                 // giving factor 456/512.
                                                 currentFrame[frameCounter][pos++] = (byte)((int)(ushort.MaxValue * BrightnessPercentage / 100.0f * ((512.0f+(sbyte)correctionValue) / 512.0f))>>8);
-                                                currentFrame[frameCounter][pos++] = (byte)((int)(ushort.MaxValue * BrightnessPercentage / 100.0f * ((512.0f + (sbyte)correctionValue) / 512.0f)) & 0xFF);
+                                                if ((x.DataMode & 0x03) == 0x03)
+                                                    currentFrame[frameCounter][pos++] = (byte)((int)(ushort.MaxValue * BrightnessPercentage / 100.0f * ((512.0f + (sbyte)correctionValue) / 512.0f)) & 0xFF);
                                             }
                                             else
                                             {
                                                 currentFrame[frameCounter][pos++] = 0;
-                                                currentFrame[frameCounter][pos++] = 0;
+                                                if ((x.DataMode & 0x03) == 0x03)
+                                                    currentFrame[frameCounter][pos++] = 0;
                                             }
                                         }
                                     }
@@ -1033,18 +1034,18 @@ namespace Synevel
                                         for (int z = 0; z < x.ModuleSizeX; z++)
                                         {
                                             // Border is drawn in red planes only. Bottom and right
-                                            // edges are added where no neighbour exists, as in the
-                                            // topology view.
+                                            // edges are added where the face's device has no
+                                            // neighbour, as in the topology view.
                                             if ((z == 0 || y == 0) && x.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.RED)
                                                 currentFrame[frameCounter][z + y * x.ModuleSizeX + faceEnd] = brightness;
                                             else
                                                 currentFrame[frameCounter][z + y * x.ModuleSizeX + faceEnd] = 0;
-                                            if(spanningTreeTopology!=null && spanningTreeTopology[localMac].Below=="00:00:00:00:00:00")
+                                            if(spanningTreeTopology!=null && x.Devices.Count > 0 && spanningTreeTopology[localMac].Below=="00:00:00:00:00:00")
                                             {
                                                 if (y == x.ModuleSizeY - 1 && x.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.RED)
                                                     currentFrame[frameCounter][z + y * x.ModuleSizeX + faceEnd] = brightness;
                                             }
-                                            if(spanningTreeTopology!=null && spanningTreeTopology[localMac].Right == "00:00:00:00:00:00")
+                                            if(spanningTreeTopology!=null && x.Devices.Count > 0 && spanningTreeTopology[localMac].Right == "00:00:00:00:00:00")
                                             {
                                                 if (z == x.ModuleSizeX - 1 && x.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.RED)
                                                     currentFrame[frameCounter][z + y * x.ModuleSizeX + faceEnd] = brightness;
@@ -1079,9 +1080,10 @@ namespace Synevel
             
             if (width >= 25)
             {
-                // Centres the 25-column line. At width 32 the text starts at column 3.
+                // Centres the 25-column line. At width 32 the text starts at column 3. The 7 glyph
+                // rows from startY fit from a height of 8.
                 startX = (width - 25) / 2;
-                if(height >= 5)
+                if(height >= 8)
                     startY = (height - 5) / 2;
                 else
                     return;
@@ -1094,8 +1096,6 @@ namespace Synevel
                         for (int y = 0; y < 7; y++)
                         {
                             pos = startX + ((startY + y) * width) + (j * height * width);
-                            // There is no clipping. A module too short for 7 rows below startY
-                            // makes Array.Copy throw.
                             Array.Copy(charLookup[currentChar], y * charSize, frame, pos, charSize);
                         }
                     }
@@ -1105,7 +1105,8 @@ namespace Synevel
             }
             else if (width >= 12)
             {
-                if (height >= 15)
+                // The two lines take rows startY to startY + 14, which fit from a height of 16.
+                if (height >= 16)
                     startY = ((height - 15) / 2) + 1;
                 else
                     return;
@@ -1462,6 +1463,9 @@ namespace Synevel
 		    {
 			    int n, pIn, pOut;
 
+                // The face table is held first, as the builders hold it, since currentFrame is
+                // replaced inside its own lock.
+                lock (faceTable)
                 lock (currentFrame)
                 {
                     //Rebuild frame
@@ -1608,7 +1612,8 @@ namespace Synevel
 
         /// <summary>
         /// Builds a DirectShow graph that captures the screen region and delivers RGB24 frames to
-        /// OnCaptureDone. On failure it shows a message and bVideoRunning stays false.
+        /// OnCaptureDone. On failure it shows a message, releases what it made, and bVideoRunning
+        /// stays false.
         /// </summary>
         public void StartVideo()
         {
@@ -1699,6 +1704,8 @@ namespace Synevel
             catch (Exception ex)
             {
                 MessageBox.Show(string.Format("Error while trying to start video: {0}", ex.Message));
+                // Releases the graph builder and grabber made before the failure.
+                StopVideo();
             }
             finally
             {

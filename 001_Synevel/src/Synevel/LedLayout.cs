@@ -249,7 +249,7 @@ namespace Synevel
             }
 
             //resize the DataGridView
-            ledGridView.CreateGraphics();
+            ledGridView.CreateGraphics().Dispose();
             foreach (DataGridViewColumn dgvc in ledGridView.Columns)
             {
                 // Grid and form are sized to the exact sum of column widths and row heights

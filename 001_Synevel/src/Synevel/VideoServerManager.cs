@@ -406,15 +406,14 @@ namespace Synevel
 			{
 				FrameSource.CorrectionData currentCorrection = frameSource.ModuleCorrectionData[module];
 				
-				// Each channel is checked on its own. If a sum falls outside -127..127, only that
-				// channel's adjustment is dropped and the other channels still change. A sum that
-				// stays in range but is negative, such as 10 + (-20) = -10, is cast to byte and
-				// stored as 246.
-				if (currentCorrection.Red + redAdjustment > 127 || currentCorrection.Red + redAdjustment < -127)
+				// Each channel is checked on its own. If a sum falls outside 0..127, only that
+				// channel's adjustment is dropped and the other channels still change. For
+				// example, 10 + (-20) leaves the 10 as it was.
+				if (currentCorrection.Red + redAdjustment > 127 || currentCorrection.Red + redAdjustment < 0)
 					redAdjustment = 0;
-				if (currentCorrection.Green + greenAdjustment > 127 || currentCorrection.Green + greenAdjustment < -127)
+				if (currentCorrection.Green + greenAdjustment > 127 || currentCorrection.Green + greenAdjustment < 0)
 					greenAdjustment = 0;
-				if (currentCorrection.Blue + blueAdjustment > 127 || currentCorrection.Blue + blueAdjustment < -127)
+				if (currentCorrection.Blue + blueAdjustment > 127 || currentCorrection.Blue + blueAdjustment < 0)
 					blueAdjustment = 0;
 				
 				frameSource.ModuleCorrectionData[module] = 
@@ -424,9 +423,10 @@ namespace Synevel
 			}
 			else
 			{
-				// For a module with no stored correction, the adjustments themselves become the
-				// starting values, with no range check. An sbyte of -5 is stored as the byte 251.
-				frameSource.ModuleCorrectionData.Add(module, new FrameSource.CorrectionData((byte)redAdjustment, (byte)greenAdjustment, (byte)blueAdjustment));
+				// For a module with no stored correction, the adjustments start from 0: a positive
+				// one becomes the starting value and a negative one is dropped, leaving 0.
+				frameSource.ModuleCorrectionData.Add(module, new FrameSource.CorrectionData((byte)System.Math.Max(0, (int)redAdjustment),
+					(byte)System.Math.Max(0, (int)greenAdjustment), (byte)System.Math.Max(0, (int)blueAdjustment)));
 			}
 		}
 
@@ -523,13 +523,15 @@ namespace Synevel
 			int faceID = 0;
 
 			// The face table lock is held for the whole rebuild, so other face table users that
-			// take this lock never see a partly filled face list.
+			// take this lock never see a partly filled face list. The device list's own lock is
+			// taken first, in the order the video server takes the two.
+			lock (videoDeviceList)
 			lock (faceTable)
 			{
 				faceTable.Configuration = configuration;
 				faceTable.Faces.Clear();
-				// The device list is cleared and refilled under the face table lock, not under its
-				// own lock. AddVideoDevice and RemoveVideoDevice lock the dictionary itself.
+				// The device list is cleared and refilled under its own lock, which AddVideoDevice,
+				// RemoveVideoDevice and the video server take too.
 				videoDeviceList.Clear();
 
 				foreach (Device dev in deviceList)
@@ -636,11 +638,11 @@ namespace Synevel
 		public void OnDeviceListChanged(object sender, ListChangedEventArgs e)
 		{
 			//If the device list count is not the same size as the new index,
-			//we have missed information.
-			if(((BindingList<Device>)sender).Count > e.NewIndex)
+			//we have missed information. A reset names no device (NewIndex -1).
+			if(e.NewIndex >= 0 && ((BindingList<Device>)sender).Count > e.NewIndex)
 			{
-				// The device is read by NewIndex. The Count check above keeps that index inside
-				// the list.
+				// The device is read by NewIndex. The checks above keep that index inside the
+				// list.
 				Device device = ((BindingList<Device>)sender)[e.NewIndex];
 				int faceID = 0;
 

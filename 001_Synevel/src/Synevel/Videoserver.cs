@@ -68,10 +68,11 @@ namespace Synevel
         /// </summary>
         public static string GetMACAddressFromID(string id)
         {
-            var wmi = new ManagementClass("Win32_NetworkAdapterConfiguration");
-            var moc = wmi.GetInstances();
+            using (var wmi = new ManagementClass("Win32_NetworkAdapterConfiguration"))
+            using (var moc = wmi.GetInstances())
             foreach (ManagementObject mo in moc)
             {
+                using (mo)
                 if (string.Compare(id, (string)mo["SettingID"], true) == 0)
                 {
                     return (string)mo["MACAddress"];
@@ -197,7 +198,7 @@ namespace Synevel
         }
 
         /// <summary>
-        /// These are manual-reset events, so ServerDaemon resets each one itself after handling it.
+        /// These are manual-reset events, so ServerDaemon resets each one itself when it handles it.
         /// </summary>
         public static ManualResetEvent ModuleDataAvailable = new ManualResetEvent(false);
         public static ManualResetEvent NewFrameAvailable = new ManualResetEvent(false);
@@ -211,6 +212,7 @@ namespace Synevel
         private int numActiveModules = 0;
 
         private byte[][] frameBuffer = new byte[0][];
+        private readonly object frameBufferLock = new object();
         private int frameWidth;
         private int frameHeight;
         private int frameCount;
@@ -337,7 +339,7 @@ namespace Synevel
 
             lock (faceTable)
             {
-                lock (frameBuffer)
+                lock (frameBufferLock)
                 {
                     FaceTable.FaceTableRecord face = faceTable.Faces[pFrameInfo.faceID];
                     // Bits 2-4 of DataMode select the format: 0x0c is raster RGB24 and 0x1c is
@@ -500,6 +502,8 @@ namespace Synevel
                         {
                             wPcapDevice = item;
                             foundDevice = true;
+                            // The selected adapter wins over any later one with the fallback address.
+                            break;
                         }
                         else if(item.Addresses.Count > 0 && item.Addresses[0].Addr.ToString() != null && string.Compare(item.Addresses[0].Addr.ToString(), "10.0.0.1", true) == 0)
                         {
@@ -628,16 +632,16 @@ namespace Synevel
 
         /// <summary>
         /// Stores the caller's array itself, not a copy, so later writes by the caller change the
-        /// data being sent.
+        /// data being sent. The buffer and its size change together, between data packets.
         /// </summary>
         public void OnNewFrame(ref byte[][] frame, int width, int height)
         {
-            lock (frameBuffer)
+            lock (frameBufferLock)
             {
                 frameBuffer = frame;
+                frameWidth = width;
+                frameHeight = height;
             }
-            frameWidth = width;
-            frameHeight = height;
             NewFrameAvailable.Set();
         }
 
@@ -915,18 +919,19 @@ namespace Synevel
                     case 0:
                         lock (ackQueue)
                         {
+                            // Reset before the drain, so an ack queued after it signals again.
+                            ModuleDataAvailable.Reset();
                             while (ackQueue.Count != 0)
                             {
                                 Packet packet = ackQueue.Dequeue();
                                 if (packet != null) ProcessVideoDataAck(packet);
                             }
                         }
-
-                        ModuleDataAvailable.Reset();
                         break;
                     case 1:
-                        ProcessNewFrame();
+                        // Reset first, so a frame supplied while this one is processed signals again.
                         NewFrameAvailable.Reset();
+                        ProcessNewFrame();
                         break;
                     case 2:
                         ManageVideoDeviceRetries();
