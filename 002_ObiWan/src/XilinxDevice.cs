@@ -181,6 +181,12 @@ namespace ObiWan
         /// </summary>
         public XilinxDevice(string sMacAddress)
         {
+            // Initialize thread synchronization events before capture and the timer can set them
+            ResponseAvailable = new ManualResetEvent(false);
+            WriteFile = new ManualResetEvent(false);
+            RetryTimerClick = new ManualResetEvent(false);
+            TerminateDaemon = new ManualResetEvent(false);
+
             // Initialize Winpcap if found
             ackQueue = new Queue<Packet>();
             InitializeWinpcap(sMacAddress);
@@ -196,12 +202,6 @@ namespace ObiWan
             // Create write and read queues
             fileWriteQueue = new Queue<byte[]>();
             fileReadQueue = new Queue<byte[]>();
-
-            // Initialize thread synchronization events
-            ResponseAvailable = new ManualResetEvent(false);
-            WriteFile = new ManualResetEvent(false);
-            RetryTimerClick = new ManualResetEvent(false);
-            TerminateDaemon = new ManualResetEvent(false);
 
             // Initialize control
             control = 0;
@@ -284,6 +284,7 @@ namespace ObiWan
 
             Graphics g = Graphics.FromImage(newImage);
             g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+            g.Dispose();
 
             NewImage(newImage);
         }
@@ -294,7 +295,10 @@ namespace ObiWan
         public void Close()
         {
             fileReadQueue.Clear();
-            fileWriteQueue.Clear();
+            lock (fileWriteQueue)
+            {
+                fileWriteQueue.Clear();
+            }
             commDaemon.Abort();
             TerminateDaemon.Set();
 
@@ -315,9 +319,9 @@ namespace ObiWan
         }
 
         /// <summary>
-        /// Runs on its own thread and handles one signalled event at a time. Each event is manually
-        /// reset after it is handled, so a set that arrives during handling of the same event can
-        /// be cleared without a second pass.
+        /// Runs on its own thread and handles one signalled event at a time. ResponseAvailable is
+        /// reset under the queue lock before the drain, so a frame queued after the drain sets it
+        /// again and gets a second pass; the other events are reset after they are handled.
         /// </summary>
         private void CommDaemon()
         {
@@ -341,6 +345,7 @@ namespace ObiWan
                             Packet p;
                             lock (ackQueue)
                             {
+                                ResponseAvailable.Reset();
                                 while (ackQueue.Count > 0)
                                 {
                                     p = ackQueue.Dequeue();
@@ -350,7 +355,6 @@ namespace ObiWan
                                     }
                                 }
                             }
-                            ResponseAvailable.Reset();
                         }
                         break;
                     case 1:
@@ -477,16 +481,19 @@ namespace ObiWan
         /// </summary>
         private void ManageRetries()
         {
-            if (fileWriteQueue.Count > 0)
+            lock (fileWriteQueue)
             {
-                fileWriteRetries++;
-                if (fileWriteRetries > TIMER_PERIOD_MILLISECONDS)
+                if (fileWriteQueue.Count > 0)
                 {
-                    if (wPcapDevice != null)
+                    fileWriteRetries++;
+                    if (fileWriteRetries > TIMER_PERIOD_MILLISECONDS)
                     {
-                        wPcapDevice.SendPacket(CreateEthernetPacket(xilinxDeviceMac, fileWriteQueue.ElementAt(0)));
+                        if (wPcapDevice != null)
+                        {
+                            wPcapDevice.SendPacket(CreateEthernetPacket(xilinxDeviceMac, fileWriteQueue.ElementAt(0)));
+                        }
+                        fileWriteRetries = 0;
                     }
-                    fileWriteRetries = 0;
                 }
             }
             if (fileReadQueue.Count > 0)
@@ -874,7 +881,10 @@ namespace ObiWan
         {
             if (sourceImage != null)
             {
-                fileWriteQueue.Enqueue(BuildControlPacket());
+                lock (fileWriteQueue)
+                {
+                    fileWriteQueue.Enqueue(BuildControlPacket());
+                }
             }
         }
 
@@ -973,7 +983,7 @@ namespace ObiWan
         /// <summary>
         /// Builds the padded frame with 2 border rows above and below and 2 border pixels on the
         /// left, left as zeros. Queues the control packet and then every row chunk, and sends the
-        /// head. The queue is replaced, so any write still in progress is discarded.
+        /// head. The queue is cleared, so any write still in progress is discarded.
         /// </summary>
         public void WriteImage(Bitmap sourceImage)
         {
@@ -993,8 +1003,15 @@ namespace ObiWan
             Queue<byte> packet = new Queue<byte>();
 
             rect = new Rectangle(0, 0, sourceImage.Width, sourceImage.Height);
+            // The parameter may be the old copy itself (SetControl), so it is disposed only after
+            // both new copies are made.
+            Bitmap oldSourceImage = this.sourceImage;
             this.sourceImage = new Bitmap(sourceImage);
             image = new Bitmap(sourceImage);
+            if (oldSourceImage != null)
+            {
+                oldSourceImage.Dispose();
+            }
             data = image.LockBits(rect, ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
             ptr = data.Scan0;
 
@@ -1033,46 +1050,50 @@ namespace ObiWan
                 numOfPackets = (imageBytes / BYTES_PER_PACKET + 1);
             }
 
-            fileWriteQueue = new Queue<byte[]>();
-
-            fileWriteQueue.Enqueue(BuildControlPacket());
-
-            for (int row = 0; row < image.Height + 4; ++row)
+            lock (fileWriteQueue)
             {
-                incrementalByteCount = 0;
-                for (int j = 0; j < numOfPackets; ++j)
+                fileWriteQueue.Clear();
+
+                fileWriteQueue.Enqueue(BuildControlPacket());
+
+                for (int row = 0; row < image.Height + 4; ++row)
                 {
-                    if (imageBytes - incrementalByteCount < BYTES_PER_PACKET)
+                    incrementalByteCount = 0;
+                    for (int j = 0; j < numOfPackets; ++j)
                     {
-                        pixelsPerPacket = (imageBytes - incrementalByteCount) / 3;
+                        if (imageBytes - incrementalByteCount < BYTES_PER_PACKET)
+                        {
+                            pixelsPerPacket = (imageBytes - incrementalByteCount) / 3;
+                        }
+                        else
+                        {
+                            pixelsPerPacket = BYTES_PER_PACKET / 3;
+                        }
+
+                        packet = new Queue<byte>();
+                        packet.Enqueue((byte)OPCODE.FILE_WRITE);
+
+                        Utils.EnqueueUint16(packet, (ushort)(incrementalByteCount / 3));
+                        Utils.EnqueueUint16(packet, (ushort)row);
+                        Utils.EnqueueUint16(packet, (ushort)pixelsPerPacket);
+
+                        for (int i = incrementalByteCount + (row * imageBytes); i < incrementalByteCount + (row * imageBytes) + (pixelsPerPacket * 3); ++i)
+                        {
+                            packet.Enqueue(rawHeaderFooterData[i]);
+                        }
+                        incrementalByteCount = incrementalByteCount + (pixelsPerPacket * 3);
+
+                        fileWriteQueue.Enqueue(packet.ToArray());
                     }
-                    else
-                    {
-                        pixelsPerPacket = BYTES_PER_PACKET / 3;
-                    }
 
-                    packet = new Queue<byte>();
-                    packet.Enqueue((byte)OPCODE.FILE_WRITE);
-
-                    Utils.EnqueueUint16(packet, (ushort)(incrementalByteCount / 3));
-                    Utils.EnqueueUint16(packet, (ushort)row);
-                    Utils.EnqueueUint16(packet, (ushort)pixelsPerPacket);
-
-                    for (int i = incrementalByteCount + (row * imageBytes); i < incrementalByteCount + (row * imageBytes) + (pixelsPerPacket * 3); ++i)
-                    {
-                        packet.Enqueue(rawHeaderFooterData[i]);
-                    }
-                    incrementalByteCount = incrementalByteCount + (pixelsPerPacket * 3);
-
-                    fileWriteQueue.Enqueue(packet.ToArray());
                 }
 
-            }
-
-            image.UnlockBits(data);
-            if (wPcapDevice != null)
-            {
-                wPcapDevice.SendPacket(CreateEthernetPacket(xilinxDeviceMac, fileWriteQueue.ElementAt(0)));
+                image.UnlockBits(data);
+                image.Dispose();
+                if (wPcapDevice != null)
+                {
+                    wPcapDevice.SendPacket(CreateEthernetPacket(xilinxDeviceMac, fileWriteQueue.ElementAt(0)));
+                }
             }
         }
         #endregion
