@@ -19,9 +19,9 @@ public static class Utils
     #region Byte Queues
     static public void EnqueueByteArray(Queue<byte> byte_q, byte[] byte_array)
     {
-        foreach (byte @byte in byte_array)
+        foreach (byte b in byte_array)
         {
-            byte_q.Enqueue(@byte);
+            byte_q.Enqueue(b);
         }
     }
 

@@ -1994,7 +1994,7 @@ namespace Synevel
             String statement;
             IDbCommand DataBaseCommand;
 
-            Boolean updateExistingDeviceType = false;
+            Boolean updateExistingFlashType = false;
 
             try
             {
@@ -2006,10 +2006,10 @@ namespace Synevel
                     // code updates instead of inserting.
                     if (dataReader.Read() &&
                        (dataReader.GetInt32(0) > 0))
-                        updateExistingDeviceType = true;
+                        updateExistingFlashType = true;
                 }
 
-                if (!updateExistingDeviceType)
+                if (!updateExistingFlashType)
                 {
                     // An insert ignores the FlashTypeID passed in and lets the identity column
                     // assign one.
@@ -2230,24 +2230,24 @@ namespace Synevel
 
                 // Every row in the list shares the same MapID. An empty list inserts nothing but
                 // still returns the computed ID.
-                foreach (LedDriverMapInfo LedLed in ledDriverMap)
+                foreach (LedDriverMapInfo mapEntry in ledDriverMap)
                 {
                     statement = "INSERT INTO LedDriverMap (MapID, DeviceTypeID, ScanOrderIndex, RowIndex, ColumnIndex, CircuitNumber, Color, DriverRefDes, DriverPin, NetName) Values";
                     statement += String.Format("({0},", ledDriverMapID);
-                    statement += String.Format("{0},", LedLed.DeviceTypeID);
-                    statement += String.Format("{0},", LedLed.ScanOrderIndex);
-                    statement += String.Format("{0},", LedLed.RowIndex);
-                    statement += String.Format("{0},", LedLed.ColumnIndex);
-                    statement += String.Format("{0},", LedLed.CircuitNumber);
+                    statement += String.Format("{0},", mapEntry.DeviceTypeID);
+                    statement += String.Format("{0},", mapEntry.ScanOrderIndex);
+                    statement += String.Format("{0},", mapEntry.RowIndex);
+                    statement += String.Format("{0},", mapEntry.ColumnIndex);
+                    statement += String.Format("{0},", mapEntry.CircuitNumber);
                     statement += "@Color,";
                     statement += "@DriverRefDes,";
                     statement += "@DriverPin,";
                     statement += "@NetName)";
                     DataBaseCommand = BuildDbCommand(statement);
-                    AddTextParameter(DataBaseCommand, "@Color", LedLed.Color);
-                    AddTextParameter(DataBaseCommand, "@DriverRefDes", LedLed.DriverRefDes);
-                    AddTextParameter(DataBaseCommand, "@DriverPin", LedLed.DriverPin);
-                    AddTextParameter(DataBaseCommand, "@NetName", LedLed.NetName);
+                    AddTextParameter(DataBaseCommand, "@Color", mapEntry.Color);
+                    AddTextParameter(DataBaseCommand, "@DriverRefDes", mapEntry.DriverRefDes);
+                    AddTextParameter(DataBaseCommand, "@DriverPin", mapEntry.DriverPin);
+                    AddTextParameter(DataBaseCommand, "@NetName", mapEntry.NetName);
                     DataBaseCommand.ExecuteNonQuery();
                 }
             }

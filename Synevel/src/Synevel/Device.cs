@@ -844,16 +844,16 @@ namespace Synevel
                     return;
                 }
 
-                byte header_ver = fileBytes[0];
-                if (header_ver != 0x10)
+                byte headerVersion = fileBytes[0];
+                if (headerVersion != 0x10)
                 {
                     d3FileReadControl.ErrorMessage = String.Format("File Header Invalid:  File Version Invalid.");
                     d3FileReadControl.CurrentState = D3_FILE_READ_STATE.ERROR;
                     return;
                 }
 
-                byte heder_length = fileBytes[1];
-                if (heder_length == 0xFF)
+                byte headerLength = fileBytes[1];
+                if (headerLength == 0xFF)
                 {
                     d3FileReadControl.ErrorMessage = String.Format("File Header Invalid:  Detected excess header length, file must be blank.");
                     d3FileReadControl.CurrentState = D3_FILE_READ_STATE.ERROR;
@@ -1068,15 +1068,15 @@ namespace Synevel
 
         protected void SendFileReadPacket(MTDefines.FILE fileType, uint addr, ushort numBytes)
         {
-            Queue<byte> fileprogramPacker = new Queue<byte>();
-            fileprogramPacker.Enqueue((byte)2);
-            fileprogramPacker.Enqueue((byte)fileType);
-            fileprogramPacker.Enqueue((byte)(addr >> 16));
-            fileprogramPacker.Enqueue((byte)(addr >> 8));
-            fileprogramPacker.Enqueue((byte)(addr & 0x00FF));
-            fileprogramPacker.Enqueue((byte)(numBytes >> 8));
-            fileprogramPacker.Enqueue((byte)(numBytes & 0xFF));
-            SendSynevelPacket(fileprogramPacker.ToArray());
+            Queue<byte> fileReadPacket = new Queue<byte>();
+            fileReadPacket.Enqueue((byte)2);
+            fileReadPacket.Enqueue((byte)fileType);
+            fileReadPacket.Enqueue((byte)(addr >> 16));
+            fileReadPacket.Enqueue((byte)(addr >> 8));
+            fileReadPacket.Enqueue((byte)(addr & 0x00FF));
+            fileReadPacket.Enqueue((byte)(numBytes >> 8));
+            fileReadPacket.Enqueue((byte)(numBytes & 0xFF));
+            SendSynevelPacket(fileReadPacket.ToArray());
         }
         #endregion
 
@@ -1433,11 +1433,11 @@ namespace Synevel
                 }
                 else
                 {
-                    string B1B2;
-                    B1B2 = "";
+                    string imageSignature;
+                    imageSignature = "";
                     for (int i = 0; i < 10; i++)
-                        B1B2 += string.Format("{0}", (char)headerBytes.Dequeue());
-                    if (B1B2.Contains("Bootloader"))
+                        imageSignature += string.Format("{0}", (char)headerBytes.Dequeue());
+                    if (imageSignature.Contains("Bootloader"))
                     {
                         UInt32 locationOfGARFIELD;
                         UInt32 locationOfNode;
@@ -1474,7 +1474,7 @@ namespace Synevel
                         Array.Copy(headerBytes.ToArray(), locationOfGARFIELD, d3FileUpdateControl.FileBytes, 170 * 1024, locationOfNode);
                         return true;
                     }
-                    else if (B1B2.Contains("Video"))
+                    else if (imageSignature.Contains("Video"))
                     {
                         UInt32 gammaStart, gammaEnd, totalLength;
                         gammaStart = (uint)(headerBytes.Dequeue() << 24);
@@ -1534,11 +1534,11 @@ namespace Synevel
             filewritePacket.Enqueue((byte)(packetBytes.Length & 0x00FF));
             filewritePacket.Enqueue(0);
 
-            byte[] montPacket = new byte[filewritePacket.Count + packetBytes.Length];
-            Array.Copy(filewritePacket.ToArray(), montPacket, filewritePacket.Count);
-            Array.Copy(packetBytes, 0, montPacket, filewritePacket.Count, packetBytes.Length);
+            byte[] fullPacket = new byte[filewritePacket.Count + packetBytes.Length];
+            Array.Copy(filewritePacket.ToArray(), fullPacket, filewritePacket.Count);
+            Array.Copy(packetBytes, 0, fullPacket, filewritePacket.Count, packetBytes.Length);
 
-            control.SendSynevelPacket(deviceIDAndStatus.Mac, montPacket);
+            control.SendSynevelPacket(deviceIDAndStatus.Mac, fullPacket);
         }
         #endregion
 
@@ -1588,11 +1588,11 @@ namespace Synevel
             spiPacket.Enqueue((byte)(numBits >> 8));
             spiPacket.Enqueue((byte)(numBits & 0x00FF));
 
-            byte[] montPacket = new byte[spiPacket.Count + packetBytes.Length];
-            Array.Copy(spiPacket.ToArray(), montPacket, spiPacket.Count);
-            Array.Copy(packetBytes, 0, montPacket, spiPacket.Count, packetBytes.Length);
+            byte[] fullPacket = new byte[spiPacket.Count + packetBytes.Length];
+            Array.Copy(spiPacket.ToArray(), fullPacket, spiPacket.Count);
+            Array.Copy(packetBytes, 0, fullPacket, spiPacket.Count, packetBytes.Length);
 
-            control.SendSynevelPacket(deviceIDAndStatus.Mac, montPacket);
+            control.SendSynevelPacket(deviceIDAndStatus.Mac, fullPacket);
         }
 
         public void SPITransfer(byte controlBits, int numBits, byte[] MOSI)
@@ -1940,18 +1940,18 @@ namespace Synevel
             foreach (char ch in build_type.ToCharArray())
                 hdr.Enqueue((byte)(ch));
 
-            byte[] camfile = hdr.ToArray();
+            byte[] pacIdFile = hdr.ToArray();
 
-            camfile[1] = (byte)(camfile.Length);   //Header size in bytes.
+            pacIdFile[1] = (byte)(pacIdFile.Length);   //Header size in bytes.
 
-            camfile[2] = (byte)(camfile.Length >> 24);
-            camfile[3] = (byte)(camfile.Length >> 16);
-            camfile[4] = (byte)(camfile.Length >> 8);
-            camfile[5] = (byte)(camfile.Length & 0xFF);
-            ushort checksum = Utils.CalculateChecksum(camfile, camfile.Length);
-            camfile[6] = (byte)(checksum >> 8);
-            camfile[7] = (byte)(checksum & 0xFF);
-            return camfile;
+            pacIdFile[2] = (byte)(pacIdFile.Length >> 24);
+            pacIdFile[3] = (byte)(pacIdFile.Length >> 16);
+            pacIdFile[4] = (byte)(pacIdFile.Length >> 8);
+            pacIdFile[5] = (byte)(pacIdFile.Length & 0xFF);
+            ushort checksum = Utils.CalculateChecksum(pacIdFile, pacIdFile.Length);
+            pacIdFile[6] = (byte)(checksum >> 8);
+            pacIdFile[7] = (byte)(checksum & 0xFF);
+            return pacIdFile;
         }
 
         public uint CreateTimeStamp(DateTime tm)
@@ -2316,18 +2316,18 @@ namespace Synevel
             foreach (char ch in build_type.ToCharArray())
                 hdr.Enqueue((byte)(ch));
 
-            byte[] File = hdr.ToArray();
+            byte[] file = hdr.ToArray();
 
-            File[1] = (byte)(File.Length);                                              //Header length.
+            file[1] = (byte)(file.Length);                                              //Header length.
 
-            File[2] = (byte)(File.Length >> 24);
-            File[3] = (byte)(File.Length >> 16);
-            File[4] = (byte)(File.Length >> 8);
-            File[5] = (byte)(File.Length & 0xFF);
-            ushort checksum = CalculateChecksum(File, File.Length);
-            File[6] = (byte)(checksum >> 8);
-            File[7] = (byte)(checksum & 0xFF);
-            return File;
+            file[2] = (byte)(file.Length >> 24);
+            file[3] = (byte)(file.Length >> 16);
+            file[4] = (byte)(file.Length >> 8);
+            file[5] = (byte)(file.Length & 0xFF);
+            ushort checksum = CalculateChecksum(file, file.Length);
+            file[6] = (byte)(checksum >> 8);
+            file[7] = (byte)(checksum & 0xFF);
+            return file;
         }
 
         public void ProgramGarfieldIDFile(MAC mac)
@@ -2579,11 +2579,11 @@ namespace Synevel
         public void ProgramLEDMap(byte[] fileBytes)
         {
             Queue<byte> headerBytes = new Queue<byte>(fileBytes);
-            string B1B2;
-            B1B2 = "";
+            string imageSignature;
+            imageSignature = "";
             for (int i = 0; i < 10; i++)
-                B1B2 += string.Format("{0}", (char)headerBytes.Dequeue());
-            if (B1B2.Contains("Bootloader"))
+                imageSignature += string.Format("{0}", (char)headerBytes.Dequeue());
+            if (imageSignature.Contains("Bootloader"))
             {
                 UInt32 locationOfGARFIELD;
                 UInt32 locationOfNode;
@@ -3063,36 +3063,36 @@ namespace Synevel
             switch (currentTag)
             {
                 case MTDefines.TAGS.DEVICE_CLASS:
-                    int b = 0;
-                    string de = "";
-                    MTDefines.DEVICE_CLASS rf = MTDefines.DEVICE_CLASS.UNDEFINED;
+                    int index = 0;
+                    string descriptor = "";
+                    MTDefines.DEVICE_CLASS deviceClass = MTDefines.DEVICE_CLASS.UNDEFINED;
 
-                    foreach (byte s in tagData)
+                    foreach (byte dataByte in tagData)
                     {
-                        if (b == 0)
+                        if (index == 0)
                         {
-                            rf = (MTDefines.DEVICE_CLASS)s;
+                            deviceClass = (MTDefines.DEVICE_CLASS)dataByte;
                         }
                         else
                         {
-                            de += string.Format("{0}", (char)s);
+                            descriptor += string.Format("{0}", (char)dataByte);
                         }
 
-                        b++;
+                        index++;
                     }
 
-                    if (rf != deviceIDAndStatus.DeviceClass)
+                    if (deviceClass != deviceIDAndStatus.DeviceClass)
                     {
-                        deviceIDAndStatus.DeviceClass = rf;
+                        deviceIDAndStatus.DeviceClass = deviceClass;
                         NotifyPropertyChanged("DeviceClass");
                     }
-                    if (de != deviceIDAndStatus.DeviceClassDescriptor)
+                    if (descriptor != deviceIDAndStatus.DeviceClassDescriptor)
                     {
-                        SetDeviceDescriptor(de);
+                        SetDeviceDescriptor(descriptor);
                         NotifyPropertyChanged("DeviceClassDescriptor");
                     }
 
-                    if (rf == MTDefines.DEVICE_CLASS.MODULE_BOOT_MODE)
+                    if (deviceClass == MTDefines.DEVICE_CLASS.MODULE_BOOT_MODE)
                     {
                         CheckLEDBoardSpecs(deviceIDAndStatus.DeviceClassDescriptor);
                     }
@@ -3476,7 +3476,7 @@ namespace Synevel
                 case MTDefines.TAGS.LED_STATUS:
                     if (ledBoard != null)
                     {
-                        List<LedBoard.LED_POSITION> ledpostions = new List<LedBoard.LED_POSITION>();
+                        List<LedBoard.LED_POSITION> ledPositions = new List<LedBoard.LED_POSITION>();
                         LedBoard.LED_COLOR currentcolor = LedBoard.LED_COLOR.WHITE;
                         byte currentcircuit = Utils.ReadByte(ref tagData);
                         byte circuitdata = 0;
@@ -3499,58 +3499,58 @@ namespace Synevel
                             {
                                 ypos = (byte)(Math.Floor((double)(i * 8) / (double)ledBoard.BoardDimensions.Width));
                                 xpos = (byte)((i * 8) % ledBoard.BoardDimensions.Width);
-                                ledpostions.Add(new LedBoard.LED_POSITION(currentcolor, currentcircuit, xpos, ypos));
+                                ledPositions.Add(new LedBoard.LED_POSITION(currentcolor, currentcircuit, xpos, ypos));
                             }
                             if (Utils.TestBitInByte(6, circuitdata) && i * 8 + 1 < this.LedBoard.BoardDimensions.Width * this.LedBoard.BoardDimensions.Height)
                             {
                                 ypos = (byte)(Math.Floor((double)(i * 8 + 1) / (double)ledBoard.BoardDimensions.Width));
                                 xpos = (byte)((i * 8 + 1) % ledBoard.BoardDimensions.Width);
-                                ledpostions.Add(new LedBoard.LED_POSITION(currentcolor, currentcircuit, xpos, ypos));
+                                ledPositions.Add(new LedBoard.LED_POSITION(currentcolor, currentcircuit, xpos, ypos));
                             }
                             if (Utils.TestBitInByte(5, circuitdata) && i * 8 + 2 < this.LedBoard.BoardDimensions.Width * this.LedBoard.BoardDimensions.Height)
                             {
                                 ypos = (byte)(Math.Floor((double)(i * 8 + 2) / (double)ledBoard.BoardDimensions.Width));
                                 xpos = (byte)((i * 8 + 2) % ledBoard.BoardDimensions.Width);
-                                ledpostions.Add(new LedBoard.LED_POSITION(currentcolor, currentcircuit, xpos, ypos));
+                                ledPositions.Add(new LedBoard.LED_POSITION(currentcolor, currentcircuit, xpos, ypos));
                             }
                             if (Utils.TestBitInByte(4, circuitdata) && i * 8 + 3 < this.LedBoard.BoardDimensions.Width * this.LedBoard.BoardDimensions.Height)
                             {
                                 ypos = (byte)(Math.Floor((double)(i * 8 + 3) / (double)ledBoard.BoardDimensions.Width));
                                 xpos = (byte)((i * 8 + 3) % ledBoard.BoardDimensions.Width);
-                                ledpostions.Add(new LedBoard.LED_POSITION(currentcolor, currentcircuit, xpos, ypos));
+                                ledPositions.Add(new LedBoard.LED_POSITION(currentcolor, currentcircuit, xpos, ypos));
                             }
                             if (Utils.TestBitInByte(3, circuitdata) && i * 8 + 4 < this.LedBoard.BoardDimensions.Width * this.LedBoard.BoardDimensions.Height)
                             {
                                 ypos = (byte)(Math.Floor((double)(i * 8 + 4) / (double)ledBoard.BoardDimensions.Width));
                                 xpos = (byte)((i * 8 + 4) % ledBoard.BoardDimensions.Width);
-                                ledpostions.Add(new LedBoard.LED_POSITION(currentcolor, currentcircuit, xpos, ypos));
+                                ledPositions.Add(new LedBoard.LED_POSITION(currentcolor, currentcircuit, xpos, ypos));
                             }
                             if (Utils.TestBitInByte(2, circuitdata) && i * 8 + 5 < this.LedBoard.BoardDimensions.Width * this.LedBoard.BoardDimensions.Height)
                             {
                                 ypos = (byte)(Math.Floor((double)(i * 8 + 5) / (double)ledBoard.BoardDimensions.Width));
                                 xpos = (byte)((i * 8 + 5) % ledBoard.BoardDimensions.Width);
-                                ledpostions.Add(new LedBoard.LED_POSITION(currentcolor, currentcircuit, xpos, ypos));
+                                ledPositions.Add(new LedBoard.LED_POSITION(currentcolor, currentcircuit, xpos, ypos));
                             }
                             if (Utils.TestBitInByte(1, circuitdata) && i * 8 + 6 < this.LedBoard.BoardDimensions.Width * this.LedBoard.BoardDimensions.Height)
                             {
                                 ypos = (byte)(Math.Floor((double)(i * 8 + 6) / (double)ledBoard.BoardDimensions.Width));
                                 xpos = (byte)((i * 8 + 6) % ledBoard.BoardDimensions.Width);
-                                ledpostions.Add(new LedBoard.LED_POSITION(currentcolor, currentcircuit, xpos, ypos));
+                                ledPositions.Add(new LedBoard.LED_POSITION(currentcolor, currentcircuit, xpos, ypos));
                             }
                             if (Utils.TestBitInByte(0, circuitdata) && i * 8 + 7 < this.LedBoard.BoardDimensions.Width * this.LedBoard.BoardDimensions.Height)
                             {
                                 ypos = (byte)(Math.Floor((double)(i * 8 + 7) / (double)ledBoard.BoardDimensions.Width));
                                 xpos = (byte)((i * 8 + 7) % ledBoard.BoardDimensions.Width);
-                                ledpostions.Add(new LedBoard.LED_POSITION(currentcolor, currentcircuit, xpos, ypos));
+                                ledPositions.Add(new LedBoard.LED_POSITION(currentcolor, currentcircuit, xpos, ypos));
                             }
                         }
 
-                        if (ledpostions.Count > 0)
+                        if (ledPositions.Count > 0)
                         {
                             if (ledErrorPositions.ContainsKey(currentcircuit))
-                                ledErrorPositions[currentcircuit] = ledpostions;
+                                ledErrorPositions[currentcircuit] = ledPositions;
                             else
-                                ledErrorPositions.Add(currentcircuit, ledpostions);
+                                ledErrorPositions.Add(currentcircuit, ledPositions);
                         }
                         else
                         {
@@ -3629,8 +3629,8 @@ namespace Synevel
                         deviceIDAndStatus.CircuiteProcessingInfo.Add(circuitProcessingInfo.CircuitNumber, circuitProcessingInfo);
                     break;
                 case MTDefines.TAGS.BRIGHTNESS:
-                    byte tempByte = Utils.ReadByte(ref tagData);
-                    if (tempByte != brightness)
+                    byte reportedBrightness = Utils.ReadByte(ref tagData);
+                    if (reportedBrightness != brightness)
                     {
                         tagQueue = new Queue<byte[]>();
 
@@ -4087,13 +4087,13 @@ namespace Synevel
 
         protected byte[] CreateTag(MTDefines.TAGS tagName, byte tagLength, byte[] tagData)
         {
-            byte[] v = new byte[tagLength + 2];
+            byte[] tag = new byte[tagLength + 2];
 
-            v[0] = (byte)tagName;
-            v[1] = tagLength;
-            Array.Copy(tagData, 0, v, 2, tagLength);
+            tag[0] = (byte)tagName;
+            tag[1] = tagLength;
+            Array.Copy(tagData, 0, tag, 2, tagLength);
 
-            return v;
+            return tag;
         }
 
         public void SendControl(Queue<byte[]> tagQueue)

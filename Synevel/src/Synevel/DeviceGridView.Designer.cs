@@ -158,21 +158,21 @@ namespace Synevel
             }
 
             // Iterate through all of the entries in the device ID list
-            foreach (Dictionary<string, string> deviceProperties in this.devicePropertyList)
+            foreach (Dictionary<string, string> deviceInfo in this.devicePropertyList)
             {
                 // Create a new row for the DataSource
-                System.Data.DataRow dgvRow = datagridDataSource.NewRow();
+                System.Data.DataRow dataRow = datagridDataSource.NewRow();
 
                 // Only add the fields that are supposed to be visible
                 foreach (string visibleProperty in visibleProperties)
                 {
                     // Don't display anything that doesn't exist in that device's properties
-                    if (deviceProperties.ContainsKey(visibleProperty))
-                        dgvRow[visibleProperty] = deviceProperties[visibleProperty];
+                    if (deviceInfo.ContainsKey(visibleProperty))
+                        dataRow[visibleProperty] = deviceInfo[visibleProperty];
                 }
 
                 // Add the new entry to the table
-                datagridDataSource.Rows.Add(dgvRow);
+                datagridDataSource.Rows.Add(dataRow);
             }
 
             dgvInfo.SuspendLayout();
@@ -328,9 +328,9 @@ namespace Synevel
                 this.devicePropertyList = deviceStatusInfo;
 
                 // Make a list of all viable properties
-                foreach (Dictionary<string, string> deviceProperties in this.devicePropertyList)
+                foreach (Dictionary<string, string> deviceInfo in this.devicePropertyList)
                 {
-                    foreach (string property in deviceProperties.Keys)
+                    foreach (string property in deviceInfo.Keys)
                     {
                         // If this is a new device property, then add it to the list
                         if (!this.deviceProperties.Contains(property))

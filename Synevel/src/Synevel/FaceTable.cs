@@ -59,18 +59,18 @@ namespace Synevel
                 VideoDataY = videoDataY;
                 DataMode = bMode;
                 LedPositions = ledPositions;
-                int d = 0;
+                int bytesPerPixel = 0;
                 int videoSizeToSend_X = 0;
                 int videoSizeToSend_Y = 0;
                 
                 // Bits 2-4 of the mode select static or circuit data. Bits 0-1 select 8-bit (0x00)
-                // or 16-bit (0x03) LED values. d is the number of bytes sent per pixel.
+                // or 16-bit (0x03) LED values.
                 if ((bMode & 0x1C) == 0x0C) //Static Color
-                    d = 3; // Only send RGB bytes to the KPA
+                    bytesPerPixel = 3; // Only send RGB bytes to the KPA
                 if ((bMode & 0x1C) == 0x1C && (bMode & 0x03) == 0x00) //Circuit Analog
-                    d = ledPositions.Count(); // one byte (8 bits) per LED value
+                    bytesPerPixel = ledPositions.Count(); // one byte (8 bits) per LED value
                 if ((bMode & 0x1C) == 0x1C && (bMode & 0x03) == 0x03) //Circuit Analog
-                    d = ledPositions.Count() * 2; // two bytes (16bits) per LED value
+                    bytesPerPixel = ledPositions.Count() * 2; // two bytes (16bits) per LED value
 
                 // Circuit Mode: region size matches the module
                 if ((bMode & 0x1C) == 0x1C)
@@ -83,16 +83,16 @@ namespace Synevel
                     videoSizeToSend_X = videoDataX;
                     videoSizeToSend_Y = videoDataY;
                 }
-                // Example: static mode (d = 3) with a 32 x 16 data area gives 1536 bytes. 1536 /
+                // Example: static mode (3 bytes per pixel) with a 32 x 16 data area gives 1536 bytes. 1536 /
                 // 1496 is 1 with 40 bytes left over, so 2 packets.
-                int totalBytes = videoSizeToSend_X * videoSizeToSend_Y * d;
+                int totalBytes = videoSizeToSend_X * videoSizeToSend_Y * bytesPerPixel;
                 int numFullPackets = totalBytes / VIDEO_FRAME_PACKET_DATA_SIZE;
                 if ((totalBytes % VIDEO_FRAME_PACKET_DATA_SIZE) > 0)
                 {
                     numFullPackets++;
                 } 
-                //Number of lines sent per packet must allow for interleaving pixels (d bytes)
-                int lineSize = videoSizeToSend_X * d;
+                //Number of lines sent per packet must allow for interleaving pixels
+                int lineSize = videoSizeToSend_X * bytesPerPixel;
                 // Packets carry whole lines only. With a 96-byte line, 1496 / 96 gives 15 lines
                 // per full packet, so the last packet carries 16 - 15 = 1 line.
                 int numLinesPerFullPacket = VIDEO_FRAME_PACKET_DATA_SIZE / lineSize;

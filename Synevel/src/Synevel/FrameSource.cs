@@ -325,38 +325,38 @@ namespace Synevel
                         currentFrame = new byte[faceTable.Faces.Count][];
                         int frameCounter = 0;
 
-                        int pos; //current position within the frame
+                        int planeStart;
                         localMac = string.Empty;
                         if (faceTable != null)
                         {
                             if (faceTable.Faces.Count > 0)
                             {                                
-                                foreach (FaceTable.FaceTableRecord x in faceTable.Faces)
+                                foreach (FaceTable.FaceTableRecord face in faceTable.Faces)
                                 {
                                     // One plane per LED position.
-                                    int ledCount = x.LedPositions.Count<LedBoard.LED_POSITION>();
-                                    currentFrame[frameCounter] = new byte[x.ModuleSizeX * x.ModuleSizeY * ledCount];
+                                    int ledCount = face.LedPositions.Count<LedBoard.LED_POSITION>();
+                                    currentFrame[frameCounter] = new byte[face.ModuleSizeX * face.ModuleSizeY * ledCount];
 
                                     // A face without devices keeps the address of the previous
                                     // face in localMac.
-                                    if (x.Devices.Count > 0) localMac = x.Devices[0].String;
+                                    if (face.Devices.Count > 0) localMac = face.Devices[0].String;
 
-                                    for (int i = 0; i < x.LedPositions.Length; i++)
+                                    for (int i = 0; i < face.LedPositions.Length; i++)
                                     {
                                         // Start of this position's plane. For 32x16 the planes
                                         // start at 0, 512 and 1024.
-                                        pos = i * x.ModuleSizeX * x.ModuleSizeY; //the index of each LED should have a whole copy of the module
-                                        for (int y = 0; y < x.ModuleSizeY; y++)
+                                        planeStart = i * face.ModuleSizeX * face.ModuleSizeY; //the index of each LED should have a whole copy of the module
+                                        for (int y = 0; y < face.ModuleSizeY; y++)
                                         {
-                                            for (int z = 0; z < x.ModuleSizeX; z++)
+                                            for (int x = 0; x < face.ModuleSizeX; x++)
                                             {
                                                 // Top row and left column are lit on red and blue
                                                 // positions, so adjacent modules show a border
                                                 // between them.
-                                                if ((z == 0 || y == 0) && (x.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.BLUE || x.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.RED))
-                                                    currentFrame[frameCounter][z + y * x.ModuleSizeX + pos] = brightness;
+                                                if ((x == 0 || y == 0) && (face.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.BLUE || face.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.RED))
+                                                    currentFrame[frameCounter][x + y * face.ModuleSizeX + planeStart] = brightness;
                                                 else
-                                                    currentFrame[frameCounter][z + y * x.ModuleSizeX + pos] = 0;
+                                                    currentFrame[frameCounter][x + y * face.ModuleSizeX + planeStart] = 0;
 
                                                 // The indexer throws KeyNotFoundException if the
                                                 // topology lacks this address. When there is no
@@ -364,15 +364,15 @@ namespace Synevel
                                                 // the outline.
                                                 if (spanningTreeTopology != null && spanningTreeTopology[localMac].Below == "00:00:00:00:00:00")
                                                 {
-                                                    if (y == x.ModuleSizeY - 1 && (x.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.BLUE || x.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.RED))
-                                                        currentFrame[frameCounter][z + y * x.ModuleSizeX + pos] = brightness;
+                                                    if (y == face.ModuleSizeY - 1 && (face.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.BLUE || face.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.RED))
+                                                        currentFrame[frameCounter][x + y * face.ModuleSizeX + planeStart] = brightness;
                                                 }
                                                 // When there is no module to the right, the right
                                                 // column is lit too.
                                                 if (spanningTreeTopology != null && spanningTreeTopology[localMac].Right == "00:00:00:00:00:00")
                                                 {
-                                                    if (z == x.ModuleSizeX - 1 && (x.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.BLUE || x.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.RED))
-                                                        currentFrame[frameCounter][z + y * x.ModuleSizeX + pos] = brightness;
+                                                    if (x == face.ModuleSizeX - 1 && (face.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.BLUE || face.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.RED))
+                                                        currentFrame[frameCounter][x + y * face.ModuleSizeX + planeStart] = brightness;
                                                 }
 
                                             }
@@ -381,7 +381,7 @@ namespace Synevel
 
                                     // Arrows are drawn over the border afterwards, so any pixel
                                     // they share ends up lit.
-                                    if (!string.IsNullOrEmpty(localMac)) InsertRootChild(localMac, x.ModuleSizeX, x.ModuleSizeY, x.LedPositions, ref currentFrame[frameCounter]);
+                                    if (!string.IsNullOrEmpty(localMac)) InsertRootChild(localMac, face.ModuleSizeX, face.ModuleSizeY, face.LedPositions, ref currentFrame[frameCounter]);
                                     frameCounter++;                                    
                                 }
                                 // Cached for the in-between ticks.
@@ -421,10 +421,10 @@ namespace Synevel
         /// </summary>
         private void InsertRootChild(string mac, int width, int height, LedBoard.LED_POSITION[] ledPositions, ref byte[] frame)
         {
-            int quarterWidth = 0, quarterHeight = 0, halfWidth, halfHeight, y;
+            int quarterWidth = 0, quarterHeight = 0, halfWidth, halfHeight, planeStart;
             // Set when any neighbour is missing, which means the module lies on an edge of the
             // wall. While it is set, spare arrows only go to sides with no neighbour.
-            bool debug = false;
+            bool onEdge = false;
             bool assigned = false;
             // Records what each side already holds, so later arrows pick a free side or one that
             // already has the same kind.
@@ -443,16 +443,16 @@ namespace Synevel
 
             if (spanningTreeTopology[mac].Below == "00:00:00:00:00:00" || spanningTreeTopology[mac].Above == "00:00:00:00:00:00" || spanningTreeTopology[mac].Left == "00:00:00:00:00:00" || spanningTreeTopology[mac].Right == "00:00:00:00:00:00")
             {
-                debug = true;
+                onEdge = true;
             }
 
             for (int i = 0; i < ledPositions.Length; i++)
             {
                 // Base of plane i, the same layout as in the caller.
-                y = i * width * height; //the index of each LED should have a whole copy of the module
-                for (int z = 0; z < height; z++)
+                planeStart = i * width * height; //the index of each LED should have a whole copy of the module
+                for (int y = 0; y < height; y++)
                 {
-                    for (int a = 0; a < width; a++)
+                    for (int x = 0; x < width; x++)
                     {
                         //The blue line goes from the source to the root
                         if (spanningTreeTopology[mac].Child == spanningTreeTopology[mac].Right && spanningTreeTopology[mac].Right != "00:00:00:00:00:00")
@@ -461,9 +461,9 @@ namespace Synevel
                             {
                                 // For 32x16 this lights row 8, columns 17 to 31, with arms at
                                 // column 30, rows 7 and 9, and column 29, rows 6 and 10.
-                                if (a > halfWidth && z == halfHeight) frame[a + z * width + y] = brightness;
-                                if (a == width - 2 && (z == halfHeight - 1 || z == halfHeight + 1)) frame[a + z * width + y] = brightness;
-                                if (a == width - 3 && (z == halfHeight - 2 || z == halfHeight + 2)) frame[a + z * width + y] = brightness;
+                                if (x > halfWidth && y == halfHeight) frame[x + y * width + planeStart] = brightness;
+                                if (x == width - 2 && (y == halfHeight - 1 || y == halfHeight + 1)) frame[x + y * width + planeStart] = brightness;
+                                if (x == width - 3 && (y == halfHeight - 2 || y == halfHeight + 2)) frame[x + y * width + planeStart] = brightness;
                             }
                             arrowTypes[ARROW_LOCATION.Right] = ARROW_TYPE.Standard;
                         }
@@ -474,9 +474,9 @@ namespace Synevel
                             // rootCheck set: only blue planes are drawn.
                             if (VerifyColor(mac, ledPositions[i].CircuitColor, true, false))
                             {
-                                if (a < halfWidth && z == halfHeight) frame[a + z * width + y] = brightness;
-                                if (a == 3 && (z == halfHeight - 1 || z == halfHeight + 1)) frame[a + z * width + y] = brightness;
-                                if (a == 2 && (z == halfHeight - 2 || z == halfHeight + 2)) frame[a + z * width + y] = brightness;
+                                if (x < halfWidth && y == halfHeight) frame[x + y * width + planeStart] = brightness;
+                                if (x == 3 && (y == halfHeight - 1 || y == halfHeight + 1)) frame[x + y * width + planeStart] = brightness;
+                                if (x == 2 && (y == halfHeight - 2 || y == halfHeight + 2)) frame[x + y * width + planeStart] = brightness;
                             }
                             arrowTypes[ARROW_LOCATION.Left] = ARROW_TYPE.Standard;
                         }
@@ -486,9 +486,9 @@ namespace Synevel
                         {
                             if (VerifyColor(mac, ledPositions[i].CircuitColor, false, false))
                             {
-                                if (a < halfWidth && a > 0 && z == halfHeight) frame[a + z * width + y] = brightness;
-                                if (a == 2 && (z == halfHeight - 1 || z == halfHeight + 1)) frame[a + z * width + y] = brightness;
-                                if (a == 3 && (z == halfHeight - 2 || z == halfHeight + 2)) frame[a + z * width + y] = brightness;
+                                if (x < halfWidth && x > 0 && y == halfHeight) frame[x + y * width + planeStart] = brightness;
+                                if (x == 2 && (y == halfHeight - 1 || y == halfHeight + 1)) frame[x + y * width + planeStart] = brightness;
+                                if (x == 3 && (y == halfHeight - 2 || y == halfHeight + 2)) frame[x + y * width + planeStart] = brightness;
                             }
                             arrowTypes[ARROW_LOCATION.Left] = ARROW_TYPE.Standard;
                         }
@@ -498,9 +498,9 @@ namespace Synevel
                         {
                             if (VerifyColor(mac, ledPositions[i].CircuitColor, true, false))
                             {
-                                if (a > halfWidth && z == halfHeight) frame[a + z * width + y] = brightness;
-                                if (a == width - 3 && (z == halfHeight - 1 || z == halfHeight + 1)) frame[a + z * width + y] = brightness;
-                                if (a == width - 2 && (z == halfHeight - 2 || z == halfHeight + 2)) frame[a + z * width + y] = brightness;
+                                if (x > halfWidth && y == halfHeight) frame[x + y * width + planeStart] = brightness;
+                                if (x == width - 3 && (y == halfHeight - 1 || y == halfHeight + 1)) frame[x + y * width + planeStart] = brightness;
+                                if (x == width - 2 && (y == halfHeight - 2 || y == halfHeight + 2)) frame[x + y * width + planeStart] = brightness;
                             }
                             arrowTypes[ARROW_LOCATION.Right] = ARROW_TYPE.Standard;
                         }
@@ -510,9 +510,9 @@ namespace Synevel
                         {
                             if (VerifyColor(mac, ledPositions[i].CircuitColor, false, false))
                             {
-                                if (a == halfWidth && z > halfHeight) frame[a + z * width + y] = brightness;
-                                if (z == height - 2 && (a == halfWidth - 1 || a == halfWidth + 1)) frame[a + z * width + y] = brightness;
-                                if (z == height - 3 && (a == halfWidth - 2 || a == halfWidth + 2)) frame[a + z * width + y] = brightness;
+                                if (x == halfWidth && y > halfHeight) frame[x + y * width + planeStart] = brightness;
+                                if (y == height - 2 && (x == halfWidth - 1 || x == halfWidth + 1)) frame[x + y * width + planeStart] = brightness;
+                                if (y == height - 3 && (x == halfWidth - 2 || x == halfWidth + 2)) frame[x + y * width + planeStart] = brightness;
                             }
                             arrowTypes[ARROW_LOCATION.Bottom] = ARROW_TYPE.Standard;
                         }
@@ -522,9 +522,9 @@ namespace Synevel
                         {
                             if (VerifyColor(mac, ledPositions[i].CircuitColor, true, false))
                             {
-                                if (a == halfWidth && z < halfHeight) frame[a + z * width + y] = brightness;
-                                if (z == 3 && (a == halfWidth - 1 || a == halfWidth + 1)) frame[a + z * width + y] = brightness;
-                                if (z == 2 && (a == halfWidth - 2 || a == halfWidth + 2)) frame[a + z * width + y] = brightness;
+                                if (x == halfWidth && y < halfHeight) frame[x + y * width + planeStart] = brightness;
+                                if (y == 3 && (x == halfWidth - 1 || x == halfWidth + 1)) frame[x + y * width + planeStart] = brightness;
+                                if (y == 2 && (x == halfWidth - 2 || x == halfWidth + 2)) frame[x + y * width + planeStart] = brightness;
                             }
                             arrowTypes[ARROW_LOCATION.Top] = ARROW_TYPE.Standard;
                         }
@@ -534,9 +534,9 @@ namespace Synevel
                         {
                             if (VerifyColor(mac, ledPositions[i].CircuitColor, false, false))
                             {
-                                if (a == halfWidth && z < halfHeight) frame[a + z * width + y] = brightness;
-                                if (z == 2 && (a == halfWidth - 1 || a == halfWidth + 1)) frame[a + z * width + y] = brightness;
-                                if (z == 3 && (a == halfWidth - 2 || a == halfWidth + 2)) frame[a + z * width + y] = brightness;
+                                if (x == halfWidth && y < halfHeight) frame[x + y * width + planeStart] = brightness;
+                                if (y == 2 && (x == halfWidth - 1 || x == halfWidth + 1)) frame[x + y * width + planeStart] = brightness;
+                                if (y == 3 && (x == halfWidth - 2 || x == halfWidth + 2)) frame[x + y * width + planeStart] = brightness;
                             }
                             arrowTypes[ARROW_LOCATION.Top] = ARROW_TYPE.Standard;
                         }
@@ -546,9 +546,9 @@ namespace Synevel
                         {
                             if (VerifyColor(mac, ledPositions[i].CircuitColor, true, false))
                             {
-                                if (a == halfWidth && z > halfHeight) frame[a + z * width + y] = brightness;
-                                if (z == height - 3 && (a == halfWidth - 1 || a == halfWidth + 1)) frame[a + z * width + y] = brightness;
-                                if (z == height - 2 && (a == halfWidth - 2 || a == halfWidth + 2)) frame[a + z * width + y] = brightness;
+                                if (x == halfWidth && y > halfHeight) frame[x + y * width + planeStart] = brightness;
+                                if (y == height - 3 && (x == halfWidth - 1 || x == halfWidth + 1)) frame[x + y * width + planeStart] = brightness;
+                                if (y == height - 2 && (x == halfWidth - 2 || x == halfWidth + 2)) frame[x + y * width + planeStart] = brightness;
                             }
                             arrowTypes[ARROW_LOCATION.Bottom] = ARROW_TYPE.Standard;
                         }
@@ -560,52 +560,52 @@ namespace Synevel
                         {
                             assigned = false;
                             //draw a child line to where it needs to go
-                            if (assigned == false && (spanningTreeTopology[mac].Above == "00:00:00:00:00:00" || debug == false) &&
+                            if (assigned == false && (spanningTreeTopology[mac].Above == "00:00:00:00:00:00" || onEdge == false) &&
                                 (arrowTypes[ARROW_LOCATION.Top] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Top] == ARROW_TYPE.Child))
                             {
                                 if (VerifyColor(mac, ledPositions[i].CircuitColor, false, true))
                                 {
                                     // For 32x16 this is column 16, rows 5 to 7, with arms on rows
                                     // 6 and 7.
-                                    if (a == halfWidth && z > quarterHeight && z < halfHeight) frame[a + z * width + y] = brightness;
-                                    if (z == quarterHeight + 2 && (a == halfWidth - 1 || a == halfWidth + 1)) frame[a + z * width + y] = brightness;
-                                    if (z == quarterHeight + 3 && (a == halfWidth - 2 || a == halfWidth + 2)) frame[a + z * width + y] = brightness;
+                                    if (x == halfWidth && y > quarterHeight && y < halfHeight) frame[x + y * width + planeStart] = brightness;
+                                    if (y == quarterHeight + 2 && (x == halfWidth - 1 || x == halfWidth + 1)) frame[x + y * width + planeStart] = brightness;
+                                    if (y == quarterHeight + 3 && (x == halfWidth - 2 || x == halfWidth + 2)) frame[x + y * width + planeStart] = brightness;
                                 }
                                 arrowTypes[ARROW_LOCATION.Top] = ARROW_TYPE.Child;
                                 assigned = true;
                             }
-                            if (assigned == false && (spanningTreeTopology[mac].Below == "00:00:00:00:00:00" || debug == false) &&
+                            if (assigned == false && (spanningTreeTopology[mac].Below == "00:00:00:00:00:00" || onEdge == false) &&
                                 (arrowTypes[ARROW_LOCATION.Bottom] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Bottom] == ARROW_TYPE.Child))
                             {
                                 if (VerifyColor(mac, ledPositions[i].CircuitColor, false, true))
                                 {
-                                    if (a == halfWidth && z < quarterHeight + halfHeight && z > halfHeight) frame[a + z * width + y] = brightness;
-                                    if (z == quarterHeight + halfHeight - 2 && (a == halfWidth - 1 || a == halfWidth + 1)) frame[a + z * width + y] = brightness;
-                                    if (z == quarterHeight + halfHeight - 3 && (a == halfWidth - 2 || a == halfWidth + 2)) frame[a + z * width + y] = brightness;
+                                    if (x == halfWidth && y < quarterHeight + halfHeight && y > halfHeight) frame[x + y * width + planeStart] = brightness;
+                                    if (y == quarterHeight + halfHeight - 2 && (x == halfWidth - 1 || x == halfWidth + 1)) frame[x + y * width + planeStart] = brightness;
+                                    if (y == quarterHeight + halfHeight - 3 && (x == halfWidth - 2 || x == halfWidth + 2)) frame[x + y * width + planeStart] = brightness;
                                 }
                                 arrowTypes[ARROW_LOCATION.Bottom] = ARROW_TYPE.Child;
                                 assigned = true;
                             }
-                            if (assigned == false && (spanningTreeTopology[mac].Left == "00:00:00:00:00:00" || debug == false) &&
+                            if (assigned == false && (spanningTreeTopology[mac].Left == "00:00:00:00:00:00" || onEdge == false) &&
                                 (arrowTypes[ARROW_LOCATION.Left] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Left] == ARROW_TYPE.Child))
                             {
                                 if (VerifyColor(mac, ledPositions[i].CircuitColor, false, true))
                                 {
-                                    if (a > quarterWidth && a < halfWidth && z == halfHeight) frame[a + z * width + y] = brightness;
-                                    if (a == quarterWidth + 2 && (z == halfHeight - 1 || z == halfHeight + 1)) frame[a + z * width + y] = brightness;
-                                    if (a == quarterWidth + 3 && (z == halfHeight - 2 || z == halfHeight + 2)) frame[a + z * width + y] = brightness;
+                                    if (x > quarterWidth && x < halfWidth && y == halfHeight) frame[x + y * width + planeStart] = brightness;
+                                    if (x == quarterWidth + 2 && (y == halfHeight - 1 || y == halfHeight + 1)) frame[x + y * width + planeStart] = brightness;
+                                    if (x == quarterWidth + 3 && (y == halfHeight - 2 || y == halfHeight + 2)) frame[x + y * width + planeStart] = brightness;
                                 }
                                 arrowTypes[ARROW_LOCATION.Left] = ARROW_TYPE.Child;
                                 assigned = true;
                             }
-                            if (assigned == false && ((spanningTreeTopology[mac].Right == "00:00:00:00:00:00" || debug == false) &&
+                            if (assigned == false && ((spanningTreeTopology[mac].Right == "00:00:00:00:00:00" || onEdge == false) &&
                                 (arrowTypes[ARROW_LOCATION.Right] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Right] == ARROW_TYPE.Child)))
                             {
                                 if (VerifyColor(mac, ledPositions[i].CircuitColor, false, true))
                                 {
-                                    if (a < quarterWidth + halfWidth && a > halfWidth && z == halfHeight) frame[a + z * width + y] = brightness;
-                                    if (a == quarterWidth + halfWidth - 2 && (z == halfHeight - 1 || z == halfHeight + 1)) frame[a + z * width + y] = brightness;
-                                    if (a == quarterWidth + halfWidth - 3 && (z == halfHeight - 2 || z == halfHeight + 2)) frame[a + z * width + y] = brightness;
+                                    if (x < quarterWidth + halfWidth && x > halfWidth && y == halfHeight) frame[x + y * width + planeStart] = brightness;
+                                    if (x == quarterWidth + halfWidth - 2 && (y == halfHeight - 1 || y == halfHeight + 1)) frame[x + y * width + planeStart] = brightness;
+                                    if (x == quarterWidth + halfWidth - 3 && (y == halfHeight - 2 || y == halfHeight + 2)) frame[x + y * width + planeStart] = brightness;
                                 }
                                 arrowTypes[ARROW_LOCATION.Right] = ARROW_TYPE.Child;
                                 assigned = true;
@@ -620,52 +620,52 @@ namespace Synevel
                             {
                                 assigned = false;
                                 //draw a root line to where it needs to go
-                                if (assigned == false && (spanningTreeTopology[mac].Above == "00:00:00:00:00:00" || debug == false) &&
+                                if (assigned == false && (spanningTreeTopology[mac].Above == "00:00:00:00:00:00" || onEdge == false) &&
                                     (arrowTypes[ARROW_LOCATION.Top] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Top] == ARROW_TYPE.Root))
                                 {
                                     if (VerifyColor(mac, ledPositions[i].CircuitColor, false, true))
                                     {
-                                        if (a == halfWidth && z > quarterHeight && z < halfHeight) frame[a + z * width + y] = brightness;
+                                        if (x == halfWidth && y > quarterHeight && y < halfHeight) frame[x + y * width + planeStart] = brightness;
                                         // The chevron offsets are swapped compared with the child
                                         // arrow, so the head points the other way.
-                                        if (z == quarterHeight + 3 && (a == halfWidth - 1 || a == halfWidth + 1)) frame[a + z * width + y] = brightness;
-                                        if (z == quarterHeight + 2 && (a == halfWidth - 2 || a == halfWidth + 2)) frame[a + z * width + y] = brightness;
+                                        if (y == quarterHeight + 3 && (x == halfWidth - 1 || x == halfWidth + 1)) frame[x + y * width + planeStart] = brightness;
+                                        if (y == quarterHeight + 2 && (x == halfWidth - 2 || x == halfWidth + 2)) frame[x + y * width + planeStart] = brightness;
                                     }
                                     arrowTypes[ARROW_LOCATION.Top] = ARROW_TYPE.Root;
                                     assigned = true;
                                 }
-                                if (assigned == false && (spanningTreeTopology[mac].Below == "00:00:00:00:00:00" || debug == false) &&
+                                if (assigned == false && (spanningTreeTopology[mac].Below == "00:00:00:00:00:00" || onEdge == false) &&
                                     (arrowTypes[ARROW_LOCATION.Bottom] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Bottom] == ARROW_TYPE.Root))
                                 {
                                     if (VerifyColor(mac, ledPositions[i].CircuitColor, false, true))
                                     {
-                                        if (a == halfWidth && z < quarterHeight + halfHeight && z > halfHeight) frame[a + z * width + y] = brightness;
-                                        if (z == quarterHeight + halfHeight - 3 && (a == halfWidth - 1 || a == halfWidth + 1)) frame[a + z * width + y] = brightness;
-                                        if (z == quarterHeight + halfHeight - 2 && (a == halfWidth - 2 || a == halfWidth + 2)) frame[a + z * width + y] = brightness;
+                                        if (x == halfWidth && y < quarterHeight + halfHeight && y > halfHeight) frame[x + y * width + planeStart] = brightness;
+                                        if (y == quarterHeight + halfHeight - 3 && (x == halfWidth - 1 || x == halfWidth + 1)) frame[x + y * width + planeStart] = brightness;
+                                        if (y == quarterHeight + halfHeight - 2 && (x == halfWidth - 2 || x == halfWidth + 2)) frame[x + y * width + planeStart] = brightness;
                                     }
                                     arrowTypes[ARROW_LOCATION.Bottom] = ARROW_TYPE.Root;
                                     assigned = true;
                                 }
-                                if (assigned == false && (spanningTreeTopology[mac].Left == "00:00:00:00:00:00" || debug == false) &&
+                                if (assigned == false && (spanningTreeTopology[mac].Left == "00:00:00:00:00:00" || onEdge == false) &&
                                     (arrowTypes[ARROW_LOCATION.Left] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Left] == ARROW_TYPE.Root))
                                 {
                                     if (VerifyColor(mac, ledPositions[i].CircuitColor, false, true))
                                     {
-                                        if (a > quarterWidth && a < halfWidth && z == halfHeight) frame[a + z * width + y] = brightness;
-                                        if (a == quarterWidth + 3 && (z == halfHeight - 1 || z == halfHeight + 1)) frame[a + z * width + y] = brightness;
-                                        if (a == quarterWidth + 2 && (z == halfHeight - 2 || z == halfHeight + 2)) frame[a + z * width + y] = brightness;
+                                        if (x > quarterWidth && x < halfWidth && y == halfHeight) frame[x + y * width + planeStart] = brightness;
+                                        if (x == quarterWidth + 3 && (y == halfHeight - 1 || y == halfHeight + 1)) frame[x + y * width + planeStart] = brightness;
+                                        if (x == quarterWidth + 2 && (y == halfHeight - 2 || y == halfHeight + 2)) frame[x + y * width + planeStart] = brightness;
                                     }
                                     arrowTypes[ARROW_LOCATION.Left] = ARROW_TYPE.Root;
                                     assigned = true;
                                 }
-                                if (assigned == false && ((spanningTreeTopology[mac].Right == "00:00:00:00:00:00" || debug == false) &&
+                                if (assigned == false && ((spanningTreeTopology[mac].Right == "00:00:00:00:00:00" || onEdge == false) &&
                                     (arrowTypes[ARROW_LOCATION.Right] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Right] == ARROW_TYPE.Root)))
                                 {
                                     if (VerifyColor(mac, ledPositions[i].CircuitColor, false, true))
                                     {
-                                        if (a < quarterWidth + halfWidth && a > halfWidth && z == halfHeight) frame[a + z * width + y] = brightness;
-                                        if (a == quarterWidth + halfWidth - 3 && (z == halfHeight - 1 || z == halfHeight + 1)) frame[a + z * width + y] = brightness;
-                                        if (a == quarterWidth + halfWidth - 2 && (z == halfHeight - 2 || z == halfHeight + 2)) frame[a + z * width + y] = brightness;
+                                        if (x < quarterWidth + halfWidth && x > halfWidth && y == halfHeight) frame[x + y * width + planeStart] = brightness;
+                                        if (x == quarterWidth + halfWidth - 3 && (y == halfHeight - 1 || y == halfHeight + 1)) frame[x + y * width + planeStart] = brightness;
+                                        if (x == quarterWidth + halfWidth - 2 && (y == halfHeight - 2 || y == halfHeight + 2)) frame[x + y * width + planeStart] = brightness;
                                     }
                                     arrowTypes[ARROW_LOCATION.Right] = ARROW_TYPE.Root;
                                     assigned = true;
@@ -676,36 +676,36 @@ namespace Synevel
                         if (spanningTreeTopology[mac].Root == "00:18:B7:DD:DD:DD" || !spanningTreeTopology[mac].Root.Contains("00:18:B7"))
                         {
                             assigned = false;
-                            if (assigned == false && (spanningTreeTopology[mac].Above == "00:00:00:00:00:00" || debug == false) &&
+                            if (assigned == false && (spanningTreeTopology[mac].Above == "00:00:00:00:00:00" || onEdge == false) &&
                                 (arrowTypes[ARROW_LOCATION.Top] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Top] == ARROW_TYPE.Source))
                             {
-                                if (a == halfWidth && z < halfHeight && z > 0) frame[a + z * width + y] = brightness;
-                                if (z == 3 && (a == halfWidth - 1 || a == halfWidth + 1)) frame[a + z * width + y] = brightness;
-                                if (z == 2 && (a == halfWidth - 2 || a == halfWidth + 2)) frame[a + z * width + y] = brightness;
+                                if (x == halfWidth && y < halfHeight && y > 0) frame[x + y * width + planeStart] = brightness;
+                                if (y == 3 && (x == halfWidth - 1 || x == halfWidth + 1)) frame[x + y * width + planeStart] = brightness;
+                                if (y == 2 && (x == halfWidth - 2 || x == halfWidth + 2)) frame[x + y * width + planeStart] = brightness;
                                 assigned = true;
                             }
-                            if (assigned == false && (spanningTreeTopology[mac].Below == "00:00:00:00:00:00" || debug == false) &&
+                            if (assigned == false && (spanningTreeTopology[mac].Below == "00:00:00:00:00:00" || onEdge == false) &&
                                 (arrowTypes[ARROW_LOCATION.Bottom] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Bottom] == ARROW_TYPE.Source))
                             {
-                                if (a == halfWidth && z > halfHeight) frame[a + z * width + y] = brightness;
-                                if (z == height - 3 && (a == halfWidth - 1 || a == halfWidth + 1)) frame[a + z * width + y] = brightness;
-                                if (z == height - 2 && (a == halfWidth - 2 || a == halfWidth + 2)) frame[a + z * width + y] = brightness;
+                                if (x == halfWidth && y > halfHeight) frame[x + y * width + planeStart] = brightness;
+                                if (y == height - 3 && (x == halfWidth - 1 || x == halfWidth + 1)) frame[x + y * width + planeStart] = brightness;
+                                if (y == height - 2 && (x == halfWidth - 2 || x == halfWidth + 2)) frame[x + y * width + planeStart] = brightness;
                                 assigned = true;
                             }
-                            if (assigned == false && (spanningTreeTopology[mac].Left == "00:00:00:00:00:00" || debug == false) &&
+                            if (assigned == false && (spanningTreeTopology[mac].Left == "00:00:00:00:00:00" || onEdge == false) &&
                                 (arrowTypes[ARROW_LOCATION.Left] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Left] == ARROW_TYPE.Source))
                             {
-                                if (a < halfWidth && z == halfHeight) frame[a + z * width + y] = brightness;
-                                if (a == 3 && (z == halfHeight - 1 || z == halfHeight + 1)) frame[a + z * width + y] = brightness;
-                                if (a == 2 && (z == halfHeight - 2 || z == halfHeight + 2)) frame[a + z * width + y] = brightness;
+                                if (x < halfWidth && y == halfHeight) frame[x + y * width + planeStart] = brightness;
+                                if (x == 3 && (y == halfHeight - 1 || y == halfHeight + 1)) frame[x + y * width + planeStart] = brightness;
+                                if (x == 2 && (y == halfHeight - 2 || y == halfHeight + 2)) frame[x + y * width + planeStart] = brightness;
                                 assigned = true;
                             }
-                            if (assigned == false && ((spanningTreeTopology[mac].Right == "00:00:00:00:00:00" || debug == false) &&
+                            if (assigned == false && ((spanningTreeTopology[mac].Right == "00:00:00:00:00:00" || onEdge == false) &&
                                 (arrowTypes[ARROW_LOCATION.Right] == ARROW_TYPE.Unassigned || arrowTypes[ARROW_LOCATION.Right] == ARROW_TYPE.Source)))
                             {
-                                if (a > halfWidth && z == halfHeight) frame[a + z * width + y] = brightness;
-                                if (a == width - 3 && (z == halfHeight - 1 || z == halfHeight + 1)) frame[a + z * width + y] = brightness;
-                                if (a == width - 2 && (z == halfHeight - 2 || z == halfHeight + 2)) frame[a + z * width + y] = brightness;
+                                if (x > halfWidth && y == halfHeight) frame[x + y * width + planeStart] = brightness;
+                                if (x == width - 3 && (y == halfHeight - 1 || y == halfHeight + 1)) frame[x + y * width + planeStart] = brightness;
+                                if (x == width - 2 && (y == halfHeight - 2 || y == halfHeight + 2)) frame[x + y * width + planeStart] = brightness;
                                 assigned = true;
                             }
                         }
@@ -720,7 +720,7 @@ namespace Synevel
                                 if (ledPositions[i].CircuitColor == LedBoard.LED_COLOR.RED)
                                 {
                                     // For 32x16 this is columns 15 to 17 and rows 5 to 7.
-                                    if (a > halfWidth - 2 && a < halfWidth + 2 && z < halfHeight && z > halfHeight - 4) frame[a + z * width + y] = brightness;
+                                    if (x > halfWidth - 2 && x < halfWidth + 2 && y < halfHeight && y > halfHeight - 4) frame[x + y * width + planeStart] = brightness;
                                 }
                                 arrowTypes[ARROW_LOCATION.Top] = ARROW_TYPE.End;
                                 assigned = true;
@@ -729,7 +729,7 @@ namespace Synevel
                             {
                                 if (ledPositions[i].CircuitColor == LedBoard.LED_COLOR.RED)
                                 {
-                                    if (a > halfWidth - 2 && a < halfWidth + 2 && z > halfHeight && z < halfHeight + 4) frame[a + z * width + y] = brightness;
+                                    if (x > halfWidth - 2 && x < halfWidth + 2 && y > halfHeight && y < halfHeight + 4) frame[x + y * width + planeStart] = brightness;
                                 }
                                 arrowTypes[ARROW_LOCATION.Bottom] = ARROW_TYPE.End;
                                 assigned = true;
@@ -738,7 +738,7 @@ namespace Synevel
                             {
                                 if (ledPositions[i].CircuitColor == LedBoard.LED_COLOR.RED)
                                 {
-                                    if (a < halfWidth && a > halfWidth - 4 && z > halfHeight - 2 && z < halfHeight + 2) frame[a + z * width + y] = brightness;
+                                    if (x < halfWidth && x > halfWidth - 4 && y > halfHeight - 2 && y < halfHeight + 2) frame[x + y * width + planeStart] = brightness;
                                 }
                                 arrowTypes[ARROW_LOCATION.Left] = ARROW_TYPE.End;
                                 assigned = true;
@@ -747,7 +747,7 @@ namespace Synevel
                             {
                                 if (ledPositions[i].CircuitColor == LedBoard.LED_COLOR.RED)
                                 {
-                                    if (a > halfWidth && a < halfWidth + 4 && z > halfHeight - 2 && z < halfHeight + 2) frame[a + z * width + y] = brightness;
+                                    if (x > halfWidth && x < halfWidth + 4 && y > halfHeight - 2 && y < halfHeight + 2) frame[x + y * width + planeStart] = brightness;
                                 }
                                 arrowTypes[ARROW_LOCATION.Right] = ARROW_TYPE.End;
                                 assigned = true;
@@ -936,33 +936,33 @@ namespace Synevel
                         if (faceTable.Faces.Count > 0)
                         {
 
-                            foreach (FaceTable.FaceTableRecord x in faceTable.Faces)
+                            foreach (FaceTable.FaceTableRecord face in faceTable.Faces)
                             {
                                 pos = 0; //the index of each LED should have a whole copy of the module
-                                int ledCount = x.LedPositions.Count<LedBoard.LED_POSITION>();
+                                int ledCount = face.LedPositions.Count<LedBoard.LED_POSITION>();
                                 //If the data mode is 16 bit, the array needs to be twice as big
-                                if((x.DataMode & 0x03)==0x03)
+                                if((face.DataMode & 0x03)==0x03)
                                     ledCount*=2;
-                                currentFrame[frameCounter] = new byte[x.ModuleSizeX * x.ModuleSizeY * ledCount];
+                                currentFrame[frameCounter] = new byte[face.ModuleSizeX * face.ModuleSizeY * ledCount];
 
                                 //Fill the data of the parent module
-                                foreach (LedBoard.LED_POSITION position in x.LedPositions)
+                                foreach (LedBoard.LED_POSITION position in face.LedPositions)
                                 {
                                     //Determine what the correction should be
                                     correctionValue = 0;
-                                    if (x.Devices.Count > 0)
-                                        if (moduleCorrectionData.ContainsKey(x.Devices[0].String))
+                                    if (face.Devices.Count > 0)
+                                        if (moduleCorrectionData.ContainsKey(face.Devices[0].String))
                                         {
                                             if (position.CircuitColor == LedBoard.LED_COLOR.RED)
-                                                correctionValue = moduleCorrectionData[x.Devices[0].String].Red;
+                                                correctionValue = moduleCorrectionData[face.Devices[0].String].Red;
                                             else if (position.CircuitColor == LedBoard.LED_COLOR.BLUE)
-                                                correctionValue = moduleCorrectionData[x.Devices[0].String].Blue;
+                                                correctionValue = moduleCorrectionData[face.Devices[0].String].Blue;
                                             else if (position.CircuitColor == LedBoard.LED_COLOR.GREEN)
-                                                correctionValue = moduleCorrectionData[x.Devices[0].String].Green;
+                                                correctionValue = moduleCorrectionData[face.Devices[0].String].Green;
                                         }
-                                    for (int y = 0; y < x.ModuleSizeY; y++)
+                                    for (int y = 0; y < face.ModuleSizeY; y++)
                                     {
-                                        for (int z = 0; z < x.ModuleSizeX; z++)
+                                        for (int x = 0; x < face.ModuleSizeX; x++)
                                         {
                                             if ((patternCount % 4 == 0 && position.CircuitColor == LedBoard.LED_COLOR.RED) ||
                                                 (patternCount % 4 == 1 && position.CircuitColor == LedBoard.LED_COLOR.GREEN) ||
@@ -976,13 +976,13 @@ namespace Synevel
                                                 // 23 and low byte 10. A stored 200 reads as -56,
                                                 // giving factor 456/512.
                                                 currentFrame[frameCounter][pos++] = (byte)((int)(ushort.MaxValue * BrightnessPercentage / 100.0f * ((512.0f+(sbyte)correctionValue) / 512.0f))>>8);
-                                                if ((x.DataMode & 0x03) == 0x03)
+                                                if ((face.DataMode & 0x03) == 0x03)
                                                     currentFrame[frameCounter][pos++] = (byte)((int)(ushort.MaxValue * BrightnessPercentage / 100.0f * ((512.0f + (sbyte)correctionValue) / 512.0f)) & 0xFF);
                                             }
                                             else
                                             {
                                                 currentFrame[frameCounter][pos++] = 0;
-                                                if ((x.DataMode & 0x03) == 0x03)
+                                                if ((face.DataMode & 0x03) == 0x03)
                                                     currentFrame[frameCounter][pos++] = 0;
                                             }
                                         }
@@ -1015,46 +1015,46 @@ namespace Synevel
 
                     string localMac;
                     localMac = string.Empty;
-                    int faceEnd = 0;
+                    int planeStart = 0;
                     if (faceTable != null)
                     {
                         if (faceTable.Faces.Count > 0)
                         {
-                            foreach (FaceTable.FaceTableRecord x in faceTable.Faces)
+                            foreach (FaceTable.FaceTableRecord face in faceTable.Faces)
                             {
-                                int ledColors = x.LedPositions.Count<LedBoard.LED_POSITION>();
-                                currentFrame[frameCounter] = new byte[x.ModuleSizeX * x.ModuleSizeY * ledColors];
+                                int ledCount = face.LedPositions.Count<LedBoard.LED_POSITION>();
+                                currentFrame[frameCounter] = new byte[face.ModuleSizeX * face.ModuleSizeY * ledCount];
 
-                                if (x.Devices.Count > 0) localMac = x.Devices[0].String;
-                                for (int i = 0; i < ledColors; i++)
+                                if (face.Devices.Count > 0) localMac = face.Devices[0].String;
+                                for (int i = 0; i < ledCount; i++)
                                 {
-                                    faceEnd = i * x.ModuleSizeX * x.ModuleSizeY; //the index of each LED should have a whole copy of the module
-                                    for (int y = 0; y < x.ModuleSizeY; y++)
+                                    planeStart = i * face.ModuleSizeX * face.ModuleSizeY; //the index of each LED should have a whole copy of the module
+                                    for (int y = 0; y < face.ModuleSizeY; y++)
                                     {
-                                        for (int z = 0; z < x.ModuleSizeX; z++)
+                                        for (int x = 0; x < face.ModuleSizeX; x++)
                                         {
                                             // Border is drawn in red planes only. Bottom and right
                                             // edges are added where the face's device has no
                                             // neighbour, as in the topology view.
-                                            if ((z == 0 || y == 0) && x.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.RED)
-                                                currentFrame[frameCounter][z + y * x.ModuleSizeX + faceEnd] = brightness;
+                                            if ((x == 0 || y == 0) && face.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.RED)
+                                                currentFrame[frameCounter][x + y * face.ModuleSizeX + planeStart] = brightness;
                                             else
-                                                currentFrame[frameCounter][z + y * x.ModuleSizeX + faceEnd] = 0;
-                                            if(spanningTreeTopology!=null && x.Devices.Count > 0 && spanningTreeTopology[localMac].Below=="00:00:00:00:00:00")
+                                                currentFrame[frameCounter][x + y * face.ModuleSizeX + planeStart] = 0;
+                                            if(spanningTreeTopology!=null && face.Devices.Count > 0 && spanningTreeTopology[localMac].Below=="00:00:00:00:00:00")
                                             {
-                                                if (y == x.ModuleSizeY - 1 && x.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.RED)
-                                                    currentFrame[frameCounter][z + y * x.ModuleSizeX + faceEnd] = brightness;
+                                                if (y == face.ModuleSizeY - 1 && face.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.RED)
+                                                    currentFrame[frameCounter][x + y * face.ModuleSizeX + planeStart] = brightness;
                                             }
-                                            if(spanningTreeTopology!=null && x.Devices.Count > 0 && spanningTreeTopology[localMac].Right == "00:00:00:00:00:00")
+                                            if(spanningTreeTopology!=null && face.Devices.Count > 0 && spanningTreeTopology[localMac].Right == "00:00:00:00:00:00")
                                             {
-                                                if (z == x.ModuleSizeX - 1 && x.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.RED)
-                                                    currentFrame[frameCounter][z + y * x.ModuleSizeX + faceEnd] = brightness;
+                                                if (x == face.ModuleSizeX - 1 && face.LedPositions[i].CircuitColor == LedBoard.LED_COLOR.RED)
+                                                    currentFrame[frameCounter][x + y * face.ModuleSizeX + planeStart] = brightness;
                                             }
                                         }
                                     }                                                                    
                                 }
                                 //Draw the text after the status information has been built
-                                if (x.Devices.Count > 0) InsertString(x.Devices[0].String.Substring(12), x.ModuleSizeX, x.ModuleSizeY, ledColors, ref currentFrame[frameCounter]);
+                                if (face.Devices.Count > 0) InsertString(face.Devices[0].String.Substring(12), face.ModuleSizeX, face.ModuleSizeY, ledCount, ref currentFrame[frameCounter]);
                                 frameCounter++;
                             }
                             previousFrame = currentFrame;
@@ -1354,7 +1354,7 @@ namespace Synevel
             {
                 lock(currentFrame)
                 {
-                    int i, x, y, z, j; //counters
+                    int i, index, pos, x, y; //counters
                     //Rebuild frame
                     currentFrame = new byte[faceTable.Faces.Count][];
                     i = 0;
@@ -1368,37 +1368,37 @@ namespace Synevel
                                 if ((face.DataMode&0x1C) == 0x0C)
                                 {
                                     currentFrame[i] = new byte[frameWidth * frameHeight * 3];
-                                    for (x = 0; x < currentFrame[i].Length; x++)
+                                    for (index = 0; index < currentFrame[i].Length; index++)
                                     {
                                         // Lights one byte in three, moving by one each tick. Every
                                         // fourth tick lights all bytes and resets the counter.
-                                        switch ((x + patternCount) % 3)
+                                        switch ((index + patternCount) % 3)
                                         {
                                             case 0:
-                                                currentFrame[i][x] = 0xFF;
+                                                currentFrame[i][index] = 0xFF;
                                                 break;
                                             default:
-                                                currentFrame[i][x] = 0x00;
+                                                currentFrame[i][index] = 0x00;
                                                 break;
                                         }
                                         if (patternCount % 4 == 0)
-                                            currentFrame[i][x] = 0xFF;
+                                            currentFrame[i][index] = 0xFF;
                                     }
                                     if (patternCount % 4 == 0)
                                         patternCount = 0;
                                 }
                                 else if ((face.DataMode & 0x1C) == 0x1C)
                                 {
-                                    y = 0;
+                                    pos = 0;
                                     int ledCount = face.LedPositions.Count<LedBoard.LED_POSITION>();
                                     if ((face.DataMode & 0x03) == 0x03)
                                         ledCount *= 2;
                                     currentFrame[i] = new byte[face.ModuleSizeX * face.ModuleSizeY * ledCount];
                                     foreach (LedBoard.LED_POSITION position in face.LedPositions)
                                     {
-                                        for (z = 0; z < face.ModuleSizeX; z++)
+                                        for (x = 0; x < face.ModuleSizeX; x++)
                                         {
-                                            for (j = 0; j < face.ModuleSizeY; j++)
+                                            for (y = 0; y < face.ModuleSizeY; y++)
                                             {
                                                 // The cycle is LedPositions.Length+1 steps long.
                                                 // With 3 circuits: on step 0 (counts 4, 8 and so on)
@@ -1406,21 +1406,21 @@ namespace Synevel
                                                 // circuit whose number adds to a multiple of 4.
                                                 if (((patternCount + face.LedPositions.Length) % (face.LedPositions.Length + 1)) == 0)
                                                 {
-                                                    currentFrame[i][y++] = 0xFF;
+                                                    currentFrame[i][pos++] = 0xFF;
                                                     if ((face.DataMode & 0x03) == 0x03)
-                                                        currentFrame[i][y++] = 0xFF;
+                                                        currentFrame[i][pos++] = 0xFF;
                                                 }
                                                 else if (((patternCount + position.CircuitNumber) % (face.LedPositions.Length + 1)) == 0)
                                                 {
-                                                    currentFrame[i][y++] = 0xFF;
+                                                    currentFrame[i][pos++] = 0xFF;
                                                     if ((face.DataMode & 0x03) == 0x03)
-                                                        currentFrame[i][y++] = 0xFF;
+                                                        currentFrame[i][pos++] = 0xFF;
                                                 }
                                                 else
                                                 {
-                                                    currentFrame[i][y++] = 0x00;
+                                                    currentFrame[i][pos++] = 0x00;
                                                     if ((face.DataMode & 0x03) == 0x03)
-                                                        currentFrame[i][y++] = 0x00;
+                                                        currentFrame[i][pos++] = 0x00;
                                                 }
                                             }
                                         }
@@ -1461,7 +1461,7 @@ namespace Synevel
         {
 		    try
 		    {
-			    int n, pIn, pOut;
+			    int sourceOffset, targetStride, sourceStride;
 
                 // The face table is held first, as the builders hold it, since currentFrame is
                 // replaced inside its own lock.
@@ -1475,19 +1475,19 @@ namespace Synevel
                     // Row stride is width*3. This assumes no row padding, so frameWidth must be a
                     // multiple of 4 for the 4-byte-aligned rows to match. For width 64 the stride
                     // is 192 bytes.
-                    pOut = frameWidth * 3;
-                    pIn = frameWidth * 3;
+                    sourceStride = frameWidth * 3;
+                    targetStride = frameWidth * 3;
 
                     //Build the number of frames as number of modules
                     for (int j = 0; j < faceTable.Faces.Count; j++)
                     {
                         //Arrays are returned upside down, so fill the final array from the last line to the first
-                        n = (frameHeight - 1) * pOut;
+                        sourceOffset = (frameHeight - 1) * sourceStride;
                         currentFrame[j] = new byte[frameWidth * frameHeight * 3];
                         for (int i = 0; i < frameHeight; i++)
                         {
-                            Array.Copy(arBytes, n, currentFrame[j], i * pIn, pIn);
-                            n -= pOut;
+                            Array.Copy(arBytes, sourceOffset, currentFrame[j], i * targetStride, targetStride);
+                            sourceOffset -= sourceStride;
                         }
                     }
                     OnNewFrame(ref currentFrame);
@@ -1531,32 +1531,32 @@ namespace Synevel
                         if (faceTable.Faces.Count > 0)
                         {
 
-                            foreach (FaceTable.FaceTableRecord x in faceTable.Faces)
+                            foreach (FaceTable.FaceTableRecord face in faceTable.Faces)
                             {
                                 pos = 0;
-                                ledCount = x.LedPositions.Count<LedBoard.LED_POSITION>();
+                                ledCount = face.LedPositions.Count<LedBoard.LED_POSITION>();
                                 //If the data mode is 16 bit, the array needs to be twice as big
-                                if ((x.DataMode & 0x03) == 0x03)
+                                if ((face.DataMode & 0x03) == 0x03)
                                     ledCount *= 2;
-                                currentFrame[frameCounter] = new byte[x.ModuleSizeX * x.ModuleSizeY * ledCount];
+                                currentFrame[frameCounter] = new byte[face.ModuleSizeX * face.ModuleSizeY * ledCount];
                                 if (previousFrame != null)
                                     if (previousFrame.Length == currentFrame.Length && previousFrame[frameCounter].Length == currentFrame[frameCounter].Length)
                                         currentFrame[frameCounter] = previousFrame[frameCounter];
 
-                                foreach (LedBoard.LED_POSITION position in x.LedPositions)
+                                foreach (LedBoard.LED_POSITION position in face.LedPositions)
                                 {
-                                    for (int y = 0; y < x.ModuleSizeY; y++)
+                                    for (int y = 0; y < face.ModuleSizeY; y++)
                                     {
-                                        for (int z = 0; z < x.ModuleSizeX; z++)
+                                        for (int x = 0; x < face.ModuleSizeX; x++)
                                         {
                                             if (faceTable.GetFaceIndex(device) != frameCounter)
                                             {
                                                 currentFrame[frameCounter][pos++] = 0;
-                                                if ((x.DataMode & 0x03) == 0x03)
+                                                if ((face.DataMode & 0x03) == 0x03)
                                                     currentFrame[frameCounter][pos++] = 0;
                                                 continue;
                                             }
-                                            if (position.CircuitNumber == circuitNumber && z == positionX && y == positionY)
+                                            if (position.CircuitNumber == circuitNumber && x == positionX && y == positionY)
                                             {
                                                 if (currentFrame[frameCounter][pos] == 0)
                                                 {
@@ -1564,20 +1564,20 @@ namespace Synevel
                                                     // see next to lit ones. In 16-bit mode both bytes
                                                     // are set.
                                                     currentFrame[frameCounter][pos++] = 16;  //Use 16 to see the LEDs going on and off
-                                                    if ((x.DataMode & 0x03) == 0x03)
+                                                    if ((face.DataMode & 0x03) == 0x03)
                                                         currentFrame[frameCounter][pos++] = 16;
                                                 }
-                                                else if (position.CircuitNumber == circuitNumber && z == positionX && y == positionY && currentFrame[frameCounter][pos] != 0)
+                                                else if (position.CircuitNumber == circuitNumber && x == positionX && y == positionY && currentFrame[frameCounter][pos] != 0)
                                                 {
                                                     currentFrame[frameCounter][pos++] = 0;
-                                                    if ((x.DataMode & 0x03) == 0x03)
+                                                    if ((face.DataMode & 0x03) == 0x03)
                                                         currentFrame[frameCounter][pos++] = 0;
                                                 }
                                             }
                                             else if (!maintainFrameState)
                                             {
                                                 currentFrame[frameCounter][pos++] = 0;
-                                                if ((x.DataMode & 0x03) == 0x03)
+                                                if ((face.DataMode & 0x03) == 0x03)
                                                     currentFrame[frameCounter][pos++] = 0;
                                             }
                                             else
@@ -1585,7 +1585,7 @@ namespace Synevel
                                                 // Skipping the bytes keeps pos aligned for 16-bit
                                                 // data while keeping the old value.
                                                 pos++;
-                                                if ((x.DataMode & 0x03) == 0x03)
+                                                if ((face.DataMode & 0x03) == 0x03)
                                                     pos++;
                                             }
                                         }
@@ -1619,8 +1619,8 @@ namespace Synevel
         {
             Type comtype = null;
             object comobj = null;
-            IBaseFilter devoneFltr = null;
-            IBaseFilter sampFltr0 = null;
+            IBaseFilter sourceFilter = null;
+            IBaseFilter grabberFilter = null;
             ICaptureGraphBuilder2 capGraph = null;
             int hr = 0;
             string dispName;
@@ -1645,7 +1645,7 @@ namespace Synevel
 			    sampGrabber = (ISampleGrabber) comobj; comobj = null;
 
                 mediaCtrl = (IMediaControl) graphBuilder;
-                sampFltr0 = (IBaseFilter) sampGrabber;
+                grabberFilter = (IBaseFilter) sampGrabber;
 
                 hr = capGraph.SetFiltergraph( graphBuilder );
 				if( hr < 0 ) Marshal.ThrowExceptionForHR(hr);
@@ -1658,17 +1658,17 @@ namespace Synevel
                 hr = sampGrabber.SetMediaType (mediaType);
 				if( hr < 0 ) Marshal.ThrowExceptionForHR(hr);
 
-                hr = graphBuilder.AddFilter( sampFltr0, "Grabber" );
+                hr = graphBuilder.AddFilter( grabberFilter, "Grabber" );
 				if( hr < 0 ) Marshal.ThrowExceptionForHR(hr);
 
                 // The source covers the capture region at 30 frames per second. The right and
                 // bottom edges are start plus size.
                 dispName = string.Format("USCREEN://left={0}&top={1}&right={2}&bottom={3}&fps={4}", videoStartX, videoStartY, (videoStartX + frameWidth), (videoStartY + frameHeight), 30);
-                hr = graphBuilder.AddSourceFilter(dispName, "Source", out devoneFltr);
+                hr = graphBuilder.AddSourceFilter(dispName, "Source", out sourceFilter);
 
                 Guid cat = PinCategory.Capture;
                 Guid med = MediaType.Video;
-                hr = capGraph.RenderStream(ref cat, ref med, devoneFltr, null, sampFltr0);
+                hr = capGraph.RenderStream(ref cat, ref med, sourceFilter, null, grabberFilter);
                 if (hr < 0) Marshal.ThrowExceptionForHR(hr);
 
 				//Store the video size in a VideoInfoHeader structure
@@ -1709,12 +1709,12 @@ namespace Synevel
             }
             finally
             {
-                sampFltr0 = null;
+                grabberFilter = null;
                 // Only the graph builder, media control and grabber are kept. Temporary COM
                 // references are released here.
                 if (comobj != null) Marshal.ReleaseComObject( comobj ); comobj = null;
                 if (capGraph != null) Marshal.ReleaseComObject( capGraph ); capGraph = null;
-                if (devoneFltr != null) Marshal.ReleaseComObject(devoneFltr); devoneFltr = null;
+                if (sourceFilter != null) Marshal.ReleaseComObject(sourceFilter); sourceFilter = null;
             }
         }
 
@@ -1776,52 +1776,52 @@ namespace Synevel
                         if (faceTable.Faces.Count > 0)
                         {
 
-                            foreach (FaceTable.FaceTableRecord x in faceTable.Faces)
+                            foreach (FaceTable.FaceTableRecord face in faceTable.Faces)
                             {
                                 if (manualPattern)
-                                    patternData = x.Patterns.GetCurrentPattern();
+                                    patternData = face.Patterns.GetCurrentPattern();
                                 else
-                                    patternData = x.Patterns.GetNextPattern();
-                                int ledCount = x.LedPositions.Count<LedBoard.LED_POSITION>();
-                                currentFrame[i] = new byte[x.ModuleSizeX * x.ModuleSizeY * ledCount];
+                                    patternData = face.Patterns.GetNextPattern();
+                                int ledCount = face.LedPositions.Count<LedBoard.LED_POSITION>();
+                                currentFrame[i] = new byte[face.ModuleSizeX * face.ModuleSizeY * ledCount];
                                 pos = 0;
                                 // A pattern not listed leaves the face's frame all zeros.
                                 switch (patternData.Pattern)
                                 {
                                     case TestPatterns.LED_PATTERN.WHITE:
-                                        foreach (LedBoard.LED_POSITION position in x.LedPositions)
+                                        foreach (LedBoard.LED_POSITION position in face.LedPositions)
                                         {
-                                            for (int y = 0; y < x.ModuleSizeY; y++)
-                                                for (int z = 0; z < x.ModuleSizeX; z++)
+                                            for (int y = 0; y < face.ModuleSizeY; y++)
+                                                for (int x = 0; x < face.ModuleSizeX; x++)
                                                     currentFrame[i][pos++] = brightness;
                                         }
                                         break;
 
                                     case TestPatterns.LED_PATTERN.SOLID:
-                                        foreach (LedBoard.LED_POSITION position in x.LedPositions)
+                                        foreach (LedBoard.LED_POSITION position in face.LedPositions)
                                         {
                                             if (position.CircuitNumber == patternData.CircuitNumber)
                                             {
-                                                for (int y = 0; y < x.ModuleSizeY; y++)
-                                                    for (int z = 0; z < x.ModuleSizeX; z++)
+                                                for (int y = 0; y < face.ModuleSizeY; y++)
+                                                    for (int x = 0; x < face.ModuleSizeX; x++)
                                                         currentFrame[i][pos++] = brightness;
                                             }
                                             else
                                             {
-                                                for (int y = 0; y < x.ModuleSizeY; y++)
-                                                    for (int z = 0; z < x.ModuleSizeX; z++)
+                                                for (int y = 0; y < face.ModuleSizeY; y++)
+                                                    for (int x = 0; x < face.ModuleSizeX; x++)
                                                         currentFrame[i][pos++] = 0;
                                             }
                                         }
                                         break;
 
                                     case TestPatterns.LED_PATTERN.H_STRIPE1:
-                                        foreach (LedBoard.LED_POSITION position in x.LedPositions)
+                                        foreach (LedBoard.LED_POSITION position in face.LedPositions)
                                         {
                                             if (position.CircuitNumber == patternData.CircuitNumber)
                                             {
-                                                for (int y = 0; y < x.ModuleSizeY; y++)
-                                                    for (int z = 0; z < x.ModuleSizeX; z++)
+                                                for (int y = 0; y < face.ModuleSizeY; y++)
+                                                    for (int x = 0; x < face.ModuleSizeX; x++)
                                                         if (y % 2 == 0)
                                                             currentFrame[i][pos++] = brightness;
                                                         else
@@ -1829,20 +1829,20 @@ namespace Synevel
                                             }
                                             else
                                             {
-                                                for (int y = 0; y < x.ModuleSizeY; y++)
-                                                    for (int z = 0; z < x.ModuleSizeX; z++)
+                                                for (int y = 0; y < face.ModuleSizeY; y++)
+                                                    for (int x = 0; x < face.ModuleSizeX; x++)
                                                         currentFrame[i][pos++] = 0;
                                             }
                                         }
                                         break;
 
                                     case TestPatterns.LED_PATTERN.H_STRIPE2:
-                                        foreach (LedBoard.LED_POSITION position in x.LedPositions)
+                                        foreach (LedBoard.LED_POSITION position in face.LedPositions)
                                         {
                                             if (position.CircuitNumber == patternData.CircuitNumber)
                                             {
-                                                for (int y = 0; y < x.ModuleSizeY; y++)
-                                                    for (int z = 0; z < x.ModuleSizeX; z++)
+                                                for (int y = 0; y < face.ModuleSizeY; y++)
+                                                    for (int x = 0; x < face.ModuleSizeX; x++)
                                                         if (y % 2 != 0)
                                                             currentFrame[i][pos++] = brightness;
                                                         else
@@ -1850,49 +1850,49 @@ namespace Synevel
                                             }
                                             else
                                             {
-                                                for (int y = 0; y < x.ModuleSizeY; y++)
-                                                    for (int z = 0; z < x.ModuleSizeX; z++)
+                                                for (int y = 0; y < face.ModuleSizeY; y++)
+                                                    for (int x = 0; x < face.ModuleSizeX; x++)
                                                         currentFrame[i][pos++] = 0;
                                             }
                                         }
                                         break;
                                     case TestPatterns.LED_PATTERN.V_STRIPE1:
-                                        foreach (LedBoard.LED_POSITION position in x.LedPositions)
+                                        foreach (LedBoard.LED_POSITION position in face.LedPositions)
                                         {
                                             if (position.CircuitNumber == patternData.CircuitNumber)
                                             {
-                                                for (int y = 0; y < x.ModuleSizeY; y++)
-                                                    for (int z = 0; z < x.ModuleSizeX; z++)
-                                                        if (z % 2 == 0)
+                                                for (int y = 0; y < face.ModuleSizeY; y++)
+                                                    for (int x = 0; x < face.ModuleSizeX; x++)
+                                                        if (x % 2 == 0)
                                                             currentFrame[i][pos++] = brightness;
                                                         else
                                                             currentFrame[i][pos++] = 0;
                                             }
                                             else
                                             {
-                                                for (int y = 0; y < x.ModuleSizeY; y++)
-                                                    for (int z = 0; z < x.ModuleSizeX; z++)
+                                                for (int y = 0; y < face.ModuleSizeY; y++)
+                                                    for (int x = 0; x < face.ModuleSizeX; x++)
                                                         currentFrame[i][pos++] = 0;
                                             }
                                         }
                                         break;
 
                                     case TestPatterns.LED_PATTERN.V_STRIPE2:
-                                        foreach (LedBoard.LED_POSITION position in x.LedPositions)
+                                        foreach (LedBoard.LED_POSITION position in face.LedPositions)
                                         {
                                             if (position.CircuitNumber == patternData.CircuitNumber)
                                             {
-                                                for (int y = 0; y < x.ModuleSizeY; y++)
-                                                    for (int z = 0; z < x.ModuleSizeX; z++)
-                                                        if (z % 2 != 0)
+                                                for (int y = 0; y < face.ModuleSizeY; y++)
+                                                    for (int x = 0; x < face.ModuleSizeX; x++)
+                                                        if (x % 2 != 0)
                                                             currentFrame[i][pos++] = brightness;
                                                         else
                                                             currentFrame[i][pos++] = 0;
                                             }
                                             else
                                             {
-                                                for (int y = 0; y < x.ModuleSizeY; y++)
-                                                    for (int z = 0; z < x.ModuleSizeX; z++)
+                                                for (int y = 0; y < face.ModuleSizeY; y++)
+                                                    for (int x = 0; x < face.ModuleSizeX; x++)
                                                         currentFrame[i][pos++] = 0;
                                             }
                                         }

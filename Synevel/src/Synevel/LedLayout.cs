@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using System.Data;
 using System.Drawing;
 
 namespace Synevel
@@ -86,13 +85,12 @@ namespace Synevel
             ledGridView.Columns.Clear();
             
             //pixel data
-            int numChns = 0;
-            int chn = 0;
+            int columnCount = 0;
+            int rowCount = 0;
             int gridWidth = 0;
             int gridHeight = 0;
             LedBoard.LED_POSITION[,] pixels;
 
-            DataTable pixelData = new DataTable();
             List<int> circuitX = new List<int>();
             List<int> circuitY = new List<int>();            
 
@@ -106,7 +104,7 @@ namespace Synevel
                     circuitY.Add(led.PositionY);
             }
 
-            int dimY;
+            int side;
             int chnID;
             int row, col;
             
@@ -114,23 +112,23 @@ namespace Synevel
             if (circuitX.Count == 1 && circuitY.Count == 1)
             {          
                 //get the dimensions
-                dimY = (int)Math.Ceiling(Math.Sqrt(ledBoard.LedPositionQueue.Count));
+                side = (int)Math.Ceiling(Math.Sqrt(ledBoard.LedPositionQueue.Count));
                 chnID = 0;
-                // The lists are reused as index ranges 0..dimY-1, so their counts become the
+                // The lists are reused as index ranges 0..side-1, so their counts become the
                 // per-pixel circuit grid size used below.
                 circuitX.Clear();
                 circuitY.Clear();
 
                 //create the array
-                pixels = new LedBoard.LED_POSITION[dimY, dimY];
+                pixels = new LedBoard.LED_POSITION[side, side];
 
                 //load the circuits
-                for (row = 0; row < dimY; row++)
+                for (row = 0; row < side; row++)
                 {
                     circuitY.Add(row);
                     circuitX.Add(row);
 
-                    for (col = 0; col < dimY; col++)
+                    for (col = 0; col < side; col++)
                     {
                         // The queue is read in order with col varying fastest. Slots past the end
                         // get a default position, whose color falls to White in the drawing
@@ -166,12 +164,12 @@ namespace Synevel
             }
             
             //compute the dimensions
-            numChns = (ledBoard.BoardDimensions.Width * (circuitX.Count + 1)) - 1;
-            // Total row budget, including separator rows, computed the same way as numChns.
-            chn = (ledBoard.BoardDimensions.Height * (circuitY.Count + 1)) - 1;
+            columnCount = (ledBoard.BoardDimensions.Width * (circuitX.Count + 1)) - 1;
+            // Total row budget, including separator rows, computed the same way as columnCount.
+            rowCount = (ledBoard.BoardDimensions.Height * (circuitY.Count + 1)) - 1;
 
             //create columns
-            for (int column = 0; column < numChns; column++)
+            for (int column = 0; column < columnCount; column++)
             {
                 DataGridViewColumn currColumn = new DataGridViewColumn();
 
@@ -232,12 +230,12 @@ namespace Synevel
                 ledGridView.Rows.Add(curRow);
 
                 //every third row is black (at the minimum height, as for the columns)
-                if ((j + 1) % (circuitY.Count) == 0 && ledGridView.Rows.Count < chn)
+                if ((j + 1) % (circuitY.Count) == 0 && ledGridView.Rows.Count < rowCount)
                 {
                     curRow = new DataGridViewRow();
                     curRow.Height = curRow.MinimumHeight;
 
-                    for (int i = 0; i < numChns; i++)
+                    for (int i = 0; i < columnCount; i++)
                     {
                         DataGridViewTextBoxCell singleLedCell = new DataGridViewTextBoxCell();
                         singleLedCell.Style.BackColor = Color.Black;

@@ -272,11 +272,11 @@ namespace Synevel
         {
             // The handler is copied to a local first, so an unsubscribe between the null test and
             // the call cannot null it.
-            var h = NewStatistics;
-            if (h != null) h(statisticsRecord);
+            var handler = NewStatistics;
+            if (handler != null) handler(statisticsRecord);
         }
 
-        private void AllocateHeaderPackets(int numModules)
+        private void AllocateFrameInfo(int numModules)
         {
             frameInfo = new ModuleFrameInfo[numModules]; 
         }
@@ -441,21 +441,21 @@ namespace Synevel
             if (data.Length < VIDEO_HEADER_PACKET_DATA_SIZE)
                 lenPacketData = VIDEO_HEADER_PACKET_DATA_SIZE;  // minimize packet size
 
-            byte[] p = new byte[ETHERNET_HEADER_SIZE + lenPacketData];
+            byte[] frame = new byte[ETHERNET_HEADER_SIZE + lenPacketData];
 
-            System.Array.Copy(mac.Bytes, 0, p, 0, 6);
-            System.Array.Copy(videoServerMac.Bytes, 0, p, 6, 6);
+            System.Array.Copy(mac.Bytes, 0, frame, 0, 6);
+            System.Array.Copy(videoServerMac.Bytes, 0, frame, 6, 6);
 
             // Bytes 12-13 hold the unpadded payload length, big-endian, where an EtherType would
             // normally sit. A 27-byte payload is written as 0x00, 0x1B but is still sent padded to
             // 60 bytes.
             ushort len = (ushort)data.Length;
-            p[12] = (byte)(len >> 8);
-            p[13] = (byte)(len & 0xFF);
+            frame[12] = (byte)(len >> 8);
+            frame[13] = (byte)(len & 0xFF);
 
-            System.Array.Copy(data, 0, p, ETHERNET_HEADER_SIZE, data.Length);
+            System.Array.Copy(data, 0, frame, ETHERNET_HEADER_SIZE, data.Length);
 
-            return p;
+            return frame;
         }
 
         /// <summary>
@@ -673,7 +673,7 @@ namespace Synevel
 
             // Replaced on every frame, so all per-module state from the previous frame is
             // discarded.
-            AllocateHeaderPackets(nDevice);		// make room for frame info
+            AllocateFrameInfo(nDevice);		// make room for frame info
 
             // Each 60-byte header frame takes 16 more bytes of capture header in the queue.
             sendQueue = new PcapSendQueue(nDevice * (60 + 16));
@@ -904,17 +904,17 @@ namespace Synevel
         {
             bool daemonExit = false;
 
-            WaitHandle[] wh_sync = new WaitHandle[4];
-            wh_sync[0] = ModuleDataAvailable;
-            wh_sync[1] = NewFrameAvailable;
-            wh_sync[2] = RetryTimerClick;
-            wh_sync[3] = TerminateDaemon;
+            WaitHandle[] waitHandles = new WaitHandle[4];
+            waitHandles[0] = ModuleDataAvailable;
+            waitHandles[1] = NewFrameAvailable;
+            waitHandles[2] = RetryTimerClick;
+            waitHandles[3] = TerminateDaemon;
 
             while (!daemonExit)
             {
                 // WaitAny returns the lowest signalled index, so acks take priority over new
                 // frames, timer ticks and termination.
-                switch (WaitHandle.WaitAny(wh_sync))
+                switch (WaitHandle.WaitAny(waitHandles))
                 {
                     case 0:
                         lock (ackQueue)
