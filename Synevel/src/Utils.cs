@@ -198,7 +198,7 @@ public static class Utils
 
         out_long += (uint)byte_buffer[0]<<16;
         out_long += (uint)byte_buffer[1]<<8;
-        out_long += (uint)byte_buffer[2];  
+        out_long += byte_buffer[2];  
 
         byte[] tmpArray;
 
@@ -222,10 +222,10 @@ public static class Utils
     {
         uint out_long = 0;
 
-        out_long = ((uint)byte_buffer[0]<<24);   // MSWord
-        out_long += ((uint)byte_buffer[1]<<16);  // SubMSWord
-        out_long += ((uint)byte_buffer[2] << 8);   // SubLSWord
-        out_long += (uint)byte_buffer[3];         // LSWord
+        out_long = ((uint)byte_buffer[0]<<24);   // MSByte
+        out_long += ((uint)byte_buffer[1]<<16);  // SubMSByte
+        out_long += ((uint)byte_buffer[2] << 8);   // SubLSByte
+        out_long += byte_buffer[3];         // LSByte
 
         byte[] tmpArray;
 
@@ -288,7 +288,7 @@ public static class Utils
         }
         // The mask keeps years 0-63 relative to 2000. Years before 2000 are not offset, so they
         // wrap into that range.
-        time_stamp = (uint)(year & 0x3f) << 26;
+        time_stamp = (year & 0x3f) << 26;
         time_stamp |= (uint)((tm.Month & 0xf) << 22);
         time_stamp |= (uint)((tm.Day & 0x1f) << 17);
         time_stamp |= (uint)((tm.Hour & 0x1f) << 12);
@@ -305,15 +305,13 @@ public static class Utils
     static public DateTime CreateTimeStamp(uint d3_time)
     {
         int d3_year     = (int)((d3_time & 0xfc000000) >> 26);
-        int d3_month    = ((int)d3_time & (int)0x3c00000) >> 22;
-        int d3_day      = ((int)d3_time & (int)0x3e0000) >> 17;
-        int d3_hour     = ((int)d3_time & (int)0x1f000) >> 12;
-        int d3_min      = ((int)d3_time & (int)0x0fc0) >> 6;
-        int d3_sec      = ((int)d3_time & (int)0x3f);
+        int d3_month    = ((int)d3_time & 0x3c00000) >> 22;
+        int d3_day      = ((int)d3_time & 0x3e0000) >> 17;
+        int d3_hour     = ((int)d3_time & 0x1f000) >> 12;
+        int d3_min      = ((int)d3_time & 0x0fc0) >> 6;
+        int d3_sec      = ((int)d3_time & 0x3f);
 
-        DateTime tm = new DateTime(2000 + d3_year, d3_month, d3_day, d3_hour, d3_min, d3_sec);
-
-        return tm;
+        return new DateTime(2000 + d3_year, d3_month, d3_day, d3_hour, d3_min, d3_sec);
     }
 
     #endregion
@@ -734,9 +732,7 @@ public static class Utils
         BitArray bits = new BitArray(new byte[] { byteToRead });
         for (int i = bits.Count - 1; i >= 0; i--)
         {
-            bool bit = bits[i];
-
-            if (bit == true)
+            if (bits[i])
                 sb.Append("1");
             else
                 sb.Append("0");

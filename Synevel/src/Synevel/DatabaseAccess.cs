@@ -2169,11 +2169,10 @@ namespace Synevel
                     // Add the various parameter sets.
                     foreach (TestParameter parameterOption in parameterOptions)
                     {
-                        TestParameter tempOption = parameterOption;
                         statement = String.Format("INSERT INTO Parameters (ParameterSetID,ParameterName,ParameterValue) VALUES ({0},@ParameterName,@ParameterValue);", parameterSetID);
                         DataBaseCommand = BuildDbCommand(statement);
-                        AddTextParameter(DataBaseCommand, "@ParameterName", tempOption.Name);
-                        AddTextParameter(DataBaseCommand, "@ParameterValue", tempOption.Value);
+                        AddTextParameter(DataBaseCommand, "@ParameterName", parameterOption.Name);
+                        AddTextParameter(DataBaseCommand, "@ParameterValue", parameterOption.Value);
                         DataBaseCommand.ExecuteNonQuery();
                     }
                 }
@@ -2194,11 +2193,10 @@ namespace Synevel
                     // Add the various parameter sets.
                     foreach (TestParameter parameterOption in parameterOptions)
                     {
-                        TestParameter tempOption = parameterOption;
                         statement = String.Format("INSERT INTO Parameters (ParameterSetID,ParameterName,ParameterValue) VALUES ({0},@ParameterName,@ParameterValue);", parameterSetID);
                         DataBaseCommand = BuildDbCommand(statement);
-                        AddTextParameter(DataBaseCommand, "@ParameterName", tempOption.Name);
-                        AddTextParameter(DataBaseCommand, "@ParameterValue", tempOption.Value);
+                        AddTextParameter(DataBaseCommand, "@ParameterName", parameterOption.Name);
+                        AddTextParameter(DataBaseCommand, "@ParameterValue", parameterOption.Value);
                         DataBaseCommand.ExecuteNonQuery();
                     }
                 }

@@ -166,8 +166,7 @@ namespace Synevel
 
         public string GetPropertyValue(string sPropertyName)
         {
-            object obj = typeof(Device).GetProperty(sPropertyName).GetValue(this, null);
-            return (string)obj;
+            return (string)typeof(Device).GetProperty(sPropertyName).GetValue(this, null);
         }
 
         protected void Initialize()
@@ -522,14 +521,14 @@ namespace Synevel
         {
             get
             {
-                return ((byte)(deviceIDAndStatus.ModuleMisc & 0x40) == 0x40) ? true : false;
+                return (deviceIDAndStatus.ModuleMisc & 0x40) == 0x40;
             }
         }
         public bool FindMeBackEnabled
         {
             get
             {
-                return ((byte)(deviceIDAndStatus.ModuleMisc & 0x80) == 0x80) ? true : false;
+                return (deviceIDAndStatus.ModuleMisc & 0x80) == 0x80;
             }
         }
 
@@ -537,7 +536,7 @@ namespace Synevel
         {
             get
             {
-                return ((byte)(deviceIDAndStatus.ModuleMisc & 0x20) == 0x20) ? true : false;
+                return (deviceIDAndStatus.ModuleMisc & 0x20) == 0x20;
             }
         }
 
@@ -1498,7 +1497,7 @@ namespace Synevel
                         d3FileUpdateControl.AddressCounter = 0;
                         d3FileUpdateControl.AddressStartCounter = 0x00;
                         d3FileUpdateControl.RetryCount = 0;
-                        d3FileUpdateControl.FileBytes = (byte[])headerBytes.ToArray();
+                        d3FileUpdateControl.FileBytes = headerBytes.ToArray();
                         ushort checksum = Utils.CalculateChecksum(d3FileUpdateControl.FileBytes, d3FileUpdateControl.FileBytes.Length);
                         Console.WriteLine("D3 file checksum is {0:X4}.", checksum);
                         return true;
@@ -1584,7 +1583,7 @@ namespace Synevel
             Queue<byte> spiPacket = new Queue<byte>();
 
             spiPacket.Enqueue((byte)18);                            // OPCode
-            spiPacket.Enqueue((byte)(serialControl));
+            spiPacket.Enqueue(serialControl);
             spiPacket.Enqueue((byte)(numBits >> 8));
             spiPacket.Enqueue((byte)(numBits & 0x00FF));
 
@@ -1985,12 +1984,12 @@ namespace Synevel
                 paletteData.ClippingLow = 4095;
             }
 
-            double normFact = Math.Pow((double)(paletteData.Clipping - paletteData.ClippingLow), paletteData.Gamma);
+            double normFact = Math.Pow(paletteData.Clipping - paletteData.ClippingLow, paletteData.Gamma);
 
             if (paletteData.LinearThreshold != 0)
             {
-                double levelAtThreshold = Math.Pow((double)(paletteData.LinearThreshold - paletteData.ClippingLow), paletteData.Gamma);
-                linFunc = levelAtThreshold / (double)(paletteData.LinearThreshold - paletteData.ClippingLow);
+                double levelAtThreshold = Math.Pow(paletteData.LinearThreshold - paletteData.ClippingLow, paletteData.Gamma);
+                linFunc = levelAtThreshold / (paletteData.LinearThreshold - paletteData.ClippingLow);
             }
 
 
@@ -2413,8 +2412,8 @@ namespace Synevel
             hdr.Enqueue((int)MTDefines.TAGS.PHYS_PIXELS);
             hdr.Enqueue(4);
             Utils.EnqueueUint16(hdr, LedBoardInfo.PhysicalPitch);
-            hdr.Enqueue((byte)(LedBoardInfo.PhysicalHorizontalPixels));
-            hdr.Enqueue((byte)(LedBoardInfo.PhysicalVerticalPixels));
+            hdr.Enqueue(LedBoardInfo.PhysicalHorizontalPixels);
+            hdr.Enqueue(LedBoardInfo.PhysicalVerticalPixels);
 
             //LED Positions
             foreach (LedBoard.LED_POSITION ledpos in LedBoardInfo.LedPositions)
@@ -3325,9 +3324,9 @@ namespace Synevel
                     ethernetStatusInfo.PortNumber = tagData[0];
                     ethernetStatusInfo.PortDisable = Utils.TestBitInByte(7, tagData[1]);
                     ethernetStatusInfo.POEPresent = Utils.TestBitInByte(6, tagData[1]);
-                    ethernetStatusInfo.Linked = (byte)(tagData[1] & 0x1F);
+                    ethernetStatusInfo.Linked = tagData[1] & 0x1F;
                     ethernetStatusInfo.Root = Utils.TestBitInByte(7, tagData[2]);
-                    ethernetStatusInfo.SpanningTreeStatus = (MTDefines.SPANNING_TREE_STATUS)(byte)(tagData[2] & 0x7F);
+                    ethernetStatusInfo.SpanningTreeStatus = (MTDefines.SPANNING_TREE_STATUS)(tagData[2] & 0x7F);
                     ethernetStatusInfo.RootPriority = (tagData[3] << 8) + tagData[4];
                     Array.Copy(tagData, 5, bytes, 0, 6);
                     ethernetStatusInfo.RootMac = new MAC(bytes);
@@ -3398,10 +3397,10 @@ namespace Synevel
                             NotifyPropertyChanged("SpanningTreeTopology");
                         }
 
-                        if (SpanningTreeTopology.ContainsKey(this.MAC.String) && SpanningTreeTopology[this.MAC.String].Status != (MTDefines.SPANNING_TREE_STATUS)(byte)(busStatus & 0x7F))
+                        if (SpanningTreeTopology.ContainsKey(this.MAC.String) && SpanningTreeTopology[this.MAC.String].Status != (MTDefines.SPANNING_TREE_STATUS)(busStatus & 0x7F))
                         {
                             spanningtreeinfo = SpanningTreeTopology[this.MAC.String];
-                            spanningtreeinfo.Status = (MTDefines.SPANNING_TREE_STATUS)(byte)(busStatus & 0x7F);
+                            spanningtreeinfo.Status = (MTDefines.SPANNING_TREE_STATUS)(busStatus & 0x7F);
                             SpanningTreeTopology[this.MAC.String] = spanningtreeinfo;
                             NotifyPropertyChanged("SpanningTreeTopology");
                         }
@@ -3560,7 +3559,6 @@ namespace Synevel
                     break;
                 case MTDefines.TAGS.VIDEO_FMT:
                     VideoFormatStruct vf = new VideoFormatStruct();
-                    vf = new VideoFormatStruct();
                     vf.SizeX = Utils.ReadUint16(ref tagData);
                     vf.SizeY = Utils.ReadUint16(ref tagData);
                     byte temp = Utils.ReadByte(ref tagData);
@@ -3634,9 +3632,7 @@ namespace Synevel
                     {
                         tagQueue = new Queue<byte[]>();
 
-                        byte[] tagByteArray = new byte[1];
-                        tagByteArray[0] = (byte)brightness;
-                        newTagValue = tagByteArray;
+                        newTagValue = new byte[] { brightness };
                         tagQueue.Enqueue(CreateTag(MTDefines.TAGS.BRIGHTNESS, (byte)(newTagValue.Length), newTagValue));
                         SendControl(tagQueue);
                     }

@@ -156,22 +156,11 @@ namespace Synevel
         public int AddFace(int moduleSizeX, int moduleSizeY, int startX, int startY, int videoSizeX, int videoSizeY, int videoDataX, int videoDataY, byte bMode, LedBoard.LED_POSITION[] ledPositions, MAC device)
         {
             int index = 0;
-           
 
-            int iModuleSizeX = moduleSizeX;
-            int iModuleSizeY = moduleSizeY;
-            int iOffsetX = startX;
-            int iOffsetY = startY;
-            int iVideoSizeX = videoSizeX;
-            int iVideoSizeY = videoSizeY;
-            int iVidDataX = videoDataX;
-            int iVidDataY = videoDataY;
-            byte bMode_ = bMode;
-            LedBoard.LED_POSITION[] ledpos = ledPositions; 
             FaceTableRecord record;
             List<MAC> devs = new List<MAC>();
             devs.Add(device);
-            record = new FaceTableRecord(iModuleSizeX, iModuleSizeY, iOffsetX, iOffsetY, iVideoSizeX, iVideoSizeY, iVidDataX, iVidDataY, bMode_, ledpos, devs);
+            record = new FaceTableRecord(moduleSizeX, moduleSizeY, startX, startY, videoSizeX, videoSizeY, videoDataX, videoDataY, bMode, ledPositions, devs);
 
             lock (faces)
             {

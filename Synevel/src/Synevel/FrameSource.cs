@@ -161,7 +161,7 @@ namespace Synevel
         /// </summary>
         public int BrightnessPercentage
         {
-            get{return ((int)brightness)*100/255;}
+            get{return brightness*100/255;}
             set
             {
                 // Values above 100 overflow the byte cast. For example, 101 gives 257, which wraps
@@ -334,7 +334,7 @@ namespace Synevel
                                 foreach (FaceTable.FaceTableRecord face in faceTable.Faces)
                                 {
                                     // One plane per LED position.
-                                    int ledCount = face.LedPositions.Count<LedBoard.LED_POSITION>();
+                                    int ledCount = face.LedPositions.Count();
                                     currentFrame[frameCounter] = new byte[face.ModuleSizeX * face.ModuleSizeY * ledCount];
 
                                     // A face without devices keeps the address of the previous
@@ -402,13 +402,13 @@ namespace Synevel
         public bool FrameChanged()
         {
             if (previousFrame == null || currentFrame == null) return true;
-            if (!(previousFrame.Length == currentFrame.Length)) return true;
+            if (previousFrame.Length != currentFrame.Length) return true;
             for (int i = 0; i < currentFrame.Length; i++)
             {
-                if (!(currentFrame[i].Length == previousFrame[i].Length)) return true;
+                if (currentFrame[i].Length != previousFrame[i].Length) return true;
                 for (int j = 0; j < currentFrame[i].Length; j++)
                 {
-                    if (!(currentFrame[i][j] == previousFrame[i][j])) return true;
+                    if (currentFrame[i][j] != previousFrame[i][j]) return true;
                 }
             }
             return false;
@@ -914,8 +914,6 @@ namespace Synevel
                     int frameCounter = 0;
                     
                     int pos; //current position within the frame
-                    string localMac;
-                    localMac = string.Empty;
                     byte correctionValue = 0;
                     if(!manualPattern)
                         patternCount++;
@@ -939,7 +937,7 @@ namespace Synevel
                             foreach (FaceTable.FaceTableRecord face in faceTable.Faces)
                             {
                                 pos = 0; //the index of each LED should have a whole copy of the module
-                                int ledCount = face.LedPositions.Count<LedBoard.LED_POSITION>();
+                                int ledCount = face.LedPositions.Count();
                                 //If the data mode is 16 bit, the array needs to be twice as big
                                 if((face.DataMode & 0x03)==0x03)
                                     ledCount*=2;
@@ -1022,7 +1020,7 @@ namespace Synevel
                         {
                             foreach (FaceTable.FaceTableRecord face in faceTable.Faces)
                             {
-                                int ledCount = face.LedPositions.Count<LedBoard.LED_POSITION>();
+                                int ledCount = face.LedPositions.Count();
                                 currentFrame[frameCounter] = new byte[face.ModuleSizeX * face.ModuleSizeY * ledCount];
 
                                 if (face.Devices.Count > 0) localMac = face.Devices[0].String;
@@ -1076,7 +1074,6 @@ namespace Synevel
             int startX = 0, startY = 0;
             int pos=0;
             int charSize = 0;
-            char currentChar;
             
             if (width >= 25)
             {
@@ -1090,13 +1087,13 @@ namespace Synevel
                 foreach (char c in text.ToCharArray())
                 {
                     // Width comes from the glyph, so a colon advances 2 columns and a digit 6.
-                    currentChar = c; charSize = charLookup[currentChar].Length/7;
+                    charSize = charLookup[c].Length/7;
                     for (int j = 0; j < ledCount; j++)
                     {
                         for (int y = 0; y < 7; y++)
                         {
                             pos = startX + ((startY + y) * width) + (j * height * width);
-                            Array.Copy(charLookup[currentChar], y * charSize, frame, pos, charSize);
+                            Array.Copy(charLookup[c], y * charSize, frame, pos, charSize);
                         }
                     }
                     startX = startX + charSize + 1;
@@ -1114,8 +1111,7 @@ namespace Synevel
                 startX = ((width - 12) / 2) + 1;
                 foreach (char c in text.ToCharArray())
                 {
-                    currentChar = c;
-                    if (currentChar == ':')
+                    if (c == ':')
                     {
                         startY += 8;
                         startX = ((width - 12) / 2) + 1;
@@ -1128,7 +1124,7 @@ namespace Synevel
                             pos = startX + ((startY + y) * width) + (j * height * width);
                             // Only the first 5 columns of each glyph row are copied. A glyph wider
                             // or narrower than 5 would misalign.
-                            Array.Copy(charLookup[currentChar], y * 5, frame, pos, 5);
+                            Array.Copy(charLookup[c], y * 5, frame, pos, 5);
                         }
                     }
                     startX = startX + 7;
@@ -1144,14 +1140,13 @@ namespace Synevel
                 startX = ((width - 6) / 2) + 1;
                 foreach (char c in text.ToCharArray())
                 {
-                    currentChar = c;
-                    if (currentChar == ':') { continue; }
+                    if (c == ':') { continue; }
                     for (int j = 0; j < ledCount; j++)
                     {
                         for (int y = 0; y < 7; y++)
                         {
                             pos = startX + ((startY + y) * width) + (j * height * width);
-                            Array.Copy(charLookup[currentChar], y * 5, frame, pos, 5);
+                            Array.Copy(charLookup[c], y * 5, frame, pos, 5);
                         }
                     }
                     startY = startY + 8;
@@ -1390,7 +1385,7 @@ namespace Synevel
                                 else if ((face.DataMode & 0x1C) == 0x1C)
                                 {
                                     pos = 0;
-                                    int ledCount = face.LedPositions.Count<LedBoard.LED_POSITION>();
+                                    int ledCount = face.LedPositions.Count();
                                     if ((face.DataMode & 0x03) == 0x03)
                                         ledCount *= 2;
                                     currentFrame[i] = new byte[face.ModuleSizeX * face.ModuleSizeY * ledCount];
@@ -1534,7 +1529,7 @@ namespace Synevel
                             foreach (FaceTable.FaceTableRecord face in faceTable.Faces)
                             {
                                 pos = 0;
-                                ledCount = face.LedPositions.Count<LedBoard.LED_POSITION>();
+                                ledCount = face.LedPositions.Count();
                                 //If the data mode is 16 bit, the array needs to be twice as big
                                 if ((face.DataMode & 0x03) == 0x03)
                                     ledCount *= 2;
@@ -1734,7 +1729,7 @@ namespace Synevel
 		    {
                 if (mediaCtrl != null)
                 {
-                    int hr = mediaCtrl.Stop();
+                    mediaCtrl.Stop();
                     mediaCtrl = null;
                 }
 
@@ -1782,7 +1777,7 @@ namespace Synevel
                                     patternData = face.Patterns.GetCurrentPattern();
                                 else
                                     patternData = face.Patterns.GetNextPattern();
-                                int ledCount = face.LedPositions.Count<LedBoard.LED_POSITION>();
+                                int ledCount = face.LedPositions.Count();
                                 currentFrame[i] = new byte[face.ModuleSizeX * face.ModuleSizeY * ledCount];
                                 pos = 0;
                                 // A pattern not listed leaves the face's frame all zeros.

@@ -557,7 +557,7 @@ namespace Synevel
 
 						//Add Video Device references to the group of devices we care about
 						//for this test.
-						videoDeviceList.Add((ulong)dev.MAC.Value,new Videoserver.VideoDeviceRecord(dev.MAC, faceID, 0, 0
+						videoDeviceList.Add(dev.MAC.Value,new Videoserver.VideoDeviceRecord(dev.MAC, faceID, 0, 0
 							, dev.LedBoard.BoardDimensions.Width, dev.LedBoard.BoardDimensions.Height));
 
 						// Apply the current sign power and LED power settings to the device.

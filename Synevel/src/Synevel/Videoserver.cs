@@ -188,7 +188,7 @@ namespace Synevel
                     // Retries per million packets: 5 retries over 250000 packets gives 20.
                     if (TotalPackets > 0)
                     {
-                        return (double)PacketRetries/(double)TotalPackets*1000000;
+                        return (double)PacketRetries/TotalPackets*1000000;
                     }
 
                     return 0;
@@ -553,7 +553,6 @@ namespace Synevel
 
             lock (videoDeviceList)
             {
-                int nDevice = videoDeviceList.Count;
                 VideoDeviceRecord deviceRecord = new VideoDeviceRecord();
 
                 lock (frameInfo)
@@ -687,7 +686,7 @@ namespace Synevel
             data[offset++] = 0x41;		// type
             // Only the frame number's low 2 bits are used, matching the sequence byte in the data
             // packets and acks.
-            data[offset++] = (byte)((byte)(frameCount & 0x3) << 6);	// sequence number
+            data[offset++] = (byte)((frameCount & 0x3) << 6);	// sequence number
 	        
 	        int index = 0;
 
