@@ -205,7 +205,7 @@ namespace Synevel
             signEnables = 0x00;                         // Signs OFF, Power OFF
             PowerOn = false;                            // Default = Power OFF
             SignEnabled = false;                        // Default = Sign(s) Off
-            fanControlMode = 0x00;                      // Fans OFF
+            fanControlMode = (byte)FAN_CTRL_MODE.CTRL_OFF;  // Fans OFF
             SetFanSlowFastThreshold();                  // Fan threshold temperature = FAN_TEMPERATURE_THRESHOLD
             rebootState = MTDefines.REBOOT_STATE.REBOOT_INACTIVE;
             spiTransferDone = true;
@@ -276,7 +276,7 @@ namespace Synevel
         {
             get
             {
-                return ((signEnables & 0x10) > 0);
+                return ((signEnables & (byte)SIGN_ENABLES.COLORSPACE_EN) > 0);
             }
         }
 
@@ -284,11 +284,11 @@ namespace Synevel
         {
             get
             {
-                return ((signEnables & 0x20) > 0);
+                return ((signEnables & (byte)SIGN_ENABLES.COLORCORRECT_EN) > 0);
             }
             set
             {
-                signEnables = (value) ? (byte)(signEnables | 0x20) : (byte)(signEnables & 0xDF);
+                signEnables = (value) ? (byte)(signEnables | (byte)SIGN_ENABLES.COLORCORRECT_EN) : (byte)(signEnables & 0xDF);
             }
         }
 
@@ -326,11 +326,11 @@ namespace Synevel
         {
             get
             {
-                return ((signEnables & 0x80) > 0);
+                return ((signEnables & (byte)SIGN_ENABLES.PS_EN) > 0);
             }
             set
             {
-                signEnables = (value) ? (byte)(signEnables | 0x80) : (byte)(signEnables & 0x7F);
+                signEnables = (value) ? (byte)(signEnables | (byte)SIGN_ENABLES.PS_EN) : (byte)(signEnables & (byte)SIGN_ENABLES.PS_DISABLE);
             }
         }
 
@@ -348,7 +348,7 @@ namespace Synevel
         /// </summary>
         public void SetFanFast()
         {
-            fanControlMode = 0x03;
+            fanControlMode = (byte)FAN_CTRL_MODE.CTRL_FAST;
         }
 
         /// <summary>
@@ -356,7 +356,7 @@ namespace Synevel
         /// </summary>
         public void SetFanSlowFastThreshold()
         {
-            fanControlMode = 0x04;
+            fanControlMode = (byte)FAN_CTRL_MODE.CTRL_TEMP_THRESHOLD_SLOW_FAST;
         }
 
         /// <summary>
@@ -366,11 +366,11 @@ namespace Synevel
         {
             get
             {
-                return ((signEnables & 0x40) > 0);
+                return ((signEnables & (byte)SIGN_ENABLES.SIGN_EN) > 0);
             }
             set
             {
-                signEnables = (value) ? (byte)(signEnables | 0x40) : (byte)(signEnables & ~0x40);
+                signEnables = (value) ? (byte)(signEnables | (byte)SIGN_ENABLES.SIGN_EN) : (byte)(signEnables & (byte)SIGN_ENABLES.SIGN_DISABLE);
             }
         }
         #endregion
@@ -506,11 +506,11 @@ namespace Synevel
         {
             get
             {
-                if ((byte)(deviceIDAndStatus.FanStatus & 0xF0) == 0x00)
+                if ((deviceIDAndStatus.FanStatus & (int)FAN_CTRL_MODE.STATUS_MASK) == (int)FAN_CTRL_MODE.STATUS_OFF)
                     return "Off";
-                else if ((byte)(deviceIDAndStatus.FanStatus & 0xF0) == 0x20)
+                else if ((deviceIDAndStatus.FanStatus & (int)FAN_CTRL_MODE.STATUS_MASK) == (int)FAN_CTRL_MODE.STATUS_SLOW)
                     return "Slow";
-                else if ((byte)(deviceIDAndStatus.FanStatus & 0xF0) == 0x30)
+                else if ((deviceIDAndStatus.FanStatus & (int)FAN_CTRL_MODE.STATUS_MASK) == (int)FAN_CTRL_MODE.STATUS_FAST)
                     return "Fast";
                 else
                     return "Unknown";
@@ -1905,7 +1905,7 @@ namespace Synevel
         public byte[] CreatePACID(string pacName, MAC mac)
         {
             Queue<byte> hdr = new Queue<byte>();
-            hdr.Enqueue(0x10);          //Header version
+            hdr.Enqueue((byte)PAC_ID_CONSTANTS.FILE_VER);          //Header version
             hdr.Enqueue(0x00);          //Header Length in Bytes (will calculate later)
             hdr.Enqueue(0x00);          //File Length High Byte (will be calculated later)
             hdr.Enqueue(0x00);          //File Length Mid High Byte
@@ -2283,7 +2283,7 @@ namespace Synevel
         {
 
             Queue<byte> hdr = new Queue<byte>();
-            hdr.Enqueue(0x10);          //Header version
+            hdr.Enqueue((byte)GARFIELD_ID_CONSTANTS.FILE_VER);          //Header version
             hdr.Enqueue(0x00);          //Header Length in Bytes (will calculate later)
             hdr.Enqueue(0x00);          //File Length High Byte (will be calculated later)
             hdr.Enqueue(0x00);          //File Length Mid High Byte
@@ -2749,7 +2749,7 @@ namespace Synevel
         protected void ParseDutIDFile(byte[] header)
         {
 
-            int current_state = 4;
+            TAG_STATE current_state = TAG_STATE.LOOKING_FOR_FILE_VER;
 
             byte file_ver = 0;
             int hdr_size = 0;
@@ -2763,64 +2763,64 @@ namespace Synevel
             {
                 switch (current_state)
                 {
-                    case 4:
+                    case TAG_STATE.LOOKING_FOR_FILE_VER:
                         file_ver = data;
-                        current_state = 5;
+                        current_state = TAG_STATE.LOOKING_FOR_HDR_SIZE;
                         break;
-                    case 5:
+                    case TAG_STATE.LOOKING_FOR_HDR_SIZE:
                         hdr_size = data;
-                        current_state = 6;
+                        current_state = TAG_STATE.LOOKING_FOR_FILE_LENGTH_B1;
                         break;
-                    case 6:
+                    case TAG_STATE.LOOKING_FOR_FILE_LENGTH_B1:
                         file_length = (uint)(data) << 24;
-                        current_state = 7;
+                        current_state = TAG_STATE.LOOKING_FOR_FILE_LENGTH_B2;
                         break;
-                    case 7:
+                    case TAG_STATE.LOOKING_FOR_FILE_LENGTH_B2:
                         file_length += (uint)(data) << 16;
-                        current_state = 8;
+                        current_state = TAG_STATE.LOOKING_FOR_FILE_LENGTH_B3;
                         break;
-                    case 8:
+                    case TAG_STATE.LOOKING_FOR_FILE_LENGTH_B3:
                         file_length += (uint)(data) << 8;
-                        current_state = 9;
+                        current_state = TAG_STATE.LOOKING_FOR_FILE_LENGTH_B4;
                         break;
-                    case 9:
+                    case TAG_STATE.LOOKING_FOR_FILE_LENGTH_B4:
                         file_length += (data);
-                        current_state = 10;
+                        current_state = TAG_STATE.LOOKING_FOR_FILE_CHECKSUM_B1;
                         break;
-                    case 10:
+                    case TAG_STATE.LOOKING_FOR_FILE_CHECKSUM_B1:
                         checksum = (ushort)(data * 0x100);
-                        current_state = 11;
+                        current_state = TAG_STATE.LOOKING_FOR_FILE_CHECKSUM_B2;
                         break;
-                    case 11:
+                    case TAG_STATE.LOOKING_FOR_FILE_CHECKSUM_B2:
                         checksum += (data);
-                        current_state = 0;
+                        current_state = TAG_STATE.LOOKING_FOR_TAG;
                         break;
-                    case 0:
+                    case TAG_STATE.LOOKING_FOR_TAG:
                         current_tag = data;
-                        if (current_tag == 0)
-                            current_state = 0;
-                        else if (current_tag == 255)
-                            current_state = 3;
+                        if (current_tag == (int)MTDefines.TAGS.PAD_TAG)
+                            current_state = TAG_STATE.LOOKING_FOR_TAG;
+                        else if (current_tag == (int)MTDefines.TAGS.END_TAG)
+                            current_state = TAG_STATE.STOP_TAG_PROCESS;
                         else
-                            current_state = 1;
+                            current_state = TAG_STATE.LOOKING_FOR_LENGTH;
 
                         break;
-                    case 1:
+                    case TAG_STATE.LOOKING_FOR_LENGTH:
                         tag_length = data;
                         tag_data = new Queue<byte>();
-                        current_state = 2;
+                        current_state = TAG_STATE.RETRIEVING_DATA;
                         break;
-                    case 2:
+                    case TAG_STATE.RETRIEVING_DATA:
                         tag_data.Enqueue(data);
                         tag_length--;
 
                         if (tag_length == 0)
                         {
                             ProcessDutIDTag(current_tag, tag_data.ToArray());
-                            current_state = 0;
+                            current_state = TAG_STATE.LOOKING_FOR_TAG;
                         }
                         break;
-                    case 3:
+                    case TAG_STATE.STOP_TAG_PROCESS:
                         return;
                 }
             }
@@ -2856,7 +2856,7 @@ namespace Synevel
 
             switch (current_tag)
             {
-                case 38:
+                case (int)MTDefines.TAGS.DEVICE_TYPE:
                     tag_data_string = "";
                     foreach (byte data in tag_data)
                     {
@@ -2864,7 +2864,7 @@ namespace Synevel
                     }
                     attachedSmartNodeDescriptor = tag_data_string;
                     break;
-                case 37:
+                case (int)MTDefines.TAGS.MAC_SN:
                     attachedSmartNodeSerialNumber = new MAC(tag_data);
                     break;
                 default:
@@ -3101,9 +3101,9 @@ namespace Synevel
                     byte sensor_assemblyLocation = (byte)((tagData[0] >> 4));
                     int sensor_number = ((tagData[0] & 0x0F));
                     int temperature = Utils.ConvertByteToInt(tagData[1]);
-                    switch (sensor_assemblyLocation)
+                    switch ((MT_TEMPERATURE_LOCATIONS)sensor_assemblyLocation)
                     {
-                        case 0:
+                        case MT_TEMPERATURE_LOCATIONS.Unspecified:
                             if (!deviceIDAndStatus.Temperature.ContainsKey(sensor_number))
                             {
                                 deviceIDAndStatus.Temperature.Add(sensor_number, temperature);
@@ -3115,7 +3115,7 @@ namespace Synevel
                                 NotifyPropertyChanged("TemperatureString");
                             }
                             break;
-                        case 1:
+                        case MT_TEMPERATURE_LOCATIONS.Ambient:
                             if (!deviceIDAndStatus.TemperatureAmbient.ContainsKey(sensor_number))
                             {
                                 deviceIDAndStatus.TemperatureAmbient.Add(sensor_number, temperature);
@@ -3127,7 +3127,7 @@ namespace Synevel
                                 NotifyPropertyChanged("TemperatureString");
                             }
                             break;
-                        case 2:
+                        case MT_TEMPERATURE_LOCATIONS.Controller:
                             if (!deviceIDAndStatus.TemperatureController.ContainsKey(sensor_number))
                             {
                                 deviceIDAndStatus.TemperatureController.Add(sensor_number, temperature);
@@ -3139,7 +3139,7 @@ namespace Synevel
                                 NotifyPropertyChanged("TemperatureString");
                             }
                             break;
-                        case 3:
+                        case MT_TEMPERATURE_LOCATIONS.LEDboard:
                             if (!deviceIDAndStatus.TemperatureLEDBoard.ContainsKey(sensor_number))
                             {
                                 deviceIDAndStatus.TemperatureLEDBoard.Add(sensor_number, temperature);
@@ -3151,7 +3151,7 @@ namespace Synevel
                                 NotifyPropertyChanged("TemperatureString");
                             }
                             break;
-                        case 4:
+                        case MT_TEMPERATURE_LOCATIONS.SensorBoard:
                             if (!deviceIDAndStatus.TemperatureSensorBoard.ContainsKey(sensor_number))
                             {
                                 deviceIDAndStatus.TemperatureSensorBoard.Add(sensor_number, temperature);
@@ -3190,37 +3190,37 @@ namespace Synevel
                     break;
                 case MTDefines.TAGS.VOLTAGE:
 
-                    switch ((byte)(tagData[0] >> 4))
+                    switch ((MT_VOLTAGE_TYPE)(tagData[0] >> 4))
                     {
-                        case 0:
+                        case MT_VOLTAGE_TYPE.Unspecified:
                             if (deviceIDAndStatus.VoltageUnspecified != tagData[1])
                             {
                                 deviceIDAndStatus.VoltageUnspecified = tagData[1];
                                 NotifyPropertyChanged("VoltageString");
                             }
                             break;
-                        case 1:
+                        case MT_VOLTAGE_TYPE.Input:
                             if (deviceIDAndStatus.VoltageInput != tagData[1])
                             {
                                 deviceIDAndStatus.VoltageInput = tagData[1];
                                 NotifyPropertyChanged("VoltageString");
                             }
                             break;
-                        case 2:
+                        case MT_VOLTAGE_TYPE.VRED:
                             if (deviceIDAndStatus.VoltageRed != tagData[1])
                             {
                                 deviceIDAndStatus.VoltageRed = tagData[1];
                                 NotifyPropertyChanged("VoltageString");
                             }
                             break;
-                        case 3:
+                        case MT_VOLTAGE_TYPE.VGREEN:
                             if (deviceIDAndStatus.VoltageGreen != tagData[1])
                             {
                                 deviceIDAndStatus.VoltageGreen = tagData[1];
                                 NotifyPropertyChanged("VoltageString");
                             }
                             break;
-                        case 4:
+                        case MT_VOLTAGE_TYPE.VBLUE:
                             if (deviceIDAndStatus.VoltageBlue != tagData[1])
                             {
                                 deviceIDAndStatus.VoltageBlue = tagData[1];
@@ -3412,9 +3412,9 @@ namespace Synevel
                 case MTDefines.TAGS.SIGN_ENABLES:
                     tagByte = Utils.ReadByte(ref tagData);
                     deviceIDAndStatus.SignEnabled = tagByte;
-                    bool signenabled = (tagByte & 0x40) > 0;
-                    bool power = (tagByte & 0x80) > 0;
-                    bool correction = (tagByte & 0x20) > 0;
+                    bool signenabled = (tagByte & (byte)SIGN_ENABLES.SIGN_EN) > 0;
+                    bool power = (tagByte & (byte)SIGN_ENABLES.PS_EN) > 0;
+                    bool correction = (tagByte & (byte)SIGN_ENABLES.COLORCORRECT_EN) > 0;
 
                     if (signenabled != SignEnabled || power != PowerOn || correction != CorrectionEnabled)
                     {
@@ -3454,7 +3454,7 @@ namespace Synevel
                 case MTDefines.TAGS.FAN:
                     deviceIDAndStatus.FanStatus = Utils.ReadByte(ref tagData);
                     deviceIDAndStatus.FanThresholdTemp = Utils.ReadByte(ref tagData);
-                    if ((deviceIDAndStatus.FanStatus & 0x0f) != fanControlMode)
+                    if ((deviceIDAndStatus.FanStatus & (int)FAN_CTRL_MODE.CTRL_MASK) != fanControlMode)
                     {
                         tagQueue = new Queue<byte[]>();
                         newTagValue = BuildFanTag();
@@ -3995,25 +3995,25 @@ namespace Synevel
             switch (currentTag)
             {
                 case MTDefines.TAGS.VOLTAGE:
-                    switch ((byte)(tagData[0] >> 4))
+                    switch ((MT_VOLTAGE_TYPE)(tagData[0] >> 4))
                     {
-                        case 0:
+                        case MT_VOLTAGE_TYPE.Unspecified:
                             if (ledBoardInfo.UnspecifiedVoltage != tagData[1])
                                 ledBoardInfo.UnspecifiedVoltage = tagData[1];
                             break;
-                        case 1:
+                        case MT_VOLTAGE_TYPE.Input:
                             if (ledBoardInfo.InputVoltage != tagData[1])
                                 ledBoardInfo.InputVoltage = tagData[1];
                             break;
-                        case 2:
+                        case MT_VOLTAGE_TYPE.VRED:
                             if (ledBoardInfo.RedVoltage != tagData[1])
                                 ledBoardInfo.RedVoltage = tagData[1];
                             break;
-                        case 3:
+                        case MT_VOLTAGE_TYPE.VGREEN:
                             if (ledBoardInfo.GreenVoltage != tagData[1])
                                 ledBoardInfo.GreenVoltage = tagData[1];
                             break;
-                        case 4:
+                        case MT_VOLTAGE_TYPE.VBLUE:
                             if (ledBoardInfo.BlueVoltage != tagData[1])
                                 ledBoardInfo.BlueVoltage = tagData[1];
                             break;

@@ -65,15 +65,15 @@ namespace Synevel
                 
                 // Bits 2-4 of the mode select static or circuit data. Bits 0-1 select 8-bit (0x00)
                 // or 16-bit (0x03) LED values.
-                if ((bMode & 0x1C) == 0x0C) //Static Color
+                if ((bMode & 0x1C) == (int)MTDefines.PIXEL_MODE.BGR) //Static Color
                     bytesPerPixel = 3; // Only send RGB bytes to the KPA
-                if ((bMode & 0x1C) == 0x1C && (bMode & 0x03) == 0x00) //Circuit Analog
+                if ((bMode & 0x1C) == (int)MTDefines.PIXEL_MODE.RAW && (bMode & 0x03) == (int)MTDefines.BITS_PER_COLOR.BIT8) //Circuit Analog
                     bytesPerPixel = ledPositions.Count(); // one byte (8 bits) per LED value
-                if ((bMode & 0x1C) == 0x1C && (bMode & 0x03) == 0x03) //Circuit Analog
+                if ((bMode & 0x1C) == (int)MTDefines.PIXEL_MODE.RAW && (bMode & 0x03) == (int)MTDefines.BITS_PER_COLOR.BIT16) //Circuit Analog
                     bytesPerPixel = ledPositions.Count() * 2; // two bytes (16bits) per LED value
 
                 // Circuit Mode: region size matches the module
-                if ((bMode & 0x1C) == 0x1C)
+                if ((bMode & 0x1C) == (int)MTDefines.PIXEL_MODE.RAW)
                 {
                     videoSizeToSend_X = moduleSizeX;
                     videoSizeToSend_Y = moduleSizeY;
@@ -98,7 +98,7 @@ namespace Synevel
                 int numLinesPerFullPacket = VIDEO_FRAME_PACKET_DATA_SIZE / lineSize;
                 // Static lines go out whole, so a static frame takes as many packets as its lines
                 // need: 3 lines of 750 bytes fill 3 packets, not the 2 their 2250 bytes would.
-                if ((bMode & 0x1C) != 0x1C)
+                if ((bMode & 0x1C) != (int)MTDefines.PIXEL_MODE.RAW)
                     numFullPackets = (videoSizeToSend_Y + numLinesPerFullPacket - 1) / numLinesPerFullPacket;
                 int numLinesForLastPacket = videoSizeToSend_Y - ((numFullPackets - 1) * numLinesPerFullPacket);
 
@@ -110,7 +110,7 @@ namespace Synevel
                 // One byte per LED per pixel, doubled for 16-bit values. Example: an 8 x 8 module
                 // with 4 LEDs gives 256 bytes, so 1 packet with a 256-byte last packet.
                 LedBufferSize = videoSizeToSend_X * videoSizeToSend_Y * ledPositions.Count();
-                if ((bMode & 0x03) == 0x03) LedBufferSize *= 2;
+                if ((bMode & 0x03) == (int)MTDefines.BITS_PER_COLOR.BIT16) LedBufferSize *= 2;
                 LedBufferNumPackets = LedBufferSize / VIDEO_FRAME_PACKET_DATA_SIZE;
                 if ((LedBufferSize % VIDEO_FRAME_PACKET_DATA_SIZE) != 0)
                 {

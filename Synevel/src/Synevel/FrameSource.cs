@@ -939,7 +939,7 @@ namespace Synevel
                                 pos = 0; //the index of each LED should have a whole copy of the module
                                 int ledCount = face.LedPositions.Count();
                                 //If the data mode is 16 bit, the array needs to be twice as big
-                                if((face.DataMode & 0x03)==0x03)
+                                if((face.DataMode & 0x03)==(int)MTDefines.BITS_PER_COLOR.BIT16)
                                     ledCount*=2;
                                 currentFrame[frameCounter] = new byte[face.ModuleSizeX * face.ModuleSizeY * ledCount];
 
@@ -974,13 +974,13 @@ namespace Synevel
                                                 // 23 and low byte 10. A stored 200 reads as -56,
                                                 // giving factor 456/512.
                                                 currentFrame[frameCounter][pos++] = (byte)((int)(ushort.MaxValue * BrightnessPercentage / 100.0f * ((512.0f+(sbyte)correctionValue) / 512.0f))>>8);
-                                                if ((face.DataMode & 0x03) == 0x03)
+                                                if ((face.DataMode & 0x03) == (int)MTDefines.BITS_PER_COLOR.BIT16)
                                                     currentFrame[frameCounter][pos++] = (byte)((int)(ushort.MaxValue * BrightnessPercentage / 100.0f * ((512.0f + (sbyte)correctionValue) / 512.0f)) & 0xFF);
                                             }
                                             else
                                             {
                                                 currentFrame[frameCounter][pos++] = 0;
-                                                if ((face.DataMode & 0x03) == 0x03)
+                                                if ((face.DataMode & 0x03) == (int)MTDefines.BITS_PER_COLOR.BIT16)
                                                     currentFrame[frameCounter][pos++] = 0;
                                             }
                                         }
@@ -1360,7 +1360,7 @@ namespace Synevel
                             patternCount++;
                             foreach (FaceTable.FaceTableRecord face in faceTable.Faces)
                             {
-                                if ((face.DataMode&0x1C) == 0x0C)
+                                if ((face.DataMode&0x1C) == (int)MTDefines.PIXEL_MODE.BGR)
                                 {
                                     currentFrame[i] = new byte[frameWidth * frameHeight * 3];
                                     for (index = 0; index < currentFrame[i].Length; index++)
@@ -1382,11 +1382,11 @@ namespace Synevel
                                     if (patternCount % 4 == 0)
                                         patternCount = 0;
                                 }
-                                else if ((face.DataMode & 0x1C) == 0x1C)
+                                else if ((face.DataMode & 0x1C) == (int)MTDefines.PIXEL_MODE.RAW)
                                 {
                                     pos = 0;
                                     int ledCount = face.LedPositions.Count();
-                                    if ((face.DataMode & 0x03) == 0x03)
+                                    if ((face.DataMode & 0x03) == (int)MTDefines.BITS_PER_COLOR.BIT16)
                                         ledCount *= 2;
                                     currentFrame[i] = new byte[face.ModuleSizeX * face.ModuleSizeY * ledCount];
                                     foreach (LedBoard.LED_POSITION position in face.LedPositions)
@@ -1402,19 +1402,19 @@ namespace Synevel
                                                 if (((patternCount + face.LedPositions.Length) % (face.LedPositions.Length + 1)) == 0)
                                                 {
                                                     currentFrame[i][pos++] = 0xFF;
-                                                    if ((face.DataMode & 0x03) == 0x03)
+                                                    if ((face.DataMode & 0x03) == (int)MTDefines.BITS_PER_COLOR.BIT16)
                                                         currentFrame[i][pos++] = 0xFF;
                                                 }
                                                 else if (((patternCount + position.CircuitNumber) % (face.LedPositions.Length + 1)) == 0)
                                                 {
                                                     currentFrame[i][pos++] = 0xFF;
-                                                    if ((face.DataMode & 0x03) == 0x03)
+                                                    if ((face.DataMode & 0x03) == (int)MTDefines.BITS_PER_COLOR.BIT16)
                                                         currentFrame[i][pos++] = 0xFF;
                                                 }
                                                 else
                                                 {
                                                     currentFrame[i][pos++] = 0x00;
-                                                    if ((face.DataMode & 0x03) == 0x03)
+                                                    if ((face.DataMode & 0x03) == (int)MTDefines.BITS_PER_COLOR.BIT16)
                                                         currentFrame[i][pos++] = 0x00;
                                                 }
                                             }
@@ -1531,7 +1531,7 @@ namespace Synevel
                                 pos = 0;
                                 ledCount = face.LedPositions.Count();
                                 //If the data mode is 16 bit, the array needs to be twice as big
-                                if ((face.DataMode & 0x03) == 0x03)
+                                if ((face.DataMode & 0x03) == (int)MTDefines.BITS_PER_COLOR.BIT16)
                                     ledCount *= 2;
                                 currentFrame[frameCounter] = new byte[face.ModuleSizeX * face.ModuleSizeY * ledCount];
                                 if (previousFrame != null)
@@ -1547,7 +1547,7 @@ namespace Synevel
                                             if (faceTable.GetFaceIndex(device) != frameCounter)
                                             {
                                                 currentFrame[frameCounter][pos++] = 0;
-                                                if ((face.DataMode & 0x03) == 0x03)
+                                                if ((face.DataMode & 0x03) == (int)MTDefines.BITS_PER_COLOR.BIT16)
                                                     currentFrame[frameCounter][pos++] = 0;
                                                 continue;
                                             }
@@ -1559,20 +1559,20 @@ namespace Synevel
                                                     // see next to lit ones. In 16-bit mode both bytes
                                                     // are set.
                                                     currentFrame[frameCounter][pos++] = 16;  //Use 16 to see the LEDs going on and off
-                                                    if ((face.DataMode & 0x03) == 0x03)
+                                                    if ((face.DataMode & 0x03) == (int)MTDefines.BITS_PER_COLOR.BIT16)
                                                         currentFrame[frameCounter][pos++] = 16;
                                                 }
                                                 else if (position.CircuitNumber == circuitNumber && x == positionX && y == positionY && currentFrame[frameCounter][pos] != 0)
                                                 {
                                                     currentFrame[frameCounter][pos++] = 0;
-                                                    if ((face.DataMode & 0x03) == 0x03)
+                                                    if ((face.DataMode & 0x03) == (int)MTDefines.BITS_PER_COLOR.BIT16)
                                                         currentFrame[frameCounter][pos++] = 0;
                                                 }
                                             }
                                             else if (!maintainFrameState)
                                             {
                                                 currentFrame[frameCounter][pos++] = 0;
-                                                if ((face.DataMode & 0x03) == 0x03)
+                                                if ((face.DataMode & 0x03) == (int)MTDefines.BITS_PER_COLOR.BIT16)
                                                     currentFrame[frameCounter][pos++] = 0;
                                             }
                                             else
@@ -1580,7 +1580,7 @@ namespace Synevel
                                                 // Skipping the bytes keeps pos aligned for 16-bit
                                                 // data while keeping the old value.
                                                 pos++;
-                                                if ((face.DataMode & 0x03) == 0x03)
+                                                if ((face.DataMode & 0x03) == (int)MTDefines.BITS_PER_COLOR.BIT16)
                                                     pos++;
                                             }
                                         }

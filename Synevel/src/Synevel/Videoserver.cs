@@ -344,7 +344,7 @@ namespace Synevel
                     FaceTable.FaceTableRecord face = faceTable.Faces[pFrameInfo.faceID];
                     // Bits 2-4 of DataMode select the format: 0x0c is raster RGB24 and 0x1c is
                     // pixel mode.
-                    if ((face.DataMode & 0x1c) == 0xc)	// RGB24 mode
+                    if ((face.DataMode & 0x1c) == (int)MTDefines.PIXEL_MODE.BGR)	// RGB24 mode
                     {
                         bytesPerLine = face.VideoDataX * 3;
                         lineSkip = frameWidth * 3;
@@ -373,7 +373,7 @@ namespace Synevel
                             offset += bytesPerLine;
                         }
                     }
-                    else if ((face.DataMode & 0x1c) == 0x1c)	// pixel (LED) mode
+                    else if ((face.DataMode & 0x1c) == (int)MTDefines.PIXEL_MODE.RAW)	// pixel (LED) mode
                     {
                         int cur_buffer_bytes = VIDEO_FRAME_PACKET_DATA_SIZE;   // bytes to send for this packet
                         if (pFrameInfo.packet_index == face.LedBufferNumPackets)	// last packet
@@ -618,7 +618,7 @@ namespace Synevel
         {
             // Acks arrive with the type byte's high bit set: 0x41 + 128 = 0xC1. Anything shorter
             // than 4 bytes cannot hold a module id.
-            if (packet.Data != null && packet.Data.Length >= 4 && packet.Data[0] == 0x41 + 128)	// ack bit is set
+            if (packet.Data != null && packet.Data.Length >= 4 && packet.Data[0] == (int)MTDefines.OPCODE.VIDEO_DATA_ACK)	// ack bit is set
             {
                 lock (ackQueue)
                 {
