@@ -2268,7 +2268,7 @@ namespace Synevel
             String physicalPixelsHorizontal = "NULL";
             String physicalPixelsVertical = "NULL";
             String ledDriverMapID = "NULL";
-            // DeviceInfo is a struct passed by value, so replacing a null image here does not
+            // DeviceTypeInfo is a struct passed by value, so replacing a null image here does not
             // affect the caller. A null image becomes an empty array so the parameter always has a
             // value.
             if (deviceTypeInfo.DeviceImage == null)
@@ -3021,8 +3021,8 @@ namespace Synevel
                 currentStatus += "Exceeded max retries.";
                 throw new Exception(currentStatus);
             }
-            // This returns the default FirmwareInfo, with FirmwareID 0, when the row does not
-            // exist. The successful path has already returned inside the loop.
+            // Not reached: every attempt either returns inside the loop or throws above once 10
+            // have failed.
             return currentFirmware;
         }
         public void UpdateFirmwareFile(int firmwareID, byte[] firmwareFile)

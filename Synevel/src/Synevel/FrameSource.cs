@@ -43,7 +43,7 @@ namespace Synevel
         private Multimedia.Timer mControlTimer;
         private FaceTable faceTable;
         /// <summary>
-        /// Palette table. None of the builders shown here reads it.
+        /// Palette table. None of the builders reads it.
         /// </summary>
         private System.Drawing.Color[] colors = new System.Drawing.Color[] {System.Drawing.Color.Blue, System.Drawing.Color.Green,
         System.Drawing.Color.Yellow, System.Drawing.Color.DarkKhaki, System.Drawing.Color.DarkSalmon, System.Drawing.Color.Firebrick,
@@ -297,7 +297,7 @@ namespace Synevel
         }
 
         /// <summary>
-        /// Hides the original BuildSpanningTreeTopology from the user by allowing it to update at a normal rate, then extracting the relevent information and running at a reduced rethreshold of once every 10 seconds
+        /// Hides the original BuildSpanningTreeTopology from the user by allowing it to update at a normal rate, then extracting the relevant information and running at a reduced rate of once every 10 seconds
         /// </summary>
         private void BuildSpanningTreeTopology(object sender, EventArgs e)
         {
@@ -1155,7 +1155,7 @@ namespace Synevel
             }
             else
             {
-                //cannot do anything on this anaconda
+                //cannot do anything on a module this narrow
             }
         }
 

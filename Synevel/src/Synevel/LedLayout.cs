@@ -47,7 +47,7 @@ namespace Synevel
             }
         }
 
-        #region ----- EVEN HANDLER -----
+        #region ----- EVENT HANDLER -----
         public event LedSelectedHandler LedSelected;
         /// <summary>
         /// Listeners receive circuit -1 and position (-1, -1) with maintainFrameState false on
@@ -60,7 +60,7 @@ namespace Synevel
         }
         #endregion
 
-        //returns the position of a LED on the board as a chan
+        //returns the LED position at x, y on the board, or a default position when there is none
         private LedBoard.LED_POSITION GetLedPosition(Queue<LedBoard.LED_POSITION> ledPositions, int x, int y)
         {
             foreach (LedBoard.LED_POSITION pos in ledPositions)
@@ -94,7 +94,7 @@ namespace Synevel
             List<int> circuitX = new List<int>();
             List<int> circuitY = new List<int>();            
 
-            //get the x and y cicuit dimensions
+            //get the x and y circuit dimensions
             foreach (LedBoard.LED_POSITION led in ledBoard.LedPositionQueue)
             {                
                 if (!circuitX.Contains(led.PositionX))
