@@ -3,9 +3,9 @@
 # veth pair. Type 1 to 4 and Enter here to push that board button.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-out=002_ObiWan/bin/Debug/net48
+out=ObiWan/bin/Debug/net48
 board=stubs/BoardStandIn/bin/Debug/net48/BoardStandIn.exe
-dotnet build -nologo -v q 002_ObiWan/ObiWan.csproj
+dotnet build -nologo -v q ObiWan/ObiWan.csproj
 dotnet build -nologo -v q stubs/BoardStandIn/BoardStandIn.csproj
 ip link show obw0 >/dev/null 2>&1 || ip link add obw0 type veth peer name obw1
 ip link set obw0 up
