@@ -325,7 +325,7 @@ namespace ObiWan
         /// </summary>
         private void CommDaemon()
         {
-            bool TERMINATE_PROGRAM = false;
+            bool daemonExit = false;
             int iEvent;
             WaitHandle[] waitHandles = new WaitHandle[4];
 
@@ -334,7 +334,7 @@ namespace ObiWan
             waitHandles[2] = RetryTimerClick;
             waitHandles[3] = TerminateDaemon;
 
-            while (!TERMINATE_PROGRAM)
+            while (!daemonExit)
             {
                 iEvent = WaitHandle.WaitAny(waitHandles);
                 switch (iEvent)
@@ -365,7 +365,7 @@ namespace ObiWan
                         RetryTimerClick.Reset();
                         break;
                     case 3:
-                        TERMINATE_PROGRAM = true;
+                        daemonExit = true;
                         TerminateDaemon.Reset();
                         break;
                 }
@@ -395,19 +395,19 @@ namespace ObiWan
         /// </summary>
         private byte[] CreateEthernetPacket(MAC mac, byte[] data)
         {
-            int dataLength = data.Length;
-            ushort dataLen;
+            int paddedLength = data.Length;
+            ushort lengthField;
             if (data.Length < 46)
             {
-                dataLength = 46;
+                paddedLength = 46;
             }
-            byte[] packet = new byte[14 + dataLength];
+            byte[] packet = new byte[14 + paddedLength];
 
             Array.Copy(mac.Bytes, 0, packet, 0, 6);
             Array.Copy(this.sourceMac.Bytes, 0, packet, 6, 6);
-            dataLen = (ushort)data.Length;
-            packet[12] = (byte)(dataLen >> 8);
-            packet[13] = (byte)(dataLen & 0xFF);
+            lengthField = (ushort)data.Length;
+            packet[12] = (byte)(lengthField >> 8);
+            packet[13] = (byte)(lengthField & 0xFF);
 
             Array.Copy(data, 0, packet, 14, data.Length);
 
@@ -551,20 +551,20 @@ namespace ObiWan
         private void ProcessReadResponse(byte[] packet)
         {
             bool match = true;
-            int index = 0;
-            int padding = 0;
-            int packetImageWidth = 0;
+            int row = 0;
+            int offset = 0;
+            int pixelCount = 0;
             if (fileReadQueue.Count == 0 || packet.Length < 7)
                 return;
 
-            byte[] temp = fileReadQueue.ElementAt(0);
-            if (temp.Length < 7)
+            byte[] request = fileReadQueue.ElementAt(0);
+            if (request.Length < 7)
             {
                 return;
             }
             for (int i = 1; i < 7; ++i)
             {
-                if (temp[i] != packet[i])
+                if (request[i] != packet[i])
                 {
                     match = false;
                     break;
@@ -575,31 +575,31 @@ namespace ObiWan
             {
                 // Key is the row field, bytes 3 and 4, big-endian, so all column chunks of a row
                 // are joined in arrival order.
-                index = (ushort)(packet[3] << 8);
-                index += packet[4];
-                packetImageWidth = (ushort)(packet[5] << 8);
-                packetImageWidth += packet[6];
+                row = (ushort)(packet[3] << 8);
+                row += packet[4];
+                pixelCount = (ushort)(packet[5] << 8);
+                pixelCount += packet[6];
 
-                if (packet.Length - 7 < packetImageWidth * 3)
+                if (packet.Length - 7 < pixelCount * 3)
                 {
                     return;
                 }
 
-                if (processedImageDictionary.ContainsKey(index))
+                if (processedImageDictionary.ContainsKey(row))
                 {
-                    byte[] rawData = processedImageDictionary[index];
-                    padding = rawData.Length;
-                    Array.Resize<byte>(ref rawData, rawData.Length + (packetImageWidth * 3));
-                    Array.Copy(packet, 7, rawData, padding, packetImageWidth * 3);
+                    byte[] rawData = processedImageDictionary[row];
+                    offset = rawData.Length;
+                    Array.Resize<byte>(ref rawData, rawData.Length + (pixelCount * 3));
+                    Array.Copy(packet, 7, rawData, offset, pixelCount * 3);
 
-                    processedImageDictionary[index] = rawData;
+                    processedImageDictionary[row] = rawData;
                 }
                 else
                 {
-                    byte[] rawData = new byte[packetImageWidth * 3];
-                    Array.Copy(packet, 7, rawData, 0, packetImageWidth * 3);
+                    byte[] rawData = new byte[pixelCount * 3];
+                    Array.Copy(packet, 7, rawData, 0, pixelCount * 3);
 
-                    processedImageDictionary.Add(index, rawData);
+                    processedImageDictionary.Add(row, rawData);
                 }
 
                 fileReadQueue.Dequeue();
@@ -622,15 +622,15 @@ namespace ObiWan
         }
 
         /// <summary>
-        /// Bytes 6 to 11 of the frame are the source MAC despite the variable name. A status
+        /// Bytes 6 to 11 of the frame are the sender's MAC. A status
         /// response falls through the later checks because its opcode matches none of them.
         /// </summary>
         public void ProcessResponse(Packet packet)
         {
-            byte[] destMac = new byte[6];
-            Array.Copy(packet.Bytes, 6, destMac, 0, 6);
-            MAC mac = new MAC(destMac);
-            if (mac.Value != xilinxDeviceMac.Value)
+            byte[] senderBytes = new byte[6];
+            Array.Copy(packet.Bytes, 6, senderBytes, 0, 6);
+            MAC sender = new MAC(senderBytes);
+            if (sender.Value != xilinxDeviceMac.Value)
             {
                 return;
             }
@@ -741,19 +741,19 @@ namespace ObiWan
                 if (fileWriteQueue.Count == 0 || packet.Length == 0)
                     return;
 
-                byte[] temp = fileWriteQueue.ElementAt(0);
+                byte[] request = fileWriteQueue.ElementAt(0);
 
                 // A control response must echo every byte of the control request after the opcode.
                 // A file-write response must echo only the 6 header bytes.
                 if (packet[0] == (byte)OPCODE.CONTROL_RESPONSE)
                 {
-                    if (packet.Length < temp.Length)
+                    if (packet.Length < request.Length)
                     {
                         return;
                     }
-                    for (int i = 1; i < temp.Length; ++i)
+                    for (int i = 1; i < request.Length; ++i)
                     {
-                        if (temp[i] != packet[i])
+                        if (request[i] != packet[i])
                         {
                             match = false;
                             break;
@@ -768,7 +768,7 @@ namespace ObiWan
                     }
                     for (int i = 1; i < 7; ++i)
                     {
-                        if (temp[i] != packet[i])
+                        if (request[i] != packet[i])
                         {
                             match = false;
                             break;
@@ -812,7 +812,7 @@ namespace ObiWan
             }
             int numOfPackets = 0;
             int pixelsPerPacket = 0;
-            int paddingLeftRightSidesOfImage = 0;
+            int rawPadding = 0;
             int imageHeight = 0;
             int imageWidth = 0;
             int rawImagePixelWidth = 0;
@@ -820,9 +820,9 @@ namespace ObiWan
 
             processedImageDictionary = new Dictionary<int, byte[]>();
 
-            paddingLeftRightSidesOfImage = (16 - ((sourceImage.Width + 4) % 16));
+            rawPadding = (16 - ((sourceImage.Width + 4) % 16));
             imageHeight = sourceImage.Height + 4;
-            imageWidth = sourceImage.Width + 4 + paddingLeftRightSidesOfImage;
+            imageWidth = sourceImage.Width + 4 + rawPadding;
             rawImagePixelWidth = imageWidth;
             rawImageByteWidth = rawImagePixelWidth * 3;
 
@@ -897,14 +897,14 @@ namespace ObiWan
         }
 
         /// <summary>
-        /// controlWord must hold at least 2 bytes. This packet bypasses the queues and has no
+        /// userWord must hold at least 2 bytes. This packet bypasses the queues and has no
         /// retry.
         /// </summary>
-        public void SendUserDefinedPacket(byte control, byte[] controlWord)
+        public void SendUserDefinedPacket(byte userControl, byte[] userWord)
         {
             if (wPcapDevice != null)
             {
-                wPcapDevice.SendPacket(CreateEthernetPacket(xilinxDeviceMac, new byte[] { (byte)OPCODE.USER_DEFINED, control, controlWord[0], controlWord[1] }));
+                wPcapDevice.SendPacket(CreateEthernetPacket(xilinxDeviceMac, new byte[] { (byte)OPCODE.USER_DEFINED, userControl, userWord[0], userWord[1] }));
             }
         }
 
@@ -994,9 +994,9 @@ namespace ObiWan
             int numOfPackets = 0;
             int pixelsPerPacket = 0;
             int incrementalByteCount = 0;
-            int imageBytes = 0;
+            int rawImageByteWidth = 0;
             int imageStride = 0;
-            int paddingLeftRightSidesOfImage = 0;
+            int rawPadding = 0;
             int paddingBytesPerImageRow = 0;
             byte[] rawData;
             byte[] rawHeaderFooterData;
@@ -1018,36 +1018,36 @@ namespace ObiWan
             rawData = new byte[data.Stride * image.Height];
             Marshal.Copy(ptr, rawData, 0, data.Stride * image.Height);
 
-            paddingLeftRightSidesOfImage = (16 - ((image.Width + 4) % 16));
+            rawPadding = (16 - ((image.Width + 4) % 16));
             paddingBytesPerImageRow = (data.Stride - (3 * image.Width));
 
             // When the stride has no padding, the row length is taken from the stride instead, and
             // the two results agree.
-            if ((paddingLeftRightSidesOfImage > 0) && (paddingBytesPerImageRow > 0))
+            if ((rawPadding > 0) && (paddingBytesPerImageRow > 0))
             {
-                imageBytes = ((image.Width + 4 + paddingLeftRightSidesOfImage) * 3);
+                rawImageByteWidth = ((image.Width + 4 + rawPadding) * 3);
             }
             else
             {
-                imageBytes = (data.Stride + ((4 + paddingLeftRightSidesOfImage) * 3));
+                rawImageByteWidth = (data.Stride + ((4 + rawPadding) * 3));
             }
 
             imageStride = (data.Stride);
 
-            rawHeaderFooterData = new byte[imageBytes * (image.Height + 4)];
+            rawHeaderFooterData = new byte[rawImageByteWidth * (image.Height + 4)];
             for (int row = 0; row < image.Height; ++row)
             {
                 // Each source row goes 2 rows down and 6 bytes (2 pixels) in.
-                Array.Copy(rawData, row * imageStride, rawHeaderFooterData, (imageBytes * (row + 2)) + 6, imageStride - paddingBytesPerImageRow);
+                Array.Copy(rawData, row * imageStride, rawHeaderFooterData, (rawImageByteWidth * (row + 2)) + 6, imageStride - paddingBytesPerImageRow);
             }
 
-            if (imageBytes % BYTES_PER_PACKET == 0)
+            if (rawImageByteWidth % BYTES_PER_PACKET == 0)
             {
-                numOfPackets = (imageBytes / BYTES_PER_PACKET);
+                numOfPackets = (rawImageByteWidth / BYTES_PER_PACKET);
             }
             else
             {
-                numOfPackets = (imageBytes / BYTES_PER_PACKET + 1);
+                numOfPackets = (rawImageByteWidth / BYTES_PER_PACKET + 1);
             }
 
             lock (fileWriteQueue)
@@ -1061,9 +1061,9 @@ namespace ObiWan
                     incrementalByteCount = 0;
                     for (int j = 0; j < numOfPackets; ++j)
                     {
-                        if (imageBytes - incrementalByteCount < BYTES_PER_PACKET)
+                        if (rawImageByteWidth - incrementalByteCount < BYTES_PER_PACKET)
                         {
-                            pixelsPerPacket = (imageBytes - incrementalByteCount) / 3;
+                            pixelsPerPacket = (rawImageByteWidth - incrementalByteCount) / 3;
                         }
                         else
                         {
@@ -1077,7 +1077,7 @@ namespace ObiWan
                         Utils.EnqueueUint16(packet, (ushort)row);
                         Utils.EnqueueUint16(packet, (ushort)pixelsPerPacket);
 
-                        for (int i = incrementalByteCount + (row * imageBytes); i < incrementalByteCount + (row * imageBytes) + (pixelsPerPacket * 3); ++i)
+                        for (int i = incrementalByteCount + (row * rawImageByteWidth); i < incrementalByteCount + (row * rawImageByteWidth) + (pixelsPerPacket * 3); ++i)
                         {
                             packet.Enqueue(rawHeaderFooterData[i]);
                         }
