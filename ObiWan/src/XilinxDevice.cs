@@ -249,7 +249,6 @@ namespace ObiWan
         /// </summary>
         private void CreateImage()
         {
-            Queue<byte> data = new Queue<byte>();
             byte[] bmpData;
             // Bitmap rows are padded to a multiple of 4 bytes. A width of 101 gives 303 bytes, so
             // 1 padding byte and a stride of 304.
@@ -486,7 +485,7 @@ namespace ObiWan
                 if (fileWriteQueue.Count > 0)
                 {
                     fileWriteRetries++;
-                    if (fileWriteRetries > TIMER_PERIOD_MILLISECONDS)
+                    if (fileWriteRetries > 10)
                     {
                         if (wPcapDevice != null)
                         {
@@ -575,9 +574,9 @@ namespace ObiWan
             {
                 // Key is the row field, bytes 3 and 4, big-endian, so all column chunks of a row
                 // are joined in arrival order.
-                row = (ushort)(packet[3] << 8);
+                row = packet[3] << 8;
                 row += packet[4];
-                pixelCount = (ushort)(packet[5] << 8);
+                pixelCount = packet[5] << 8;
                 pixelCount += packet[6];
 
                 if (packet.Length - 7 < pixelCount * 3)
@@ -685,8 +684,8 @@ namespace ObiWan
             // Top 10 bits of the 16-bit reading. For temperature, a raw value of 600 gives 600 ×
             // 0.49216 − 273.15 ≈ 22.1. For the supply voltages, raw / 1024 × 3 gives 512 → 1.5.
             stat.Temperature = (float)((Utils.ReadUint16(ref packet) >> 6) * 0.49216f - 273.15);
-            stat.VCCINT = (float)((Utils.ReadUint16(ref packet) >> 6) / 1024f * 3f);
-            stat.VCCAUX = (float)((Utils.ReadUint16(ref packet) >> 6) / 1024f * 3f);
+            stat.VCCINT = (Utils.ReadUint16(ref packet) >> 6) / 1024f * 3f;
+            stat.VCCAUX = (Utils.ReadUint16(ref packet) >> 6) / 1024f * 3f;
             buttons = Utils.ReadByte(ref packet);
             // Only the lowest set button bit is reported when several are pressed.
             if ((buttons & (byte)BUTTON.BUTTON_1) == (byte)BUTTON.BUTTON_1)
@@ -815,7 +814,6 @@ namespace ObiWan
             int rawPadding = 0;
             int imageHeight = 0;
             int imageWidth = 0;
-            int rawImagePixelWidth = 0;
             int rawImageByteWidth = 0;
 
             processedImageDictionary = new Dictionary<int, byte[]>();
@@ -823,8 +821,7 @@ namespace ObiWan
             rawPadding = (16 - ((sourceImage.Width + 4) % 16));
             imageHeight = sourceImage.Height + 4;
             imageWidth = sourceImage.Width + 4 + rawPadding;
-            rawImagePixelWidth = imageWidth;
-            rawImageByteWidth = rawImagePixelWidth * 3;
+            rawImageByteWidth = imageWidth * 3;
 
             if (rawImageByteWidth % BYTES_PER_PACKET == 0)
             {
@@ -926,7 +923,7 @@ namespace ObiWan
 
             // Button values are bit flags up to 0x08, so shifting by 4 keeps the light bits clear
             // of the ack bits.
-            control = (ushort)0x0;
+            control = 0;
 
             if (processingChain)
             {
@@ -1000,7 +997,7 @@ namespace ObiWan
             int paddingBytesPerImageRow = 0;
             byte[] rawData;
             byte[] rawHeaderFooterData;
-            Queue<byte> packet = new Queue<byte>();
+            Queue<byte> packet;
 
             rect = new Rectangle(0, 0, sourceImage.Width, sourceImage.Height);
             // The parameter may be the old copy itself (SetControl), so it is disposed only after
